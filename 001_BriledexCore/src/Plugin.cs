@@ -1,7 +1,3 @@
-using Briledex.Core.Net.Rules;
-using Briledex.Core.Net.Weather;
-using Briledex.Core.Net.Wind;
-using Briledex.Core.Placement.Projection;
 using Briledex.Core.Ui;
 using BepInEx;
 using BepInEx.Logging;

@@ -54,7 +54,7 @@ namespace Briledex.Server
                 Plugin.Log.LogWarning("Places: " + name + " asked where every " + keyword +
                                       " is and is no admin — refused.");
                 ZRoutedRpc.instance.InvokeRoutedRPC(peer, "Briledex_Places", PlaceList.PackAnswer(
-                    PlaceList.Outcome.Refusal, keyword, null));
+                    PlaceList.Outcome.NotAdmin, keyword, null));
                 return;
             }
 
@@ -77,7 +77,7 @@ namespace Briledex.Server
                 }
 
             ZRoutedRpc.instance.InvokeRoutedRPC(peer, "Briledex_Places",
-                PlaceList.PackAnswer(PlaceList.Outcome.Answer, keyword, found));
+                PlaceList.PackAnswer(PlaceList.Outcome.Done, keyword, found));
             Plugin.Log.LogInfo("Places: " + found.Count + " " + keyword + " in this world, told to " + name + ".");
         }
     }

@@ -126,7 +126,7 @@ namespace Briledex.Server
                 Plugin.Log.LogWarning("Player stats: the list for " + who + " is one package: " +
                     (rows.Count - 500) + " players did not fit in it.");
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(peer, "Briledex_StatsLedger", StatSheets.PackLedger(Outcome.Accepted, rows));
+            ZRoutedRpc.instance.InvokeRoutedRPC(peer, "Briledex_StatsLedger", StatSheets.PackLedger(Outcome.Done, rows));
         }
 
         /// <summary>
@@ -212,7 +212,7 @@ namespace Briledex.Server
             if (string.IsNullOrEmpty(playerId) || playerId.Length > 32 || !StatSheets.Valid(sheet))
             {
                 Plugin.Log.LogWarning("Player stats: " + who + " sent numbers out of bounds for " + playerId + " — refused.");
-                Answer(peer, Outcome.Invalid, playerId);
+                Answer(peer, Outcome.BadNumber, playerId);
                 return;
             }
             if (!_loaded) Load();
@@ -255,7 +255,7 @@ namespace Briledex.Server
                 StatSheets.Describe(sheet) +
                 (target == null ? ", not on now." : told ? ", told." : ", on without the part that lays them."));
 
-            Answer(peer, Outcome.Accepted, playerId, name, sheet, told);
+            Answer(peer, Outcome.Done, playerId, name, sheet, told);
         }
 
         private static void Answer(long to, Outcome outcome, string id, string name = null, Sheet sheet = null, bool told = false)

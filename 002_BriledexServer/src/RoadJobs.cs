@@ -401,7 +401,7 @@ namespace Briledex.Server
             _job = job;
             _host.StartCoroutine(Run(job));
 
-            Tell(asker, job.Id, News.Started, "Сервер взялся за дорожку " + Metres(line.Length) + " м: кладёт по "
+            Tell(asker, job.Id, News.Taken, "Сервер взялся за дорожку " + Metres(line.Length) + " м: кладёт по "
                 + Piece + " м, землю подгружает сам. Можно заниматься своим",
                 order.From, 0f, line.Length);
             Plugin.Log.LogInfo(job.Label + " from " + who + ": " + line.Length.ToString("0.0", CultureInfo.InvariantCulture)
@@ -435,7 +435,7 @@ namespace Briledex.Server
                 return;
             }
 
-            Tell(asker, id, News.Already, "Эта дорожка уже не кладётся");
+            Tell(asker, id, News.Stopped, "Эта дорожка уже не кладётся");
         }
 
         // --- throwing it away -------------------------------------------------
@@ -461,7 +461,7 @@ namespace Briledex.Server
                 if (job.Id == id)
                 {
                     job.Asker = asker;
-                    Tell(asker, id, News.Gone, "Эта дорожка ещё кладётся — «Остановить укладку», потом откатывай");
+                    Tell(asker, id, News.UndoLater, "Эта дорожка ещё кладётся — «Остановить укладку», потом откатывай");
                 }
                 else
                 {
@@ -479,7 +479,7 @@ namespace Briledex.Server
             }
             if (record == null)
             {
-                Tell(asker, id, News.Took, "Сервер уже не помнит эту дорожку — откатить нечего");
+                Tell(asker, id, News.Refused, "Сервер уже не помнит эту дорожку — откатить нечего");
                 return;
             }
             // A record is undone once only; it leaves the list before any writing.
@@ -521,7 +521,7 @@ namespace Briledex.Server
                 taken++;
             }
 
-            Tell(asker, id, News.Took, "Откат: дорожка сервера — " + written + " зон"
+            Tell(asker, id, News.Undone, "Откат: дорожка сервера — " + written + " зон"
                 + (taken > 0 ? ", факелов убрано: " + taken : "") + (gone > 0 ? ", " + gone + " зон уже нет" : ""),
                 record.End);
             Plugin.Log.LogInfo("Long road " + id + " taken back by " + who + ": " + written + " zones written back, "
@@ -675,7 +675,7 @@ namespace Briledex.Server
                             // NextPost is carried by ref from piece to piece, so the spacing runs
                             // on unbroken across the joins instead of starting again at every
                             // piece.
-                            var posts = stretch.EdgePostsFrom(job.NextPost, job.Order.Spacing, job.Half + 0.6f, ref job.NextPost);
+                            var posts = stretch.EdgePostsFrom(job.NextPost, job.Order.Spacing, job.Half + 0.6f, out job.NextPost);
                             if (job.Spanned != null && job.Spanned.Count > 0)
                             {
                                 // Posts over a bridge are dropped; a torch is not put on the water
@@ -730,12 +730,12 @@ namespace Briledex.Server
 
             if (failure != null)
             {
-                Tell(job.Asker, job.Id, News.Broke, "Дорожка встала на " + Metres(job.Laid) + " из " + Metres(entire) + " м: " + failure + tail,
+                Tell(job.Asker, job.Id, News.Failed, "Дорожка встала на " + Metres(job.Laid) + " из " + Metres(entire) + " м: " + failure + tail,
                     vantage, job.Laid, entire);
             }
             else if (!done)
             {
-                Tell(job.Asker, job.Id, News.Already, "Укладка остановлена: " + Metres(job.Laid) + " из " + Metres(entire) + " м" + tail,
+                Tell(job.Asker, job.Id, News.Stopped, "Укладка остановлена: " + Metres(job.Laid) + " из " + Metres(entire) + " м" + tail,
                     vantage, job.Laid, entire);
             }
             else
@@ -876,7 +876,7 @@ namespace Briledex.Server
                 // width, even when smoothing is off.
                 var reach = raised != null ? Mathf.Max(job.Reach, job.Half + RoadLevel.BlendFor(job.Half)) : job.Reach;
                 var unloaded = false;
-                var comps = Ground.CompilersAlong(piece, reach, true, ref unloaded);
+                var comps = Ground.CompilersAlong(piece, reach, true, out unloaded);
                 // No compilers means the piece cannot be laid; unloaded says whether the ground
                 // was missing or its heights did not come up.
                 if (comps == null) return unloaded ? "земля под куском не подгружена" : "рельеф зоны не поднялся на сервере";
@@ -976,7 +976,7 @@ namespace Briledex.Server
             Heightmap map = null;
             foreach (var comp in comps)
             {
-                var zone = Ground.Heights(comp, ref map);
+                var zone = Ground.Heights(comp, out map);
                 if (zone == null) continue;
                 var at = map.transform.position;
                 // The heightmap's half size in metres: a zone's points are spaced by Scale, Size -
@@ -1037,7 +1037,7 @@ namespace Briledex.Server
 
                 foreach (var comp in comps)
                 {
-                    var zone = Ground.Heights(comp, ref map);
+                    var zone = Ground.Heights(comp, out map);
                     if (zone == null) continue;
                     var at = map.transform.position;
                     var half = (zone.Size - 1) * 0.5f * zone.Scale;
@@ -1260,7 +1260,7 @@ namespace Briledex.Server
             Heightmap map = null;
             foreach (var comp in comps)
             {
-                var zone = Ground.Heights(comp, ref map);
+                var zone = Ground.Heights(comp, out map);
                 if (zone == null) continue;
                 var at = map.transform.position;
                 var reach = (zone.Size - 1) * 0.5f * zone.Scale;
@@ -1329,7 +1329,7 @@ namespace Briledex.Server
             var along = 0f;
             foreach (var post in posts)
             {
-                var at = piece.Nearest(post.X, post.Z, null, ref along);
+                var at = piece.Nearest(post.X, post.Z, null, out along);
                 var over = false;
                 foreach (var span in spanned)
                 {
@@ -1389,7 +1389,7 @@ namespace Briledex.Server
                 var apart = Apart(job);
                 foreach (var post in posts)
                 {
-                    if (!Torches.FindSpot(post, true, ref spot))
+                    if (!Torches.FindSpot(post, true, out spot))
                     {
                         job.Skipped++;
                         continue;

@@ -118,21 +118,21 @@ namespace Briledex.Server
                 Plugin.Log.LogWarning("Road net asked by " + who + ", who is not an admin — refused.");
                 // The admin test comes before the ask's own checks, so a non-admin learns nothing
                 // but the refusal.
-                Tell(asker, ask == null ? 0 : ask.Id, RoadNets.News.Failed,
+                Tell(asker, ask == null ? 0 : ask.Id, RoadNets.News.Refused,
                     "Сеть дорог сервер кладёт только админу");
                 return;
             }
 
             if (ask == null)
             {
-                Tell(asker, 0, RoadNets.News.Failed,
+                Tell(asker, 0, RoadNets.News.Refused,
                     "У тебя мод другой версии: сервер твою просьбу не прочтёт");
                 return;
             }
 
             if (_working)
             {
-                Tell(asker, ask.Id, RoadNets.News.Failed, "Сервер ещё считает сеть — подожди");
+                Tell(asker, ask.Id, RoadNets.News.Refused, "Сервер ещё считает сеть — подожди");
                 return;
             }
 
@@ -141,7 +141,7 @@ namespace Briledex.Server
                 // A second ask while laying takes over who hears the progress. The net then
                 // reports to whoever asked last.
                 _net.Asker = asker;
-                Tell(asker, ask.Id, RoadNets.News.Failed,
+                Tell(asker, ask.Id, RoadNets.News.Refused,
                     "Сервер уже кладёт сеть — дождись её или останови", _net.Done, _net.Queue.Count);
                 return;
             }
@@ -150,7 +150,7 @@ namespace Briledex.Server
             // same road jobs. A count only reads the world, so it may run then.
             if (ask.Lay && RoadJobs.Busy)
             {
-                Tell(asker, ask.Id, RoadNets.News.Failed,
+                Tell(asker, ask.Id, RoadNets.News.Refused,
                     "Сервер сейчас кладёт длинную дорожку — дождись её, потом клади сеть");
                 return;
             }
@@ -159,7 +159,7 @@ namespace Briledex.Server
             if (zone == null || WorldGenerator.instance == null ||
                 !zone.LocationsGenerated || !Briledex.Core.Terrain.Ground.Ready)
             {
-                Tell(asker, ask.Id, RoadNets.News.Failed,
+                Tell(asker, ask.Id, RoadNets.News.Refused,
                     "Мир на сервере ещё не готов — попробуй через несколько секунд");
                 return;
             }
@@ -169,7 +169,7 @@ namespace Briledex.Server
             if (!Real(ask.At.x) || !Real(ask.At.z) || !ask.Roads.Finite())
             {
                 Plugin.Log.LogWarning("Road net " + ask.Id + " from " + who + " carried a non-number.");
-                Tell(asker, ask.Id, RoadNets.News.Failed, "Просьба пришла битой — нажми ещё раз");
+                Tell(asker, ask.Id, RoadNets.News.Refused, "Просьба пришла битой — нажми ещё раз");
                 return;
             }
 
@@ -179,7 +179,7 @@ namespace Briledex.Server
             // A torch the server does not know is the common one.
             if (roads.Torch < 0 || roads.Torch >= Torches.Prefabs.Length) { roads.Torch = 0; }
 
-            Tell(asker, ask.Id, RoadNets.News.Things,
+            Tell(asker, ask.Id, RoadNets.News.Progress,
                 ask.Lay
                     ? "Сервер обводит материк и прокладывает сеть…"
                     : "Сервер обводит материк…");
@@ -213,7 +213,7 @@ namespace Briledex.Server
                 // hand and then stops at its next check.
                 RoadJobs.StopNet();
                 Plugin.Log.LogInfo("Road net: stop asked by " + who + ".");
-                Tell(asker, _net.Id, RoadNets.News.Things,
+                Tell(asker, _net.Id, RoadNets.News.Progress,
                     "Останавливаю сеть: допишу дорогу или круг в руках", _net.Done, _net.Queue.Count);
             }
             else if (_working)
@@ -248,7 +248,7 @@ namespace Briledex.Server
                 yield return Flood(ask.At.x, ask.At.z, land);
                 if (land.Count == 0)
                 {
-                    Tell(asker, ask.Id, RoadNets.News.Failed,
+                    Tell(asker, ask.Id, RoadNets.News.Refused,
                         "Ты стоишь не на суше — с воды материк не обвести");
                     yield break;
                 }
@@ -267,7 +267,7 @@ namespace Briledex.Server
                         builder.Append(" (на горе пропущено меток: ").Append(inTheHills).Append(" — плитка «Горы»)");
                     }
 
-                    Tell(asker, ask.Id, RoadNets.News.Counted, builder.ToString());
+                    Tell(asker, ask.Id, RoadNets.News.Report, builder.ToString());
                     Plugin.Log.LogInfo("Road net counted for " + who + ": " +
                         builder.Replace("\n", " ") + ".");
                     LogCensus(census);
@@ -309,7 +309,7 @@ namespace Briledex.Server
                         .Append(" — туда сеть не ходит (плитка «Горы»)");
                 }
 
-                Tell(asker, ask.Id, RoadNets.News.Counted, builder.ToString(),
+                Tell(asker, ask.Id, RoadNets.News.Report, builder.ToString(),
                     total: marks.Count + plan.Links.Count);
                 Plugin.Log.LogInfo("Road net counted for " + who + " at " + ask.At.ToString("F0") +
                     ": " + builder.Replace("\n", " ") + ".");
@@ -380,7 +380,7 @@ namespace Briledex.Server
                 if (_cancel) { yield break; }
                 if (land.Count == 0)
                 {
-                    Tell(asker, ask.Id, RoadNets.News.Failed,
+                    Tell(asker, ask.Id, RoadNets.News.Refused,
                         "Ты стоишь не на суше — с воды материк не обвести");
                     yield break;
                 }
@@ -388,12 +388,12 @@ namespace Briledex.Server
                 var marks = MarksOn(land, ask.Mountains, out int inTheHills, null);
                 if (marks.Count == 0)
                 {
-                    Tell(asker, ask.Id, RoadNets.News.Failed,
+                    Tell(asker, ask.Id, RoadNets.News.Refused,
                         "Ни камней, ни алтарей на этом материке — класть не к чему");
                     yield break;
                 }
 
-                Tell(asker, ask.Id, RoadNets.News.Things,
+                Tell(asker, ask.Id, RoadNets.News.Progress,
                     "Прокладываю сеть по цене земли — это может занять минуту");
                 var began = Time.realtimeSinceStartup;
                 // The road's half-width is never below 0.75 m, so the shut rings and the painted
@@ -606,13 +606,13 @@ namespace Briledex.Server
                 // case _net stays null and the laying is not begun.
                 if (net.Queue.Count == 0)
                 {
-                    Tell(asker, ask.Id, RoadNets.News.Failed,
+                    Tell(asker, ask.Id, RoadNets.News.Refused,
                         "Класть нечего: все круги под оберегами, а дорог нет");
                     yield break;
                 }
 
                 _net = net;
-                Tell(asker, ask.Id, RoadNets.News.Working, report.ToString(), total: net.Queue.Count);
+                Tell(asker, ask.Id, RoadNets.News.Taken, report.ToString(), total: net.Queue.Count);
                 _host.StartCoroutine(Run(net));
             }
             finally
@@ -689,7 +689,7 @@ namespace Briledex.Server
                     {
                         var said = "Сеть дорог: сделано " + net.Done + " из " + net.Queue.Count +
                             ", " + Minutes(began) + " мин";
-                        Tell(net.Asker, net.Id, RoadNets.News.Things, said, net.Done, net.Queue.Count);
+                        Tell(net.Asker, net.Id, RoadNets.News.Progress, said, net.Done, net.Queue.Count);
                         Plugin.Log.LogInfo("Road net " + net.Id + ": " + net.Done + " of " +
                             net.Queue.Count + " done, " + Minutes(began) + " min.");
                     }

@@ -49,7 +49,7 @@ namespace Briledex.Server
             if (!Senders.FromAdmin(out who))
             {
                 Plugin.Log.LogWarning("Runes: " + who + " asked for the ledger and is no admin — refused.");
-                ZRoutedRpc.instance.InvokeRoutedRPC(source, "Briledex_Ledger", RuneLedger.PackLedger(RuneLedger.Outcome.Refused, null));
+                ZRoutedRpc.instance.InvokeRoutedRPC(source, "Briledex_Ledger", RuneLedger.PackLedger(RuneLedger.Outcome.NotAdmin, null));
                 return;
             }
 
@@ -59,7 +59,7 @@ namespace Briledex.Server
             {
                 Plugin.Log.LogWarning("Runes: the ledger for " + who + " is one package: " + (rows.Count - 2000) + " wallets did not fit in it.");
             }
-            ZRoutedRpc.instance.InvokeRoutedRPC(source, "Briledex_Ledger", RuneLedger.PackLedger(RuneLedger.Outcome.Granted, rows));
+            ZRoutedRpc.instance.InvokeRoutedRPC(source, "Briledex_Ledger", RuneLedger.PackLedger(RuneLedger.Outcome.Done, rows));
         }
 
         private void OnGrant(long sender, ZPackage pkg)
@@ -75,13 +75,13 @@ namespace Briledex.Server
             if (!Senders.FromAdmin(out who))
             {
                 Plugin.Log.LogWarning("Runes: " + who + " tried to move " + amount + " runes of " + id + " and is no admin — refused.");
-                Answer(source, RuneLedger.Outcome.Refused, id, null, 0, 0);
+                Answer(source, RuneLedger.Outcome.NotAdmin, id, null, 0, 0);
                 return;
             }
             // Accepted amounts are -10000 to -1 and 1 to 10000; zero is answered as TooMuch too.
             if (amount == 0 || amount > 10000 || amount < -10000)
             {
-                Answer(source, RuneLedger.Outcome.TooMuch, id, null, 0, 0);
+                Answer(source, RuneLedger.Outcome.BadAmount, id, null, 0, 0);
                 return;
             }
 
@@ -92,13 +92,13 @@ namespace Briledex.Server
             if (!_runes.Grant(id, amount, out moved, out balance, out name, out playerPeer))
             {
                 Plugin.Log.LogInfo("Runes: " + who + " asked to move runes of " + id + ", which has no wallet here.");
-                Answer(source, RuneLedger.Outcome.Unknown, id, null, 0, 0);
+                Answer(source, RuneLedger.Outcome.NoWallet, id, null, 0, 0);
                 return;
             }
 
             // Moved can differ from amount, and the log then adds what was asked.
             Plugin.Log.LogInfo("Runes: " + who + (moved >= 0 ? " gave " + moved + " to" : " took " + -moved + " from") + " «" + name + "» (" + id + ")" + (moved != amount ? ", asked " + amount : "") + ", now " + balance + ".");
-            Answer(source, RuneLedger.Outcome.Granted, id, name, moved, balance);
+            Answer(source, RuneLedger.Outcome.Done, id, name, moved, balance);
 
             // The player is told only when something moved, the player has a peer, and that peer
             // is not the admin, who already has the answer.

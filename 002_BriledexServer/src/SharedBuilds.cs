@@ -79,7 +79,7 @@ namespace Briledex.Server
             if (text == null)
             {
                 Plugin.Log.LogWarning("A build put by " + who + " came in a format this server does not read — refused.");
-                Answer(peer, ServerBuilds.Result.Refused, "", 0, false);
+                Answer(peer, ServerBuilds.Result.Unreadable, "", 0, false);
                 return;
             }
             var headers = BuildText.Headers(text, out int pieces);
@@ -114,7 +114,7 @@ namespace Briledex.Server
             {
                 Plugin.Log.LogWarning("«" + name + "» put by " + who + " has " + pieces + " pieces, over a player's " +
                                       MaxPiecesFromPlayer + " — refused.");
-                Answer(peer, ServerBuilds.Result.PlayerTooBig, name, pieces, true);
+                Answer(peer, ServerBuilds.Result.TooManyPieces, name, pieces, true);
                 return;
             }
             var steamId = Senders.SenderHost();
@@ -132,7 +132,7 @@ namespace Briledex.Server
             {
                 Plugin.Log.LogWarning("«" + submitted + "» put by " + who + " would take the place " +
                                       "of a build that is not theirs to replace — refused.");
-                Answer(peer, ServerBuilds.Result.SubmittedBusy, submitted, pieces, true);
+                Answer(peer, ServerBuilds.Result.NameTaken, submitted, pieces, true);
                 return;
             }
             // Replacing an existing build does not count against the limit. Only a new build does,
@@ -141,7 +141,7 @@ namespace Briledex.Server
             {
                 Plugin.Log.LogWarning("«" + submitted + "» put by " + who + ": " +
                                       MaxPendingPerPlayer + " of theirs already wait for an admin — refused.");
-                Answer(peer, ServerBuilds.Result.TooManyTheirs, submitted, pieces, true);
+                Answer(peer, ServerBuilds.Result.TooMany, submitted, pieces, true);
                 return;
             }
             Keep(peer, who, submitted,
@@ -247,13 +247,13 @@ namespace Briledex.Server
             {
                 // A package that cannot be read gives no real edit or name, so Publish and empty
                 // strings only fill out the answer.
-                AnswerEdit(asker, ServerBuilds.EditResult.BadPackage, ServerBuilds.Edit.Publish, "", "");
+                AnswerEdit(asker, ServerBuilds.EditResult.Unreadable, ServerBuilds.Edit.Publish, "", "");
                 return;
             }
             if (!Senders.FromAdmin(out var who))
             {
                 Plugin.Log.LogWarning(edit + " «" + name + "» asked by " + who + ", who is not an admin — refused.");
-                AnswerEdit(asker, ServerBuilds.EditResult.NotAllowed, edit, name, "");
+                AnswerEdit(asker, ServerBuilds.EditResult.NotAdmin, edit, name, "");
                 return;
             }
 
@@ -286,39 +286,39 @@ namespace Briledex.Server
             switch (edit)
             {
                 case ServerBuilds.Edit.Publish:
-                case ServerBuilds.Edit.Withdraw:
+                case ServerBuilds.Edit.Hide:
                     // The same call handles both Publish and Withdraw. Withdraw writes "no", so
                     // the build is hidden again, including its own author's view of its
                     // publication.
                     var opened = SharedFolder.Publish(Folder, name, edit == ServerBuilds.Edit.Publish);
-                    if (opened == null) return ServerBuilds.EditResult.NotFound;
+                    if (opened == null) return ServerBuilds.EditResult.NoSuchBuild;
                     detail = opened.Name;
                     return ServerBuilds.EditResult.Done;
                 case ServerBuilds.Edit.Rename:
                     // A null return means there was no build by that name. Otherwise the refusal
                     // tells whether the new name was taken, blank or too long.
                     if (SharedFolder.Rename(Folder, name, value, out var clash, out string named) == null)
-                        return ServerBuilds.EditResult.NotFound;
-                    if (clash == BuildFiles.Refusal.Blank) return ServerBuilds.EditResult.Invalid;
-                    if (clash == BuildFiles.Refusal.Taken) { detail = named; return ServerBuilds.EditResult.Taken; }
-                    if (clash == BuildFiles.Refusal.TooLong) { detail = named; return ServerBuilds.EditResult.TooLong; }
+                        return ServerBuilds.EditResult.NoSuchBuild;
+                    if (clash == BuildFiles.Refusal.Empty) return ServerBuilds.EditResult.Empty;
+                    if (clash == BuildFiles.Refusal.NameTaken) { detail = named; return ServerBuilds.EditResult.NameTaken; }
+                    if (clash == BuildFiles.Refusal.FileTaken) { detail = named; return ServerBuilds.EditResult.FileTaken; }
                     detail = BuildText.OneLine(value, "");
                     return ServerBuilds.EditResult.Done;
-                case ServerBuilds.Edit.Recategorise:
-                    if (BuildText.OneLine(value, "").Length == 0) return ServerBuilds.EditResult.Invalid;
+                case ServerBuilds.Edit.Move:
+                    if (BuildText.OneLine(value, "").Length == 0) return ServerBuilds.EditResult.Empty;
                     var on = SharedFolder.Recategorise(Folder, name, value);
-                    if (on == null) return ServerBuilds.EditResult.NotFound;
+                    if (on == null) return ServerBuilds.EditResult.NoSuchBuild;
                     detail = on;
                     return ServerBuilds.EditResult.Done;
-                case ServerBuilds.Edit.Remove:
+                case ServerBuilds.Edit.Delete:
                     var moved = SharedFolder.Delete(Folder, name);
-                    if (moved == null) return ServerBuilds.EditResult.NotFound;
+                    if (moved == null) return ServerBuilds.EditResult.NoSuchBuild;
                     // Moved into deleted/, like a replaced file.
                     detail = "deleted/" + System.IO.Path.GetFileName(moved);
                     return ServerBuilds.EditResult.Done;
                 case ServerBuilds.Edit.Replace:
                     var on_disk = SharedFolder.FindByName(Folder, name);
-                    if (on_disk == null) return ServerBuilds.EditResult.NotFound;
+                    if (on_disk == null) return ServerBuilds.EditResult.NoSuchBuild;
                     var text = value ?? "";
                     if (Encoding.UTF8.GetByteCount(text) > MaxBytes)
                         return ServerBuilds.EditResult.TooBig;
@@ -341,7 +341,7 @@ namespace Briledex.Server
                                        "the old file is in deleted/" + System.IO.Path.GetFileName(old) + ".");
                     return ServerBuilds.EditResult.Done;
                 default:
-                    return ServerBuilds.EditResult.BadPackage;
+                    return ServerBuilds.EditResult.Unreadable;
             }
         }
 

@@ -33,7 +33,7 @@ namespace Briledex.Server
             {
                 Plugin.Log.LogWarning("World time moved by " + Hours(hours) + " game hours, asked by " +
                                       who + ", who is not an admin — refused.");
-                Answer(Core.Net.WorldClock.Outcome.NotAllowed, 0f);
+                Answer(Core.Net.WorldClock.Outcome.NotAdmin, 0f);
                 return;
             }
             // NaN would get through Math.Min and Math.Max and spoil the clock, so it is refused
@@ -41,7 +41,7 @@ namespace Briledex.Server
             if (float.IsNaN(hours) || float.IsInfinity(hours))
             {
                 Plugin.Log.LogWarning("World time: " + who + " asked to move it by no number — refused.");
-                Answer(Core.Net.WorldClock.Outcome.Malformed, 0f);
+                Answer(Core.Net.WorldClock.Outcome.NoNumber, 0f);
                 return;
             }
             var net = ZNet.instance;
@@ -51,7 +51,7 @@ namespace Briledex.Server
             {
                 Plugin.Log.LogWarning("World time: " + who + " asked to move it, and there is no world up " +
                                       "to count a day by.");
-                Answer(Core.Net.WorldClock.Outcome.NoWorld, 0f);
+                Answer(Core.Net.WorldClock.Outcome.NoClock, 0f);
                 return;
             }
             // Clamped here too: a modified client must not move the clock any further.
@@ -68,7 +68,7 @@ namespace Briledex.Server
                                perHour.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) +
                                " s), now day " + Core.Net.WorldClock.DayAt(now) +
                                ", by " + who + ".");
-            Answer(Core.Net.WorldClock.Outcome.Ok, moved);
+            Answer(Core.Net.WorldClock.Outcome.Moved, moved);
         }
 
         private static void Answer(Core.Net.WorldClock.Outcome outcome, float hours)

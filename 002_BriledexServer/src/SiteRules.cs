@@ -410,8 +410,8 @@ internal sealed class SiteRules
     static string BuildWords()
     {
         var line = Build.Say(Build.Here);
-        // BuildWords and the version field share this text and must change with it.
-        var head = "2.0.0, ";
+        // The head is the version Build.Here carries (Core's), not the server plugin's own.
+        var head = Build.VersionOf(Build.Here) + ", ";
         return line.StartsWith(head, StringComparison.Ordinal) ? line.Substring(head.Length) : "";
     }
 

@@ -222,12 +222,12 @@ namespace Briledex.Server
             SortZone zone = Find(zoneId);
             if (zone == null)
             {
-                Answer(peer, ZoneWire.Outcome.Gone, zoneId, "");
+                Answer(peer, ZoneWire.Outcome.NoSuchZone, zoneId, "");
                 return;
             }
             if (!zone.MayEdit(owner, admin))
             {
-                Answer(peer, ZoneWire.Outcome.NotHers, zoneId, "");
+                Answer(peer, ZoneWire.Outcome.NotYours, zoneId, "");
                 return;
             }
 
@@ -247,12 +247,12 @@ namespace Briledex.Server
             }
             if (writtenInId == null)
             {
-                Answer(peer, ZoneWire.Outcome.NotOnServer, zoneId, writtenIn);
+                Answer(peer, ZoneWire.Outcome.NoSuchPlayer, zoneId, writtenIn);
                 return;
             }
             if (zone.Sees(writtenInId))
             {
-                Answer(peer, ZoneWire.Outcome.AlreadySees, zoneId, writtenInName);
+                Answer(peer, ZoneWire.Outcome.AlreadyThere, zoneId, writtenInName);
                 return;
             }
             if (zone.Members.Count >= MostPerOwner)
@@ -278,14 +278,14 @@ namespace Briledex.Server
             SortZone zone = Find(zoneId);
             if (zone == null)
             {
-                Answer(peer, ZoneWire.Outcome.Gone, zoneId, "");
+                Answer(peer, ZoneWire.Outcome.NoSuchZone, zoneId, "");
                 return;
             }
             member = SortZone.CleanId(member);
             // Whoever may edit the zone strikes anyone out; anyone may strike himself out.
             if (!zone.MayEdit(owner, admin) && member != owner)
             {
-                Answer(peer, ZoneWire.Outcome.NotHers, zoneId, "");
+                Answer(peer, ZoneWire.Outcome.NotYours, zoneId, "");
                 return;
             }
             if (zone.Members.Remove(member))
@@ -311,7 +311,7 @@ namespace Briledex.Server
             List<SortZone> parsed = SortZone.Parse(record, 1);
             if (parsed.Count != 1)
             {
-                Answer(peer, ZoneWire.Outcome.Malformed, 0, "");
+                Answer(peer, ZoneWire.Outcome.Broken, 0, "");
                 return;
             }
             SortZone wanted = parsed[0];
@@ -319,12 +319,12 @@ namespace Briledex.Server
             if (wanted.Id > 0 && existing == null)
             {
                 // Edited from a list that has since changed.
-                Answer(peer, ZoneWire.Outcome.Gone, wanted.Id, "");
+                Answer(peer, ZoneWire.Outcome.NoSuchZone, wanted.Id, "");
                 return;
             }
             if (existing != null && !existing.MayEdit(owner, admin))
             {
-                Answer(peer, ZoneWire.Outcome.NotHers, existing.Id, "");
+                Answer(peer, ZoneWire.Outcome.NotYours, existing.Id, "");
                 return;
             }
             if (existing == null)
@@ -332,7 +332,7 @@ namespace Briledex.Server
                 int grant = admin ? MostPerOwner : Math.Min(MostPerOwner, _rules.LimitOf(Limits.SortZones));
                 if (grant == 0)
                 {
-                    Answer(peer, ZoneWire.Outcome.NoneAllowed, 0, "");
+                    Answer(peer, ZoneWire.Outcome.Closed, 0, "");
                     return;
                 }
                 if (OwnedBy(owner) >= grant)
@@ -344,7 +344,7 @@ namespace Briledex.Server
             int reach = _rules.LimitOf(Limits.SortRadius);
             if (!admin && wanted.Radius > reach + 0.05f)
             {
-                Answer(peer, ZoneWire.Outcome.GrantTooLow, wanted.Id, reach.ToString());
+                Answer(peer, ZoneWire.Outcome.TooBig, wanted.Id, reach.ToString());
                 return;
             }
             foreach (SortZone other in _zones)
@@ -373,7 +373,7 @@ namespace Briledex.Server
                 _zones.Add(wanted);
                 Changed("«" + Title(wanted) + "» (" + wanted.Id + ") put down by " + adminName
                     + ": " + Shape(wanted));
-                Answer(peer, ZoneWire.Outcome.Added, wanted.Id, Title(wanted));
+                Answer(peer, ZoneWire.Outcome.Stored, wanted.Id, Title(wanted));
             }
             else
             {
@@ -393,7 +393,7 @@ namespace Briledex.Server
                 foreach (KeyValuePair<string, int> order in wanted.Meads) existing.Meads[order.Key] = order.Value;
                 Changed("«" + Title(existing) + "» (" + existing.Id + ") changed by " + adminName
                     + ": " + Shape(existing));
-                Answer(peer, ZoneWire.Outcome.Updated, existing.Id, Title(existing));
+                Answer(peer, ZoneWire.Outcome.Changed, existing.Id, Title(existing));
             }
         }
 
@@ -409,12 +409,12 @@ namespace Briledex.Server
             SortZone zone = Find(zoneId);
             if (zone == null)
             {
-                Answer(peer, ZoneWire.Outcome.Gone, zoneId, "");
+                Answer(peer, ZoneWire.Outcome.NoSuchZone, zoneId, "");
                 return;
             }
             if (!zone.MayEdit(owner, admin))
             {
-                Answer(peer, ZoneWire.Outcome.NotHers, zoneId, "");
+                Answer(peer, ZoneWire.Outcome.NotYours, zoneId, "");
                 return;
             }
             _zones.Remove(zone);

@@ -71,10 +71,10 @@ namespace Briledex.Players
 
                     .Heading("Копия")
                     .Field("Радиус, м", "10, если пусто", "Копировать",
-                           Building.Commands.CopyAndHold, "0123456789", 2, ref Building.Commands.Radius)
+                           Building.Commands.CopyAndHold, "0123456789", 2, out Building.Commands.Radius)
                     .Field("Имя постройки", "напр. Дом у реки", "Скопировать",
                            Building.Commands.CopyAndSave, null, 60, null)
-                    .Input("Категория", "Разное, если пусто", null, 40, ref Building.Commands.Category)
+                    .Input("Категория", "Разное, если пусто", null, 40, out Building.Commands.Category)
                     .Tile("Копировать за руны",
                           Building.Commands.CopyForRunes)
 
@@ -86,7 +86,7 @@ namespace Briledex.Players
                     .Toggle(Building.BuildSettings.ClearCaption, Building.BuildSettings.ToggleClear)
                     .Mark("admin-build-tiles")
                     .Input("Дистанция проекции, м", "11, если пусто; от 2 до 40",
-                           "0123456789.,", 4, ref Building.BuildSettings.Distance)
+                           "0123456789.,", 4, out Building.BuildSettings.Distance)
                     .Block("Что копируется", Building.Commands.About)
                     .Block("Что это значит", Building.BuildSettings.About)
                     .Block("Клавиши", Building.BuildSettings.Keys)
@@ -144,7 +144,7 @@ namespace Briledex.Players
 
                     .Heading("Кольцо")
                     .Input("Радиус, м", "20, если пусто", "0123456789.,", 4,
-                           ref Building.Fence.Radius)
+                           out Building.Fence.Radius)
                     .Toggle(Building.Fence.WalkwayCaption, Building.Fence.ToggleWalkway)
                     .Toggle(Building.Fence.RoofCaption, Building.Fence.ToggleRoof)
                     .Toggle(Building.Fence.LevelCaption, Building.Fence.ToggleLevel)
@@ -161,11 +161,11 @@ namespace Briledex.Players
 
                     .Heading("Размеры")
                     .Input("Ширина, секций по 2 м", "2, если пусто; до 8", "0123456789", 1,
-                           ref Building.Bridge.Width)
+                           out Building.Bridge.Width)
                     .Input("Подъём настила, м", "0, если пусто", "0123456789.,", 4,
-                           ref Building.Bridge.Lift)
+                           out Building.Bridge.Lift)
                     .Input("Отступ конца, м", "4, если пусто", "0123456789.,", 4,
-                           ref Building.Bridge.Gap)
+                           out Building.Bridge.Gap)
                     .Toggle(Building.Bridge.RoofCaption, Building.Bridge.ToggleRoof)
                     .Action("Начать мост", Building.Bridge.Start)
                     .Action("Начать мост за руны", Building.Bridge.StartForRunes)
@@ -252,9 +252,9 @@ namespace Briledex.Players
             Sorting.GardenPage.Section
                 .Heading("Пределы")
                 .Input("Урожая на складе", "каждой культуры, 0 — без предела", "0123456789", 6,
-                       Sorting.GardenPage.ChosenKeep, ref Sorting.GardenPage.Keep)
+                       Sorting.GardenPage.ChosenKeep, out Sorting.GardenPage.Keep)
                 .Input("Семян на складе", "каждого вида, 0 — без предела", "0123456789", 6,
-                       Sorting.GardenPage.ChosenSeeds, ref Sorting.GardenPage.Seeds)
+                       Sorting.GardenPage.ChosenSeeds, out Sorting.GardenPage.Seeds)
                 .Field("Количество грядок", "всего в зоне, 0 — без предела", "Задать",
                        Sorting.GardenPage.SetLimits, "0123456789", 6, Sorting.GardenPage.ChosenBeds)
 
@@ -331,9 +331,9 @@ namespace Briledex.Players
             player
                 .Add("Рельеф", "Hoe")
                     .Input("Радиус, м", "8, если пусто", "0123456789", 2,
-                           ref Terrain.Levelling.Radius)
+                           out Terrain.Levelling.Radius)
                     .Input("Высота над водой, м", "где стоишь, если пусто",
-                           "0123456789-.,", 6, ref Terrain.Levelling.Height)
+                           "0123456789-.,", 6, out Terrain.Levelling.Height)
                     .Tile("Выровнять круг", Terrain.Levelling.Circle)
                     .Tile("Выровнять квадрат", Terrain.Levelling.Square)
                     .Block("Как это", Terrain.Levelling.About)
@@ -355,11 +355,11 @@ namespace Briledex.Players
                     .Tile("Начать дорожку", Terrain.Roads.Start)
                     .Tile("Продолжить от конца", Terrain.Roads.Continue)
                     .Field("Радиус мощения, м", "8, если пусто", "Замостить круг",
-                           Terrain.Roads.Pave, "0123456789", 2, ref Terrain.Roads.PavingRadius);
+                           Terrain.Roads.Pave, "0123456789", 2, out Terrain.Roads.PavingRadius);
 
             RoadSettings.AddTo(roads, own =>
                 own.Input("Изгиб", "0 — прямо, 10 — полукругом", "0123456789,.", 4,
-                          ref Terrain.Roads.Bend)
+                          out Terrain.Roads.Bend)
                    .Toggle(Terrain.Roads.SideCaption, Terrain.Roads.ToggleSide), false);
 
             roads.Block("Как это", Terrain.Roads.About)

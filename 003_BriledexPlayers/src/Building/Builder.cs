@@ -168,7 +168,7 @@ namespace Briledex.Players.Building
                 if (Player.m_localPlayer == null) return;
 
                 // A preparation does its own ground work, so the pad shape is off.
-                var shape = prepare != null ? Groundwork.Shape.Off : Groundwork.Chosen;
+                var shape = prepare != null ? Groundwork.Shape.None : Groundwork.Chosen;
                 bool clear = proper && prepare == null && BuildSettings.Clears;
                 Outcome outcome = TryPut(parts, h, ghosts, keep, setup, proper, label, shape, clear,
                                          served, null, prepare, forRunes, out string words);
@@ -388,7 +388,7 @@ namespace Briledex.Players.Building
         // Whether the ground is levelled under a proper build: a pad is
         // chosen and levelling is allowed.
         private static bool Levels(bool proper, Groundwork.Shape shape)
-            => proper && shape != Groundwork.Shape.Off && Briledex.Players.Terrain.Levelling.Allowed;
+            => proper && shape != Groundwork.Shape.None && Briledex.Players.Terrain.Levelling.Allowed;
 
         // What a build is charged, counted by the parts that stand and have
         // a prefab in this game.

@@ -7,7 +7,7 @@ using UnityEngine;
 
 using Briledex.Core;
 using Briledex.Core.Builds;
-using Briledex.Core.Builds.Copies;
+using static Briledex.Core.Builds.Copies;
 using Briledex.Core.Net;
 using Briledex.Core.Ui;
 

@@ -393,7 +393,7 @@ namespace Briledex.Players.Building
                     TerrainComp comp = comps[index];
                     if (comp == null)
                         continue;
-                    Pad.Zone zone = Ground.Heights(comp, ref with);
+                    Pad.Zone zone = Ground.Heights(comp, out with);
                     if (zone == null)
                         continue;
                     Vector3 centre = with.transform.position;

@@ -1,5 +1,3 @@
-namespace Briledex.Players.Building;
-
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,6 +6,8 @@ using Briledex.Core.Builds;
 using Briledex.Core.Net;
 using Briledex.Core.Ui;
 using UnityEngine;
+
+namespace Briledex.Players.Building;
 
 // The library page of player building: the saved builds listed by category, and what can
 // be done with the chosen one.
@@ -165,7 +165,7 @@ internal static class Library
         }
 
         // A build paid in runes that can't be had is refused up front, with the reason.
-        string refused = forRunes ? Builder.RunesRefusal(parts, heldBack: true, name: name, share: served ? name : null) : null;
+        string refused = forRunes ? Builder.RunesRefusal(parts, proper: true, label: name, served: served ? name : null) : null;
         if (refused != null)
         {
             Notice.Say(refused);

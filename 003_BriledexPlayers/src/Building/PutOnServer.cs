@@ -1,5 +1,3 @@
-namespace Briledex.Players.Building;
-
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,6 +8,8 @@ using Briledex.Core.Builds;
 using Briledex.Core.Net;
 using Briledex.Core.Ui;
 using UnityEngine;
+
+namespace Briledex.Players.Building;
 
 // Sends the chosen build's text to the server, once the player has paid the share charge,
 // and waits for the server's answer. A build the server doesn't keep is refunded; no
@@ -159,7 +159,7 @@ internal static class PutOnServer
         Notice.Say(Said(result, answered, pieces, submitted));
 
         // Only a build the server kept is paid for; anything else is refunded.
-        if (result != ServerBuilds.Result.Put && result != ServerBuilds.Result.Replaced)
+        if (result != ServerBuilds.Result.Stored && result != ServerBuilds.Result.Replaced)
         {
             Charges.Refund(receipt, answered);
         }
@@ -169,7 +169,7 @@ internal static class PutOnServer
     {
         switch (result)
         {
-            case ServerBuilds.Result.Put:
+            case ServerBuilds.Result.Stored:
                 return submitted
                     ? $"«{name}» отправлена на сервер: {Words.Pieces(pieces)}\nигроки увидят её, когда админ её откроет"
                     : $"«{name}» теперь на сервере: {Words.Pieces(pieces)}";
@@ -177,23 +177,23 @@ internal static class PutOnServer
                 return submitted
                     ? $"«{name}» на сервере заменена: {Words.Pieces(pieces)}\nона по-прежнему ждёт админа"
                     : $"«{name}» на сервере заменена: {Words.Pieces(pieces)}\nпрежняя лежит там в deleted";
-            case ServerBuilds.Result.SubmissionsDisabled:
+            case ServerBuilds.Result.NotAllowed:
                 return "Админ сервера не разрешил игрокам\nвыкладывать постройки";
-            case ServerBuilds.Result.NotAnAdmin:
+            case ServerBuilds.Result.NotAdmin:
                 return "Сервер не считает тебя админом — постройка не принята";
-            case ServerBuilds.Result.Taken:
+            case ServerBuilds.Result.NameTaken:
                 return $"На сервере уже есть «{name}» —\nназови свою иначе";
-            case ServerBuilds.Result.TooManyPending:
+            case ServerBuilds.Result.TooMany:
                 return "Уже 5 твоих построек ждут админа —\nдождись, пока он их посмотрит";
-            case ServerBuilds.Result.TooLargeForSubmission:
+            case ServerBuilds.Result.TooManyPieces:
                 return $"В «{name}» {Words.Pieces(pieces)}, а игрокам\nможно выкладывать до {Words.Pieces(3000)}";
-            case ServerBuilds.Result.TooLarge:
+            case ServerBuilds.Result.TooBig:
                 return $"Сервер не принял «{name}»: слишком большая";
-            case ServerBuilds.Result.NothingToPut:
+            case ServerBuilds.Result.NoPieces:
                 return $"Сервер не принял «{name}»: в ней нет деталей";
-            case ServerBuilds.Result.StoreFailed:
+            case ServerBuilds.Result.Failed:
                 return $"Сервер не смог записать «{name}» — подробности в его логе";
-            case ServerBuilds.Result.BadPackage:
+            case ServerBuilds.Result.Unreadable:
                 return "Сервер не понял постройку: его серверная часть другой версии";
             default:
                 return $"Сервер ответил про «{name}» непонятным: {(int)result}";

@@ -41,7 +41,7 @@ namespace Briledex.Players.Building
                     // returns null.
                     rows.Add(new Row(category, null, shown.ToString()));
                 }
-                rows.Add(new Row(Title(all[i], admin), all[i].Name, null));
+                rows.Add(new Row(Title(all[i], admin), all[i].Name, (string)null));
             }
             return rows;
         }
@@ -586,15 +586,15 @@ namespace Briledex.Players.Building
         {
             Briledex.Core.Builds.BuildFiles.Refusal refused = default;
             string owner = null;
-            string file = Briledex.Core.Builds.BuildFiles.Rename(Folder, path, name, List(), ref refused, ref owner);
+            string file = Briledex.Core.Builds.BuildFiles.Rename(Folder, path, name, List(), out refused, out owner);
             // The cache is dropped even when the rename was refused. Without a refusal, refusal is
             // null.
             Forget();
             switch (refused)
             {
-                case Briledex.Core.Builds.BuildFiles.Refusal.NoName: refusal = "Впиши новое имя"; break;
-                case Briledex.Core.Builds.BuildFiles.Refusal.Taken: refusal = "Постройка «" + owner + "» уже есть"; break;
-                case Briledex.Core.Builds.BuildFiles.Refusal.OnDisk: refusal = "Файл «" + owner + "» уже занят другой постройкой"; break;
+                case Briledex.Core.Builds.BuildFiles.Refusal.Empty: refusal = "Впиши новое имя"; break;
+                case Briledex.Core.Builds.BuildFiles.Refusal.NameTaken: refusal = "Постройка «" + owner + "» уже есть"; break;
+                case Briledex.Core.Builds.BuildFiles.Refusal.FileTaken: refusal = "Файл «" + owner + "» уже занят другой постройкой"; break;
                 default: refusal = null; break;
             }
             return file;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Briledex.Core.Sorting;
 using Briledex.Core.Ui;
-using Briledex.Core.Ui.MenuTabs;
+using static Briledex.Core.Ui.MenuTabs;
 using UnityEngine;
 
 namespace Briledex.Players.Sorting
@@ -164,19 +164,19 @@ namespace Briledex.Players.Sorting
         internal static string Meads()
         {
             SortZone filled = Filled();
-            return filled == null || (filled.Fill & SortZone.FillMeads) == 0 ? "" : ZoneMeads.Status(filled.Id);
+            return filled == null || (filled.Fill & FillKinds.Meads) == 0 ? "" : ZoneMeads.Status(filled.Id);
         }
 
         internal static string Hives()
         {
             SortZone filled = Filled();
-            return filled == null || (filled.Fill & SortZone.FillHives) == 0 ? "" : ZoneHives.Status(filled.Id);
+            return filled == null || (filled.Fill & FillKinds.Hives) == 0 ? "" : ZoneHives.Status(filled.Id);
         }
 
         internal static string Tames()
         {
             SortZone filled = Filled();
-            return filled == null || (filled.Fill & SortZone.FillTames) == 0 ? "" : ZoneTames.Status(filled.Id);
+            return filled == null || (filled.Fill & FillKinds.Tames) == 0 ? "" : ZoneTames.Status(filled.Id);
         }
 
         internal static string Caption(int kind)
@@ -228,11 +228,11 @@ namespace Briledex.Players.Sorting
             typed = (typed ?? "").Trim();
             int keep;
             // NumberStyles.None refuses signs and spaces inside, so "-5" and "+5" are rejected;
-            // the range is 0 up to SortZone.MaxCoal. A number too large for int also fails the
+            // the range is 0 up to GardenKinds.MostLimit. A number too large for int also fails the
             // parse and gets the same message.
-            if (typed.Length == 0 || !int.TryParse(typed, NumberStyles.None, CultureInfo.InvariantCulture, out keep) || keep > SortZone.MaxCoal)
+            if (typed.Length == 0 || !int.TryParse(typed, NumberStyles.None, CultureInfo.InvariantCulture, out keep) || keep > GardenKinds.MostLimit)
             {
-                Notice.Say("«Угля на складе»: число от 0 до " + SortZone.MaxCoal + "; 0 — без предела");
+                Notice.Say("«Угля на складе»: число от 0 до " + GardenKinds.MostLimit + "; 0 — без предела");
                 return;
             }
             // The same value is not sent to the server again; the player is told it is already

@@ -62,9 +62,9 @@ namespace Briledex.Players.Sorting
 
         internal void Begin(int kinds, int coalKeep)
         {
-            // Only the station kinds SortZone.FillAll covers are kept; any other bits in kinds are
+            // Only the station kinds FillKinds.All covers are kept; any other bits in kinds are
             // dropped, so On never answers for them.
-            Kinds = kinds & SortZone.FillAll;
+            Kinds = kinds & FillKinds.All;
             CoalKeep = coalKeep;
             // CoalStock is reset to 0 here, and CoalUnsure to false, so both must be set again
             // after Begin for the round, or a kiln goes on as though the boxes held no coal.
@@ -125,11 +125,11 @@ namespace Briledex.Players.Sorting
             string fuel = ZoneSupply.NameOf(fire.m_fuelItem.gameObject);
             // Only the fuel named exactly "Wood" makes a fire; every other fuel, torch or not,
             // counts and is switched as a torch.
-            int kind = fuel == Wood ? SortZone.FillFires : SortZone.FillTorches;
-            string stations = kind == SortZone.FillFires ? FireKey : TorchKey;
+            int kind = fuel == Wood ? FillKinds.Fires : FillKinds.Torches;
+            string stations = kind == FillKinds.Fires ? FireKey : TorchKey;
             // Counted before the checks below, so Found reports the station even when feeding is
             // off, its kind is off or the pass is spent.
-            if (kind == SortZone.FillFires) Fires++; else Torches++;
+            if (kind == FillKinds.Fires) Fires++; else Torches++;
             if (!Feeds || !On(kind) || Spent)
             {
                 return;
@@ -165,7 +165,7 @@ namespace Briledex.Players.Sorting
                 Kilns++;
                 // A queue already at the station's ore maximum takes nothing and is not reported
                 // as lacking.
-                if (!Feeds || !On(SortZone.FillKilns) || Spent || zdo.GetInt(ZDOVars.s_queued, 0) >= smelter.m_maxOre)
+                if (!Feeds || !On(FillKinds.Kilns) || Spent || zdo.GetInt(ZDOVars.s_queued, 0) >= smelter.m_maxOre)
                 {
                     return;
                 }
@@ -211,7 +211,7 @@ namespace Briledex.Players.Sorting
             if (Feeds)
             {
                 int queued = zdo.GetInt(ZDOVars.s_queued, 0);
-                if (On(SortZone.FillOres) && !Spent && queued < smelter.m_maxOre)
+                if (On(FillKinds.Ore) && !Spent && queued < smelter.m_maxOre)
                 {
                     if (Load(smelter, view, SmelterKey))
                     {
@@ -225,7 +225,7 @@ namespace Briledex.Players.Sorting
                 }
                 // The fuel check is separate from the ore one: a smelter with a full queue can
                 // still be given coal, and one whose ore is lacking still gets it.
-                if (!On(SortZone.FillCoal) || Spent || smelter.m_maxFuel <= 0)
+                if (!On(FillKinds.Coal) || Spent || smelter.m_maxFuel <= 0)
                 {
                     return;
                 }
@@ -286,7 +286,7 @@ namespace Briledex.Players.Sorting
             Cooking++;
             // Counted before the kind is checked: a station is counted while
             // its kind is off.
-            if (!On(SortZone.FillCooking) || cooking.m_slots == null)
+            if (!On(FillKinds.Food) || cooking.m_slots == null)
             {
                 return;
             }

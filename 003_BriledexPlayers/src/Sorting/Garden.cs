@@ -364,7 +364,7 @@ namespace Briledex.Players.Sorting
 
                 ItemDrop drop = kind.Grown.m_itemPrefab.GetComponent<ItemDrop>();
 
-                kind.Seeds = drop != null && ShelfOf.Item(drop.m_itemData) == Shelf.Seeds;
+                kind.Seeds = drop != null && ShelfOf.Item(drop.m_itemData) == Shelves.Seeds;
             }
         }
 

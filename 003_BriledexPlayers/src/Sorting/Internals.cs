@@ -462,11 +462,11 @@ namespace Briledex.Players.Sorting
                 {
                     // Amounts put away and dropped are noted separately, so a partial put away
                     // counts both parts.
-                    ZoneFill.NoteMade(put, supply: true);
+                    ZoneFill.NoteMade(put, kept: true);
                 }
                 if (put < stack)
                 {
-                    ZoneFill.NoteMade(stack - put, supply: false);
+                    ZoneFill.NoteMade(stack - put, kept: false);
                 }
             }
             else
@@ -931,17 +931,17 @@ namespace Briledex.Players.Sorting
         {
             switch (outcome)
             {
-                case ZoneWire.Outcome.Set:
+                case ZoneWire.Outcome.Stored:
                     return "Зона «" + detail + "» поставлена";
-                case ZoneWire.Outcome.Edited:
+                case ZoneWire.Outcome.Changed:
                     return "Зона «" + detail + "» изменена";
-                case ZoneWire.Outcome.Erased:
+                case ZoneWire.Outcome.Removed:
                     return "Зона «" + detail + "» удалена";
-                case ZoneWire.Outcome.Added:
+                case ZoneWire.Outcome.Invited:
                     return "«" + detail + "» вписан в зону";
-                case ZoneWire.Outcome.Took:
+                case ZoneWire.Outcome.Struck:
                     return "«" + detail + "» выписан из зоны";
-                case ZoneWire.Outcome.AdminsOnly:
+                case ZoneWire.Outcome.Closed:
                     return "Зоны сортировки игрокам закрыты — так решил админ";
                 case ZoneWire.Outcome.TooMany:
                     // A zone id of 0 or less means the limit is on zones per player, not players
@@ -951,17 +951,17 @@ namespace Briledex.Players.Sorting
                         return "Зон у тебя уже столько, сколько можно игрокам: " + detail;
                     }
                     return "В зоне уже столько игроков, сколько можно: " + detail;
-                case ZoneWire.Outcome.TooLarge:
+                case ZoneWire.Outcome.TooBig:
                     return "Зона больше, чем можно игрокам: до " + detail + " м";
-                case ZoneWire.Outcome.Overlap:
+                case ZoneWire.Outcome.Overlaps:
                     return "Зона налезает на «" + detail + "»:\nсундук не может разбираться в двух зонах";
-                case ZoneWire.Outcome.Gone:
+                case ZoneWire.Outcome.NoSuchZone:
                     return "Этой зоны на сервере уже нет";
                 case ZoneWire.Outcome.NotYours:
                     return "Зону меняет её хозяин или админ";
-                case ZoneWire.Outcome.Stranger:
+                case ZoneWire.Outcome.NoSuchPlayer:
                     return "«" + detail + "» нет на сервере:\nвписать можно того, кто сейчас в игре";
-                case ZoneWire.Outcome.Already:
+                case ZoneWire.Outcome.AlreadyThere:
                     return "«" + detail + "» уже в этой зоне";
                 default:
                     return "Сервер не понял зону";

@@ -233,7 +233,7 @@ namespace Briledex.Players.Sorting
             // One last redraw so the zone sent is exactly where the projection stands now.
             Redraw(hand);
             ZoneWire.Put(_zone);
-            Plugin.Log.LogInfo($"Sorting: asked the server to "
+            Players.Plugin.Log.LogInfo($"Sorting: asked the server to "
                                + (_zone.Id > 0 ? "move zone " + _zone.Id : "put a zone down") + ": " + (_zone.Square
                                      ? "a square"
                                      : "a circle") + " of " + _zone.Radius.ToString("0") + " m at "

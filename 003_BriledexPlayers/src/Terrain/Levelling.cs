@@ -436,7 +436,7 @@ namespace Briledex.Players.Terrain
                     // Cell centres in the square's own frame, turned back into world offsets from
                     // the target.
                     Pad.Back(-reach + cell * (column + 0.5f), -reach + cell * (row + 0.5f),
-                        sine, cosine, ref atX, ref atZ);
+                        sine, cosine, out atX, out atZ);
 
                     // Each sample checks a circle of halfReach, so the grid's circles overlap to
                     // cover the square's corners.

@@ -148,7 +148,7 @@ namespace Briledex.Players.Terrain
             for (int i = 0; i < count; i++)
             {
                 Corner(i, count, radius, square, out float across, out float ahead);
-                Pad.Back(across, ahead, cos, sin, ref dx, ref dz);
+                Pad.Back(across, ahead, cos, sin, out dx, out dz);
                 into[i] = Ground(new Vector3(centre.x + dx, 0f, centre.z + dz));
             }
             return into;
@@ -163,7 +163,7 @@ namespace Briledex.Players.Terrain
             for (int i = 0; i < count; i++)
             {
                 Corner(i, count, radius, square, out float across, out float ahead);
-                Pad.Back(across, ahead, cos, sin, ref dx, ref dz);
+                Pad.Back(across, ahead, cos, sin, out dx, out dz);
                 // Where the ground could not be read the point is drawn at the target height and
                 // never counts as too far.
                 float height = float.IsNaN(ground[i]) ? target : ground[i];
@@ -181,7 +181,7 @@ namespace Briledex.Players.Terrain
             for (int i = 0; i < count; i++)
             {
                 Corner(i, count, radius, square, out float across, out float ahead);
-                Pad.Back(across, ahead, cos, sin, ref dx, ref dz);
+                Pad.Back(across, ahead, cos, sin, out dx, out dz);
                 // Sits 5 cm above the target plane so that it does not flicker against flat ground
                 // at exactly that height.
                 line.SetPosition(i, new Vector3(centre.x + dx, target + 0.05f, centre.z + dz));

@@ -279,7 +279,7 @@ namespace Briledex.Players.Terrain
                     {
                         continue;
                     }
-                    Pad.Zone zone = Ground.Heights(comp, ref map);
+                    Pad.Zone zone = Ground.Heights(comp, out map);
                     if (zone == null)
                     {
                         continue;
@@ -581,11 +581,11 @@ namespace Briledex.Players.Terrain
                 LongRoads.Taking taken = LongRoads.Taker.Invoke(OrderOf(end));
                 // Failed stops here; any other answer than Yes falls through to laying the road
                 // locally.
-                if (taken == LongRoads.Taking.Failed)
+                if (taken == LongRoads.Taking.Kept)
                 {
                     return;
                 }
-                if (taken == LongRoads.Taking.Yes)
+                if (taken == LongRoads.Taking.Taken)
                 {
                     hand.Finish();
                     _hand = null;
