@@ -74,7 +74,7 @@ namespace Host
         }
 
         /// <summary>BepInEx's part: each plugin for this program, after the ones it depends on, as a component on its own object.</summary>
-        private static void LoadPlugins(string program)
+        internal static void LoadPlugins(string program)
         {
             var found = new Dictionary<string, Type>();
             foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "Briledex.*.dll"))
