@@ -28,11 +28,18 @@ namespace Host
                         Thread.Sleep((int)(frame * 1000));
                     }
                     return;
+                case "peers":
+                    foreach (ZNetPeer peer in ZNet.instance.GetConnectedPeers())
+                    {
+                        Vector3 at = peer.m_refPos;
+                        Say("peer «" + peer.m_playerName + "» " + peer.m_socket.GetHostName() + " at " + at.x.ToString("0.0", Invariant) + " " + at.y.ToString("0.0", Invariant) + " " + at.z.ToString("0.0", Invariant) + ", character " + peer.m_characterID);
+                    }
+                    return;
                 case "ground":
                     Say("ground " + ZoneSystem.instance.GetGroundHeight(new Vector3(Number(1), 0f, Number(2))).ToString("0.00", Invariant));
                     return;
             }
-            if (server) throw new ArgumentException("the server reads wait, ground and quit");
+            if (server) throw new ArgumentException("the server reads wait, peers, ground and quit");
             switch (words[0])
             {
                 case "open":
