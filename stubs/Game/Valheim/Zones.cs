@@ -27,7 +27,7 @@ public class ZoneSystem : MonoBehaviour
         public float m_exteriorRadius = 20f;
     }
 
-    /// <summary>One location placed in the world (one per zone), put there by the host or a test.</summary>
+    /// <summary>One location placed in the world (one per zone).</summary>
     public struct LocationInstance
     {
         public ZoneLocation m_location;
@@ -44,13 +44,51 @@ public class ZoneSystem : MonoBehaviour
 
     private readonly Dictionary<GlobalKeys, float> _globalKeys = new Dictionary<GlobalKeys, float>();
 
-    /// <summary>Locations are whatever was placed into m_locationInstances; there is nothing to generate.</summary>
+    /// <summary>The server lays its locations out on waking (GenerateLocations); nothing is left to generate.</summary>
     public bool LocationsGenerated => true;
+
+    // The kinds of place the generator lays out: prefab, exterior radius, how many, and the ring
+    // of distances from the middle they are put in.
+    private static readonly (string, float, int, float, float)[] Kinds =
+    {
+        ("Eikthyrnir", 12f, 1, 150f, 300f),
+        ("Runestone_Meadows", 6f, 3, 100f, 300f),
+    };
 
     private void Awake()
     {
         instance = this;
         WorldGenerator.instance = new WorldGenerator();
+        if (ZNet.instance != null && ZNet.instance.IsServer()) GenerateLocations();
+    }
+
+    /// <summary>The server lays out the world's places once, from its seed: the start temple in
+    /// the middle, then each kind on dry land in its ring, one place to a zone.</summary>
+    private void GenerateLocations()
+    {
+        var random = new System.Random(ZNet.World.m_seed);
+        Place("StartTemple", 20f, new Vector3(0f, WorldGenerator.Ground(0f, 0f), 0f));
+        foreach (var (name, radius, count, near, far) in Kinds)
+        {
+            for (int placed = 0, tries = 0; placed < count && tries < 1000; tries++)
+            {
+                float angle = (float)random.NextDouble() * 2f * Mathf.PI, distance = near + (float)random.NextDouble() * (far - near);
+                var at = new Vector3(Mathf.Cos(angle) * distance, 0f, Mathf.Sin(angle) * distance);
+                at.y = WorldGenerator.Ground(at.x, at.z);
+                if (at.y < m_waterLevel + 1f || m_locationInstances.ContainsKey(GetZone(at))) continue;
+                Place(name, radius, at);
+                placed++;
+            }
+        }
+    }
+
+    private void Place(string prefab, float radius, Vector3 at)
+    {
+        m_locationInstances[GetZone(at)] = new LocationInstance
+        {
+            m_location = new ZoneLocation { m_prefabName = prefab, m_exteriorRadius = radius },
+            m_position = at,
+        };
     }
 
     private void OnDestroy()
