@@ -9,8 +9,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    /// <summary>Frame time, moved on by Frames.Step. The "real" clocks follow the seconds the host steps,
-    /// so a test can run an hour in a moment.</summary>
+    /// <summary>Frame time, moved on by Frames.Step, so a test can run an hour in a moment; only
+    /// realtimeSinceStartup is the wall clock, which work sliced within a frame reads.</summary>
     public static partial class Time
     {
         private static double _time, _unscaled;
@@ -23,7 +23,9 @@ namespace UnityEngine
 
         public static float unscaledDeltaTime { get; private set; }
 
-        public static float realtimeSinceStartup => (float)_unscaled;
+        private static readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
+
+        public static float realtimeSinceStartup => (float)_clock.Elapsed.TotalSeconds;
 
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
