@@ -14,9 +14,15 @@ namespace Host
             }
             else
             {
-                // The start menu comes up before the world, so its Start runs with no world in.
-                new GameObject("_FejdStartup").AddComponent<FejdStartup>();
+                // The start menu comes up before the world, so its Start runs with no world in; what
+                // pops up over it is told before the player joins.
+                var start = new GameObject("_FejdStartup").AddComponent<FejdStartup>();
+                start.m_mainMenu = new GameObject("MainMenu");
+                new GameObject("_StartPopups").AddComponent<UnifiedPopup>();
                 Frames.Step(0.02f);
+                Frames.Step(0.02f);
+                string popup = UnifiedPopup.TakeNews();
+                if (popup != null) System.Console.WriteLine("Popup: " + popup);
                 ZNet.Join(host, port, name, id);
             }
             var main = new GameObject("_Main");

@@ -268,6 +268,22 @@ public class Player : Humanoid
         SetControls(Vector3.zero, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"),
             ZInput.GetButton("SecondaryAttack"), ZInput.GetButtonDown("Block"), ZInput.GetButton("Block"), false, false, false, false);
         if (ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
+        if (m_attack) Hit();
+    }
+
+    // An attack (no weapons here: a blow of 20) hits the nearest piece in front, within reach.
+    private void Hit()
+    {
+        Vector3 eye = transform.position + Vector3.up;
+        WearNTear best = null;
+        for (int i = Physics.OverlapSphereNonAlloc(eye, m_maxInteractDistance, _near, -1) - 1; i >= 0; i--)
+        {
+            var piece = _near[i].GetComponentInParent<WearNTear>();
+            Vector3 to = piece != null ? piece.transform.position - eye : Vector3.zero;
+            if (piece != null && Vector3.Dot(to.normalized, transform.forward) > 0.3f
+                && (best == null || to.magnitude < Vector3.Distance(best.transform.position, eye))) best = piece;
+        }
+        best?.ApplyDamage(20f);
     }
 
     private void UpdateFood(float dt)
@@ -366,13 +382,12 @@ public class Tameable : MonoBehaviour
         m_character = GetComponent<Character>();
     }
 
-    /// <summary>Hungry once m_fedDuration seconds of game time have passed since the last feeding.</summary>
+    /// <summary>Hungry until first fed, then once m_fedDuration seconds of game time have passed since the last feeding.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsHungry()
     {
-        if (m_nview == null || !m_nview.IsValid() || ZNet.instance == null) return true;
-        var fed = new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_tameLastFeeding, 0L));
-        return (ZNet.instance.GetTime() - fed).TotalSeconds > m_fedDuration;
+        long fed = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_tameLastFeeding, 0L) : 0L;
+        return fed == 0L || ZNet.instance == null || (ZNet.instance.GetTime() - new DateTime(fed)).TotalSeconds > m_fedDuration;
     }
 
     public void OnConsumedItem(ItemDrop item)

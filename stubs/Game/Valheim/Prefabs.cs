@@ -1,6 +1,6 @@
 // Stands in for the game's prefab table: ZNetScene's m_prefabs, m_namedPrefabs and GetPrefab, and the
 // ObjectDB's items, recipes and status effects. A small world: the items, pieces, stations, plants,
-// rocks and creatures the plugins name, one line each, made once on first use. A prefab is an asset,
+// rocks, creatures and places the plugins name, one line each, made once on first use. A prefab is an asset,
 // as in Unity: active, so GetComponentInChildren finds its parts, but outside the scene (not listed
 // in GameObject.All) and never woken; Instantiate makes the live copy.
 using System;
@@ -80,7 +80,8 @@ internal static class Prefabs
         // Stations and chests: name, what they hold or take and make, cost.
         Chest("piece_chest_wood", 5, 2, "Wood:10");
         Chest("piece_chest", 6, 4, "Wood:10 Tin:2");
-        Chest("Cart", 6, 3, "Wood:20 Copper:6").AddComponent<Vagon>();
+        GameObject cart = Chest("Cart", 6, 3, "Wood:20 Copper:6");
+        cart.GetComponent<Container>().m_wagon = cart.AddComponent<Vagon>();
         Station("piece_workbench", false, "Wood:10");
         Station("piece_cauldron", true, "Tin:10");
         Piece("guard_stone", 0.5f, 2f, 0.5f, "Stone:5 Wood:5 Resin:5").AddComponent<PrivateArea>();
@@ -111,6 +112,12 @@ internal static class Prefabs
         Creature("Wolf", 80f, "RawMeat NeckTail CookedMeat", 1800f);
         Creature("Lox", 1000f, "Carrot Turnip", 3000f);
         Body<Player>("Player", 25f, "character");
+        Body<Character>("Greydwarf", 40f, "character");
+        // Places the map marks name: a location's spawner, a nest, a crypt and a cave.
+        New("Spawner_Boar", "Default").AddComponent<CreatureSpawner>().m_creaturePrefab = Get("Boar");
+        Solid("Spawner_GreydwarfNest").AddComponent<SpawnArea>().m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = Get("Greydwarf") });
+        New("Crypt2", "Default").AddComponent<Location>().m_discoverLabel = "$location_forestcrypt";
+        New("TrollCave02", "Default").AddComponent<Location>().m_discoverLabel = "$location_forestcave";
         _all.ForEach(go => Asset(go));
     }
 
