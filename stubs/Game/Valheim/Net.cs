@@ -541,11 +541,19 @@ public class ZNet : MonoBehaviour
                 {
                     m_players.Add(new PlayerInfo { m_name = frame.ReadString() });
                 }
+                var keys = ZoneSystem.instance?._globalKeys;
+                keys?.Clear();
+                for (int i = frame.ReadInt(); i > 0; i--)
+                {
+                    var key = (GlobalKeys)frame.ReadInt();
+                    float value = frame.ReadSingle();
+                    if (keys != null) keys[key] = value;
+                }
                 break;
         }
     }
 
-    /// <summary>The world time and who is in, to every client, each second and when the time is set.</summary>
+    /// <summary>The world time, who is in and the global keys, to every client, each second and when the time is set.</summary>
     private void SendState()
     {
         _stateAt = Time.time + 1f;
@@ -556,6 +564,14 @@ public class ZNet : MonoBehaviour
         foreach (ZNetPeer peer in ready)
         {
             state.Write(peer.m_playerName);
+        }
+        // The world's global keys go along, as the game sends them to every client.
+        var keys = ZoneSystem.instance?._globalKeys ?? new Dictionary<GlobalKeys, float>();
+        state.Write(keys.Count);
+        foreach (var key in keys)
+        {
+            state.Write((int)key.Key);
+            state.Write(key.Value);
         }
         foreach (ZNetPeer peer in ready)
         {

@@ -27,7 +27,7 @@ public class ZoneSystem : MonoBehaviour
         public float m_exteriorRadius = 20f;
     }
 
-    /// <summary>One location placed in the world (one per zone), put there by the host or a test.</summary>
+    /// <summary>One location placed in the world (one per zone): the start temple, or one a test put there.</summary>
     public struct LocationInstance
     {
         public ZoneLocation m_location;
@@ -42,7 +42,8 @@ public class ZoneSystem : MonoBehaviour
     public float m_waterLevel = 30f;
     public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
 
-    private readonly Dictionary<GlobalKeys, float> _globalKeys = new Dictionary<GlobalKeys, float>();
+    /// <summary>The world's keys: set on the server, sent to its clients with ZNet's state.</summary>
+    internal readonly Dictionary<GlobalKeys, float> _globalKeys = new Dictionary<GlobalKeys, float>();
 
     /// <summary>Locations are whatever was placed into m_locationInstances; there is nothing to generate.</summary>
     public bool LocationsGenerated => true;
@@ -51,6 +52,8 @@ public class ZoneSystem : MonoBehaviour
     {
         instance = this;
         WorldGenerator.instance = new WorldGenerator();
+        // Every world has its spawn, the start temple; here it stands at the centre.
+        m_locationInstances[new Vector2s(0, 0)] = new LocationInstance { m_location = new ZoneLocation { m_prefabName = "StartTemple" }, m_position = new Vector3(0f, WorldGenerator.Ground(0f, 0f), 0f) };
     }
 
     private void OnDestroy()
