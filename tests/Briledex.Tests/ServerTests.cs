@@ -56,16 +56,19 @@ namespace Briledex.Tests
             caller.Send(Rpc.Rules, Rules.Pack(new Dictionary<string, string> { ["players_pay"] = "0" }));
             server.WaitFor("Briledex_Rules sent by a client, as if it were the server, was dropped: «Админ» \\(" + AdminId + "\\)", 5);
 
-            for (int i = 0; i < 25; i++) caller.Send(Rpc.AskLedger);
-            caller.Run(2f);
-            for (int i = 0; i < 5; i++) caller.Send(Rpc.AskLedger);
+            for (int i = 0; i < 30; i++)
+            {
+                caller.Send(Rpc.AskLedger);
+                // A pause after the first 25, long enough for about one more.
+                if (i == 24) caller.Run(2f);
+            }
             caller.Run(1f);
             // Ten at once, then one a second; whoever asked is told, as no admin.
             Assert.InRange(caller.Count(Rpc.Ledger), 11, 12);
             RuneLedger.UnpackLedger(caller.Package(Rpc.Ledger), out var outcome);
             Assert.Equal(RuneLedger.Outcome.NotAdmin, outcome);
-            Assert.Single(Regex.Matches(server.Out, "Throttle: Briledex_AskLedger from «Админ» \\(" + AdminId + "\\) dropped, faster than a player could: 10 at once, then one a second. The next ones this minute are only counted."));
-            Assert.DoesNotContain("Throttle: Briledex_AskLedger from «Админ» (" + AdminId + ") dropped, faster than a player could: 10 at once, then one a second; ", server.Out);
+            Assert.Contains("Throttle: Briledex_AskLedger from «Админ» (" + AdminId + ") dropped, faster than a player could: 10 at once, then one a second. The next ones this minute are only counted.", server.Out);
+            Assert.Single(Regex.Matches(server.Out, "Throttle: .* dropped"));
         }
 
         [Fact]
@@ -120,8 +123,8 @@ namespace Briledex.Tests
             StatSheets.UnpackAnswer(caller.Package(Rpc.SetStatsAnswer), out var setSays, out _, out _, out _, out _);
             PlaceList.UnpackAnswer(caller.Package(Rpc.Places), out var placesSay, out _);
             ServerBuilds.UnpackEditAnswer(caller.Package(Rpc.EditBuildAnswer), out var editSays, out _, out _, out _);
-            Assert.Equal(new object[] { "NotAdmin", "NotAdmin", "NotAdmin", "NotAdmin", "NotAdmin", "NotAdmin", WorldClock.Outcome.NotAdmin },
-                new object[] { ledgerSays.ToString(), grantSays.ToString(), statsSay.ToString(), setSays.ToString(), placesSay.ToString(), editSays.ToString(), (WorldClock.Outcome)caller.Next(Rpc.SkipTimeAnswer)[0] });
+            Assert.All(new object[] { ledgerSays, grantSays, statsSay, setSays, placesSay, editSays, (WorldClock.Outcome)caller.Next(Rpc.SkipTimeAnswer)[0] },
+                said => Assert.Equal("NotAdmin", said.ToString()));
             server.WaitFor("Wind asked by «Админ» \\(" + AdminId + "\\), who is not an admin — refused", 5);
             Assert.Contains("Weather «Rain» asked by «Админ» (" + AdminId + "), who is not an admin — refused", server.Out);
             Assert.Equal(0, caller.Count(Rpc.Weather) + caller.Count(Rpc.Wind));
