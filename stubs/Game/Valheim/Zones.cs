@@ -42,7 +42,8 @@ public class ZoneSystem : MonoBehaviour
     public float m_waterLevel = 30f;
     public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
 
-    private readonly Dictionary<GlobalKeys, float> _globalKeys = new Dictionary<GlobalKeys, float>();
+    /// <summary>The world's keys: set on the server, sent to its clients with ZNet's state.</summary>
+    internal readonly Dictionary<GlobalKeys, float> _globalKeys = new Dictionary<GlobalKeys, float>();
 
     /// <summary>The server lays its locations out on waking (GenerateLocations); nothing is left to generate.</summary>
     public bool LocationsGenerated => true;
@@ -59,15 +60,16 @@ public class ZoneSystem : MonoBehaviour
     {
         instance = this;
         WorldGenerator.instance = new WorldGenerator();
+        // Every world has its spawn, the start temple; here it stands at the centre.
+        m_locationInstances[new Vector2s(0, 0)] = new LocationInstance { m_location = new ZoneLocation { m_prefabName = "StartTemple" }, m_position = new Vector3(0f, WorldGenerator.Ground(0f, 0f), 0f) };
         if (ZNet.instance != null && ZNet.instance.IsServer()) GenerateLocations();
     }
 
-    /// <summary>The server lays out the world's places once, from its seed: the start temple in
-    /// the middle, then each kind on dry land in its ring, one place to a zone.</summary>
+    /// <summary>The server lays out the world's other places once, from its seed: each kind on dry
+    /// land in its ring, one place to a zone.</summary>
     private void GenerateLocations()
     {
         var random = new System.Random(ZNet.World.m_seed);
-        Place("StartTemple", 20f, new Vector3(0f, WorldGenerator.Ground(0f, 0f), 0f));
         foreach (var (name, radius, count, near, far) in Kinds)
         {
             for (int placed = 0, tries = 0; placed < count && tries < 1000; tries++)
