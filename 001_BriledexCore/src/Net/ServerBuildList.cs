@@ -311,6 +311,7 @@ namespace Briledex.Core.Net
                 // A packet that cannot be read still ends the request, answering the callback with
                 // null.
                 text = null;
+                name = _fetching;
             }
 
             // Goes to no one if it names a build nothing is asking for.

@@ -79,6 +79,7 @@ internal static class Prefabs
         Piece("piece_cartographytable", 2f, 1f, 1f, "Wood:10 Copper:2");
         // Stations and chests: name, what they hold or take and make, cost.
         Chest("piece_chest_wood", 5, 2, "Wood:10");
+        Chest("piece_chest_blackmetal", 8, 4, "Wood:10 Tin:6");
         Chest("piece_chest", 6, 4, "Wood:10 Tin:2");
         Chest("Cart", 6, 3, "Wood:20 Copper:6").AddComponent<Vagon>();
         Station("piece_workbench", false, "Wood:10");
