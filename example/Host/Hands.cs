@@ -74,7 +74,7 @@ namespace Host
                     }
                     return;
                 case "inv":
-                    foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+                    foreach (ItemDrop.ItemData item in (InventoryGui.instance.ShownContainer()?.GetInventory() ?? player.GetInventory()).GetAllItems())
                     {
                         Say(item.m_shared.m_name + " x" + item.m_stack);
                     }
@@ -97,14 +97,14 @@ namespace Host
             Input.Press(key, held);
         }
 
-        /// <summary>Puts a prefab into the world (N of them), or items into the bag, as the game's console does.</summary>
+        /// <summary>Puts a prefab into the world (N of them), or items into the bag (into the chest open on screen), as the game's console does.</summary>
         private static void Spawn(string[] words, Player player)
         {
             GameObject prefab = ZNetScene.instance.GetPrefab(words[1]) ?? throw new ArgumentException("no prefab " + words[1]);
             int count = words.Length > 2 ? int.Parse(words[2]) : 1;
             if (prefab.GetComponent<ItemDrop>() != null && words.Length < 5)
             {
-                player.GetInventory().AddItem(prefab, count);
+                (InventoryGui.instance.ShownContainer()?.GetInventory() ?? player.GetInventory()).AddItem(prefab, count);
                 return;
             }
             Vector3 at = player.transform.position + player.transform.forward * 2f;

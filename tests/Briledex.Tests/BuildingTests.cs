@@ -120,7 +120,7 @@ pieces 30", dir);
             Assert.Equal(2, Regex.Matches(saved, @"^piece_chest_wood;", RegexOptions.Multiline).Count);
         }
         [Fact]
-        public void PlacingPaysFromTheBagOrInRunesAndThePauseHoldsFreeBuilds()
+        public void PlacingPaysFromTheBagChestsOrRunesAndThePauseHoldsFreeBuilds()
         {
             using var server = PricedServer();
             string said = Run.Client(server, @"wait 2
@@ -153,6 +153,30 @@ wait 0.2
 key Attack
 wait 1
 pieces 30
+inv
+walk 0 9.5
+key Use
+spawn Wood 30
+close
+walk 0 0
+open
+click Сундуки
+click Сколько: один
+click Поставить пару
+close
+face 90
+wait 0.2
+key Attack
+wait 0.5
+open
+click Постройки
+click Отменить постройку
+click Отменить постройку
+wait 0.5
+close
+face 0
+walk 0 9.5
+key Use
 inv", Library(("Пустышка", "Разное", "no_such_piece;0;0;0;0;0;0;1")));
             // A short bag: the chest waits, says what it lacks, and goes up by itself once the wood is there.
             Assert.Contains("notice: Не хватает: item_wood 5\nв сумке, а сундуков до 20 м нет\nпроекция ждёт", said);
@@ -163,6 +187,10 @@ inv", Library(("Пустышка", "Разное", "no_such_piece;0;0;0;0;0;0;1"
             Assert.Contains("Asked the runes back for «Пустышка»", said);
             Assert.Equal(15, Wood(said));
             server.WaitFor(@"Runes: 5 back to «Тест» \(" + Me + @"\) for «Пустышка»: it did not happen\.", 5);
+            // The bag's 15 fall short of a pair: the chest in reach gives the other 5, and the undo puts them back in it.
+            Assert.Contains("notice: Построено: 2 детали\nиз сумки и 1 сундука: item_wood 20", said);
+            Assert.Contains("notice: Убрано: 2 детали\nресурсы — обратно в сундуки и под ноги", said);
+            Assert.Equal("30", Regex.Matches(said, @"\$item_wood x(\d+)").Last().Groups[1].Value);
 
             // Free builds with a pause between them: the server lets the first go up and holds the next.
             string paused = Run.Folder();

@@ -27,6 +27,7 @@ public class InventoryGui : MonoBehaviour
     public Button m_tabUpgrade;
 
     private bool _upgrading;
+    private Container _container;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -43,14 +44,19 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container)
     {
+        _container = container;
         m_inventoryRoot.gameObject.SetActive(true);
         UpdateCraftingPanel();
     }
 
     public void Hide()
     {
+        _container = null;
         m_inventoryRoot.gameObject.SetActive(false);
     }
+
+    /// <summary>Host hook: the chest the window was opened for, or null.</summary>
+    public Container ShownContainer() => _container;
 
     private void Update()
     {
