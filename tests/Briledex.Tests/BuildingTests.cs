@@ -119,6 +119,7 @@ pieces 30", dir);
             Assert.Contains("#name Ящики\n#category Склады\n", saved);
             Assert.Equal(2, Regex.Matches(saved, @"^piece_chest_wood;", RegexOptions.Multiline).Count);
         }
+
         [Fact]
         public void PlacingPaysFromTheBagChestsOrRunesAndThePauseHoldsFreeBuilds()
         {
@@ -218,6 +219,7 @@ close");
             Assert.Matches("notice: Следующая постройка — через 5\\d с\nпауза между постройками — 1 мин", said);
             free.WaitFor(@"Build asked by «Тест» \(" + Me + @"\): yes\.[\s\S]*: no, \d+ s of the pause left\.", 5);
         }
+
         [Fact]
         public void MyBuildsAreListedPlacedRenamedMovedAndDeleted()
         {
@@ -373,6 +375,7 @@ inv", Run.Folder());
             Assert.Matches(@"piece_chest_wood\(Clone\) -0\.8 [\d.]+ 11\.0\npiece_chest_wood\(Clone\) 0\.8 [\d.]+ 11\.0\npiece_chest_blackmetal\(Clone\) 0\.0 [\d.]+ 14\.0", said);
             Assert.DoesNotContain("$item_wood", said);
         }
+
         [Fact]
         public void AFenceRingIsBuiltLevelledAndUndoneAndABridgeLaidWithinItsLength()
         {
