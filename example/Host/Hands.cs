@@ -70,7 +70,8 @@ namespace Host
                                  .Where(p => Vector3.Distance(p.transform.position, player.transform.position) <= reach))
                     {
                         Vector3 p = piece.transform.position;
-                        Say(piece.name + " " + p.x.ToString("0.0", Invariant) + " " + p.y.ToString("0.0", Invariant) + " " + p.z.ToString("0.0", Invariant));
+                        float health = piece.GetComponent<WearNTear>()?.GetHealthPercentage() ?? 1f;
+                        Say(piece.name + " " + p.x.ToString("0.0", Invariant) + " " + p.y.ToString("0.0", Invariant) + " " + p.z.ToString("0.0", Invariant) + (health < 1f ? " " + Mathf.RoundToInt(health * 100f) + "%" : ""));
                     }
                     return;
                 case "inv":

@@ -1,5 +1,5 @@
 // Stands in for Valheim's creatures: Character (health, level, tamed mark, kept in its ZDO),
-// Humanoid (with a bag), Player (the local player, food, hover and use, messages), MonsterAI (what a
+// Humanoid (with a bag), Player (the local player, food, hover, use and a fist's blow, messages), MonsterAI (what a
 // beast eats, and eating food that lies near), Tameable (hunger and taming over time) and the
 // Interactable / Hoverable faces of things a player uses. No AI, no movement: the host moves bodies.
 using System;
@@ -150,6 +150,7 @@ public class Player : Humanoid
     public float m_maxCarryWeight = 300f;
     public float m_autoPickupRange = 2f;
     public float m_maxInteractDistance = 3f;
+    private const float HitDamage = 20f;
     public bool m_noPlacementCost;
     public List<Food> m_foods = new List<Food>();
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
@@ -267,7 +268,28 @@ public class Player : Humanoid
         m_hovering = FindHover();
         SetControls(Vector3.zero, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"),
             ZInput.GetButton("SecondaryAttack"), ZInput.GetButtonDown("Block"), ZInput.GetButton("Block"), false, false, false, false);
+        if (m_attack) Hit();
         if (ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
+    }
+
+    // A blow of the fist lands on the nearest piece in front, within reach.
+    private void Hit()
+    {
+        Vector3 eye = transform.position + Vector3.up;
+        int n = Physics.OverlapSphereNonAlloc(eye, m_maxInteractDistance, _near, -1, QueryTriggerInteraction.Collide);
+        WearNTear best = null;
+        float bestDistance = float.MaxValue;
+        for (int i = 0; i < n; i++)
+        {
+            var wear = _near[i].GetComponentInParent<WearNTear>();
+            Vector3 to = wear != null ? wear.transform.position - eye : Vector3.zero;
+            if (wear != null && Vector3.Dot(to.normalized, transform.forward) > 0.3f && to.magnitude < bestDistance)
+            {
+                best = wear;
+                bestDistance = to.magnitude;
+            }
+        }
+        best?.ApplyDamage(HitDamage);
     }
 
     private void UpdateFood(float dt)

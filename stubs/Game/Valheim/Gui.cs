@@ -457,10 +457,15 @@ public class UnifiedPopup : MonoBehaviour
     }
 }
 
-/// <summary>No word tables are loaded, so a "$key" reads as the key itself.</summary>
+/// <summary>The Russian words of the few keys the pages show (the biomes); any other "$key" reads as the key itself.</summary>
 public class Localization
 {
     private static readonly Regex Token = new Regex(@"\$(\w+)");
+    private static readonly Dictionary<string, string> Words = new Dictionary<string, string>
+    {
+        { "biome_meadows", "Луга" }, { "biome_blackforest", "Чёрный лес" }, { "biome_mountain", "Горы" }, { "biome_plains", "Равнины" },
+        { "biome_ashlands", "Пепельные земли" }, { "biome_deepnorth", "Глубокий север" }, { "biome_ocean", "Океан" },
+    };
     private static Localization _instance;
 
     public static Localization instance
@@ -470,7 +475,7 @@ public class Localization
 
     public string Localize(string text)
     {
-        return string.IsNullOrEmpty(text) ? text : Token.Replace(text, "$1");
+        return string.IsNullOrEmpty(text) ? text : Token.Replace(text, m => Words.TryGetValue(m.Groups[1].Value, out string word) ? word : m.Groups[1].Value);
     }
 }
 
