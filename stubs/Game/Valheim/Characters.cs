@@ -1,5 +1,5 @@
 // Stands in for Valheim's creatures: Character (health, level, tamed mark, kept in its ZDO),
-// Humanoid (with a bag), Player (the local player, food, hover and use, messages), MonsterAI (what a
+// Humanoid (with a bag), Player (the local player, food, hover, use and a fist's blow, messages), MonsterAI (what a
 // beast eats, and eating food that lies near), Tameable (hunger and taming over time) and the
 // Interactable / Hoverable faces of things a player uses. No AI, no movement: the host moves bodies.
 using System;
