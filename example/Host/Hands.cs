@@ -28,11 +28,16 @@ namespace Host
                         Thread.Sleep((int)(frame * 1000));
                     }
                     return;
+                case "skiptime":
+                    // The game's console command, on the clock the server keeps and sends its players.
+                    if (!server) throw new ArgumentException("the server keeps the world's clock");
+                    ZNet.instance.SetNetTime(Math.Max(0.0, ZNet.instance.GetTimeSeconds() + Number(1)));
+                    return;
                 case "ground":
                     Say("ground " + ZoneSystem.instance.GetGroundHeight(new Vector3(Number(1), 0f, Number(2))).ToString("0.00", Invariant));
                     return;
             }
-            if (server) throw new ArgumentException("the server reads wait, ground and quit");
+            if (server) throw new ArgumentException("the server reads wait, skiptime, ground and quit");
             switch (words[0])
             {
                 case "open":
@@ -74,7 +79,7 @@ namespace Host
                     }
                     return;
                 case "inv":
-                    foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+                    foreach (ItemDrop.ItemData item in (InventoryGui.instance.ShownContainer()?.GetInventory() ?? player.GetInventory()).GetAllItems())
                     {
                         Say(item.m_shared.m_name + " x" + item.m_stack);
                     }
@@ -97,19 +102,19 @@ namespace Host
             Input.Press(key, held);
         }
 
-        /// <summary>Puts a prefab into the world (N of them), or items into the bag, as the game's console does.</summary>
+        /// <summary>Puts a prefab into the world (N of them, H metres over the ground), or items into the bag (into the chest open on screen), as the game's console does.</summary>
         private static void Spawn(string[] words, Player player)
         {
             GameObject prefab = ZNetScene.instance.GetPrefab(words[1]) ?? throw new ArgumentException("no prefab " + words[1]);
             int count = words.Length > 2 ? int.Parse(words[2]) : 1;
             if (prefab.GetComponent<ItemDrop>() != null && words.Length < 5)
             {
-                player.GetInventory().AddItem(prefab, count);
+                (InventoryGui.instance.ShownContainer()?.GetInventory() ?? player.GetInventory()).AddItem(prefab, count);
                 return;
             }
             Vector3 at = player.transform.position + player.transform.forward * 2f;
             if (words.Length >= 5) at = new Vector3(float.Parse(words[3], Invariant), 0f, float.Parse(words[4], Invariant));
-            at.y = ZoneSystem.instance.GetGroundHeight(at);
+            at.y = ZoneSystem.instance.GetGroundHeight(at) + (words.Length > 5 ? float.Parse(words[5], Invariant) : 0f);
             for (int i = 0; i < count; i++)
             {
                 Object.Instantiate(prefab, at + Vector3.right * (1.5f * i), player.transform.rotation);

@@ -28,7 +28,7 @@ namespace Host
             string dir = Path.GetFullPath(args[1]);
             string Option(string name, string fallback)
             {
-                int at = Array.IndexOf(args, name);
+                int at = Array.LastIndexOf(args, name);
                 return at > 0 && at + 1 < args.Length ? args[at + 1] : fallback;
             }
             Paths.ConfigPath = Path.Combine(dir, "BepInEx", "config");

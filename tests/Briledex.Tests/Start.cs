@@ -66,6 +66,14 @@ namespace Briledex.Tests
             return client.Out;
         }
 
+        /// <summary>A client left running against the server: the test says its lines and waits for what it prints.</summary>
+        internal static Run Joined(Run server, string dir = null, string id = "76561198000000001", params string[] extra)
+        {
+            var args = new System.Collections.Generic.List<string> { "client", "--server", "127.0.0.1:" + server.Port, "--name", "Тест", "--id", id };
+            args.AddRange(extra);
+            return new Run(dir, args.ToArray());
+        }
+
         internal void Say(string line) => _process.StandardInput.WriteLine(line);
 
         internal bool WaitFor(string pattern, int seconds) => WaitFor(pattern, seconds, out _);

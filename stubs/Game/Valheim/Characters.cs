@@ -342,7 +342,8 @@ public class MonsterAI : MonoBehaviour
         _lookedAt = Time.time;
         foreach (var drop in ItemDrop.s_instances.ToArray())
         {
-            if (drop != null && Vector3.Distance(drop.transform.position, transform.position) <= m_consumeSearchRange
+            // A drop whose record is gone was eaten or picked up this frame and only waits to go.
+            if (drop != null && drop.GetComponent<ZNetView>().IsValid() && Vector3.Distance(drop.transform.position, transform.position) <= m_consumeSearchRange
                 && m_consumeItems.Exists(c => c != null && c.m_itemData.m_shared.m_name == drop.m_itemData.m_shared.m_name))
             {
                 Things.Remove(drop.gameObject);

@@ -249,6 +249,24 @@ public class TerrainComp : MonoBehaviour
 
     internal Color Paint(int index) => m_modifiedPaint[index] ? m_paintMask[index] : Color.black;
 
+    /// <summary>Paints the vertices within the radius cultivated (green), and saves.</summary>
+    internal void Cultivate(Vector3 at, float radius)
+    {
+        m_hmap.WorldToVertex(at, out int cx, out int cy);
+        int r = Mathf.CeilToInt(radius / m_hmap.m_scale);
+        for (int y = Math.Max(0, cy - r); y <= Math.Min(m_width, cy + r); y++)
+        {
+            for (int x = Math.Max(0, cx - r); x <= Math.Min(m_width, cx + r); x++)
+            {
+                if ((x - cx) * (x - cx) + (y - cy) * (y - cy) > r * r) continue;
+                m_modifiedPaint[y * (m_width + 1) + x] = true;
+                m_paintMask[y * (m_width + 1) + x] = new Color(0f, 1f, 0f, 1f);
+            }
+        }
+        m_operations++;
+        Save(true);
+    }
+
     /// <summary>Packs the deltas into the ZDO; with <paramref name="refresh"/> the heightmap is poked too.</summary>
     private void Save(bool refresh)
     {
@@ -326,10 +344,21 @@ public class TerrainComp : MonoBehaviour
     }
 }
 
-/// <summary>A piece's ground edit when placed; ghosts switch them off.</summary>
+/// <summary>A piece's ground edit when placed (here the cultivator's: tilling); ghosts switch them off.</summary>
 public class TerrainOp : MonoBehaviour
 {
     public static bool m_forceDisableTerrainOps;
+    public float m_cultivateRadius = 2f;
+
+    // Laid into its zone's ground where it is placed, then gone.
+    private void Start()
+    {
+        var view = GetComponent<ZNetView>();
+        Heightmap map = Heightmap.FindHeightmap(transform.position);
+        if (m_forceDisableTerrainOps || view == null || !view.IsValid() || map == null) return;
+        map.GetAndCreateTerrainCompiler().Cultivate(transform.position, m_cultivateRadius);
+        Things.Remove(gameObject);
+    }
 }
 
 /// <summary>A piece's lasting ground shape; only switched off or stripped from ghosts.</summary>

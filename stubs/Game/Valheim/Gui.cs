@@ -27,6 +27,7 @@ public class InventoryGui : MonoBehaviour
     public Button m_tabUpgrade;
 
     private bool _upgrading;
+    private Container _container;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -43,14 +44,19 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container)
     {
+        _container = container;
         m_inventoryRoot.gameObject.SetActive(true);
         UpdateCraftingPanel();
     }
 
     public void Hide()
     {
+        _container = null;
         m_inventoryRoot.gameObject.SetActive(false);
     }
+
+    /// <summary>Host hook: the chest the window was opened for, or null.</summary>
+    public Container ShownContainer() => _container;
 
     private void Update()
     {
@@ -83,10 +89,19 @@ public class InventoryGui : MonoBehaviour
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
+    public TMP_Text m_hoverName;
 
     private void Awake()
     {
         instance = this;
+    }
+
+    // The crosshair's words: what the player looks at says of itself.
+    private void Update()
+    {
+        GameObject hover = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
+        Hoverable thing = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
+        if (m_hoverName != null) m_hoverName.text = thing != null ? thing.GetHoverText() : "";
     }
 
     public bool IsVisible()

@@ -102,6 +102,8 @@ internal static class Prefabs
         Solid("Beech1").AddComponent<TreeBase>();
         Solid("rock4_copper").AddComponent<MineRock5>().m_dropItems = Drops("CopperOre Stone");
         Solid("MineRock_Tin").AddComponent<MineRock>().m_dropItems = Drops("TinOre Stone");
+        // The cultivator's op: tills the ground round where it is put.
+        New("cultivate", "Default").AddComponent<TerrainOp>();
         // Saplings: what they grow into, seconds, on tilled ground only, cost.
         Sapling("sapling_carrot", "Pickable_Carrot", 4000f, true, "CarrotSeeds:1");
         Sapling("sapling_turnip", "Pickable_Turnip", 4000f, true, "TurnipSeeds:1");
