@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.RegularExpressions;
+using Briledex.Core.Sorting;
 using Xunit;
 
 namespace Briledex.Tests
@@ -10,7 +11,7 @@ namespace Briledex.Tests
     /// </summary>
     public class SortingTests
     {
-        // A circle of 16 m round (0, 11), the player's, with the fill and garden bits and (as Pack writes them).
+        // A circle of 16 m round (0, 11), the player's, with these fill and garden bits, as Pack writes a zone.
         private static string Zone(int fill = 0, int garden = 0) => "0.0,11.0,16.0,0,0.0,База,1,76561198000000001,,0," + fill + "," + garden;
 
         private int _step;
@@ -34,7 +35,7 @@ namespace Briledex.Tests
         }
 
         // The chest at (x, 8), opened from 2 m south of it, with the items put in: "Wood 30, Coal 2".
-        private static string Fill(float x, string items)
+        private static string Fill(int x, string items)
         {
             string lines = "close\nface 0\nwalk " + x + " 6\nkey Use";
             foreach (string item in items.Split(", ")) lines += "\nspawn " + item;
@@ -42,9 +43,9 @@ namespace Briledex.Tests
         }
 
         // E on the chest at (x, 8) with the mark of the row (a shelf, «Личный»…) armed; "Shift+Use" keeps it armed.
-        private static string Mark(string row, float x, string key = "Use") => "open\nclick ПАНЕЛЬ ИГРОКА\nclick Полки\nclick " + row + "\nclose\nface 0\nwalk " + x + " 6\nkey " + key;
+        private static string Mark(string row, int x, string key = "Use") => "open\nclick ПАНЕЛЬ ИГРОКА\nclick Полки\nclick " + row + "\nclose\nface 0\nwalk " + x + " 6\nkey " + key;
 
-        private static string Chest(float x) => "close\nface 0\nwalk " + x + " 6\nkey Use\ninv\nclose";
+        private static string Chest(int x) => "close\nface 0\nwalk " + x + " 6\nkey Use\ninv\nclose";
 
         [Fact]
         public void ZonesArePutEditedSharedAndRefusedByTheServer()
@@ -94,6 +95,8 @@ enter Радиус, м = 3
 enter Радиус, м = 40
 wait 1.5
 screen
+enter Радиус, м = 12
+wait 1.5
 click Форма: квадрат
 wait 1.5
 click Подсветить
@@ -105,7 +108,7 @@ screen");
             Assert.Contains("notice: Зона больше, чем можно игрокам: до 32 м", edit);
             Assert.Contains("notice: Зона «Склад» подсвечена", edit);
             Assert.Contains("notice: «Второй» вписан в зону", edit);
-            Assert.Contains("«Склад»: круг радиусом 15 м\n", edit.Replace("\r", ""));
+            Assert.Contains("«Склад»: круг радиусом 12 м\n", edit.Replace("\r", ""));
             Assert.Contains("хозяин Тест; вписаны: Второй", edit);
 
             // The one written in sees the zone among those shared with him, and leaves it with two presses.
@@ -137,8 +140,8 @@ wait 1.5
 screen");
             Assert.Contains("notice: Нажми ещё раз, чтобы удалить зону «Круг 16 м»", moved);
             Assert.Contains("Зона «зона Тест» удалена", moved);
-            Assert.Contains("«Склад» (1) changed by «Тест» (76561198000000001): a circle of 15 m at 40, 11", server.Out);
-            Assert.Equal("40.0,11.0,15.0,0,0.0,Склад,1,76561198000000001,,0",
+            Assert.Contains("«Склад» (1) changed by «Тест» (76561198000000001): a circle of 12 m at 40, 11", server.Out);
+            Assert.Equal("40.0,11.0,12.0,0,0.0,Склад,1,76561198000000001,,0",
                 File.ReadAllText(Path.Combine(server.Dir, "BepInEx", "config", "briledex-zones.txt")).Trim());
         }
 
@@ -153,8 +156,8 @@ screen");
                 + Mark("Разное", -4, "Shift+Use") + "\nwalk -8 6\nkey Use\n"
                 + Mark("Железо", -8) + "\n" + Mark("Личный", 8) + "\n" + Fill(8, "Wood 5") + "\n"
                 + Mark("Не для наполнения", -4) + "\n" + Mark("Еда", 12) + "\n" + Mark("Снять полку", 12) + "\n"
-                + Fill(12, "Raspberry 5") + "\nwalk -4 6\nscreen\n" + Fill(4, "Wood 30, CopperOre 10, Stone 100")
-                + "\nwait 6\nopen\nclick ПАНЕЛЬ ИГРОКА\nclick Зоны сортировки\nclick Перепроверить\nwait 2\nscreen");
+                + "walk -4 6\nscreen\n" + Fill(4, "Wood 30, CopperOre 10, Stone 100") + "\nwait 5\n" + Fill(12, "Raspberry 5, Blueberries 5, Mushroom 5, Flint 5, Resin 5, LeatherScraps 5")
+                + "\nopen\nclick ПАНЕЛЬ ИГРОКА\nclick Зоны сортировки\nclick Перепроверить\nwait 3\nscreen");
             Assert.Contains("Своих полок сервера: 1. Предметов, которым полку выбрали на сайте: 1", marks);
             Assert.Contains("[Железо]", marks);
             Assert.Equal(2, Regex.Matches(marks, "Center: Сундук — «Разное»").Count);
@@ -163,7 +166,8 @@ screen");
             Assert.Contains("Center: Сундук без полки", marks);
             Assert.Contains("Полка: «Разное» · не для наполнения", marks);
             Assert.Contains("TopLeft: Сортировка: разложено", marks);
-            Assert.Contains("notice: Перепроверено: ", marks);
+            // More stacks than one pass of its own moves, so the recheck has some left to move.
+            Assert.Matches("notice: Перепроверено: переложено [1-9]", marks);
             Assert.Contains("[Подписи: вкл (4)]", marks);
             Assert.Contains("Chest labels: 4 over marked chests", marks);
 
@@ -187,27 +191,29 @@ screen");
         [Fact]
         public void ZoneFillingWorksTheStationsHivesAndBeastsOfTheZoneFromItsShelfChests()
         {
-            // Every kind on but the beasts (256), which the page switches on.
-            using var server = Server("briledex-zones.txt", Zone(255));
+            // Every kind on but the beasts (256), which the page switches on; 3 coal kept.
+            using var server = Server("briledex-zones.txt", Zone(255) + ",100,100,100,3");
             using var client = Run.Joined(server);
             Do(client, "wait 2\nspawn piece_chest_wood 1 0 8\nspawn piece_chest_wood 1 4 8\nspawn smelter 1 6 16\nspawn charcoal_kiln 1 -6 16\n"
                 + "spawn piece_cookingstation 1 0 22\nspawn fire_pit 1 8 4\nspawn piece_groundtorch_wood 1 -8 4\nspawn piece_beehive 1 12 10\n"
                 + "spawn Boar 2 -12 10\nspawn Lox 1 -10 20\n"
-                + Mark("Разное", 0) + "\n" + Fill(0, "CopperOre 2, Coal 2, RawMeat 2, Resin 10, Raspberry 10") + "\n"
-                + Mark("Дерево", 4) + "\n" + Mark("Не для наполнения", 4) + "\n" + Fill(4, "Wood 20")
-                + "\nopen\nclick Настройка зоны\nclick База\nclick Звери: выкл\nwait 1.5\nenter Угля на складе = 3\nwait 1.5");
+                + Mark("Разное", 0) + "\n" + Fill(0, "CopperOre 2, Coal 2, Wood 30, RawMeat 2, Raspberry 10") + "\n"
+                + Mark("Материалы", 4) + "\n" + Mark("Не для наполнения", 4) + "\n" + Fill(4, "Resin 10")
+                + "\nopen\nclick Настройка зоны\nclick База\nclick Звери: выкл\nwait 2");
             server.WaitFor("kilns to 3 coal, fires, meads, hives, tames", 10);
-            // Game time for the smelter, the kitchen and the hive to work, and for the beasts to get hungry.
+            // Game time for the smelter, the kiln, the kitchen and the hive to work, and for the beasts to get hungry.
             server.Say("skiptime 3000");
-            string done = Do(client, "wait 6\nscreen\n" + Chest(0) + "\nclick шкаф\n" + Chest(4));
+            string done = Do(client, "wait 6\nscreen\n" + Chest(0) + "\nclick шкаф\n" + Chest(4)
+                + "\nopen\nenter Угля на складе = 5\nwait 1.5");
             Assert.Contains("В зоне плавилен 1, угольных печей 1, кухонь 1, костров 1, факелов 1", done);
             Assert.Contains("Берёт из 1 сундуков с полками, кроме 1 «не для наполнения»", done);
             Assert.Contains("item_copperore в плавильни — 2", done);
-            Assert.Contains("item_resin в факелы — ", done);
+            Assert.Matches("item_wood в угольные печи — [1-9]", done);
             Assert.Contains("item_rawmeat в кухни — 2", done);
-            Assert.Contains("Из печей и плавилен убрано в сундуки: 2", done);
-            Assert.Contains("На складе 0 из 3", done);
-            Assert.Matches("Угольные печи: [^\n]*item_wood", done);
+            // The kilns get wood only while the coal in the chests and still in them is short of what is kept.
+            Assert.Matches("На складе \\d из 3, в печах ещё \\d — печи ждут, пока его возьмут", done);
+            Assert.Contains("Факелы: item_resin", done);
+            Assert.Matches("Из печей и плавилен убрано в сундуки: [1-9]", done);
             Assert.Contains("Ульев 1, мёда за минуту 2", done);
             Assert.Contains("Зверей 3, голодных", done);
             Assert.Contains("Нечем кормить 1: в сундуках зоны нет — item_carrot, item_turnip", done);
@@ -218,18 +224,21 @@ screen");
             Assert.Contains("$item_cookedmeat x2", chests[0]);
             Assert.Contains("$item_honey x2", chests[0]);
             Assert.Contains("$item_raspberry x8", chests[0]);
-            Assert.Contains("$item_wood x20", chests[1]);
+            Assert.Contains("$item_resin x10", chests[1]);
+            server.WaitFor("kilns to 5 coal", 5);
         }
 
         [Fact]
         public void TheGardenReapsReplantsAndSowsUpToTheBedsAllowed()
         {
-            using var server = Server("briledex-zones.txt", Zone(0, 15));
+            // Every garden job on, at most 4 beds.
+            using var server = Server("briledex-zones.txt", Zone(0, 15) + ",100,4");
             using var client = Run.Joined(server);
             // Two ripe carrots on tilled ground (the cultivator's), a turnip on bare ground, seeds in the chest.
             string done = Do(client, "wait 2\nspawn piece_chest_wood 1 0 8\nspawn cultivate 3 -8 16\nspawn Pickable_Carrot 2 -8 16\nspawn Pickable_Turnip 1 8 16\n"
                 + Mark("Разное", 0) + "\n" + Fill(0, "CarrotSeeds 5, BeechSeeds 5")
-                + "\nopen\nclick Огород\nclick База\nenter Количество грядок = 4\nwait 12\nscreen\n" + Chest(0) + "\npieces 30");
+                + "\nwait 12\nopen\nclick Огород\nclick База\nscreen\n" + Chest(0) + "\npieces 30\nopen\nenter Количество грядок = 6\nwait 1.5");
+            server.WaitFor("changed by «Тест» \\(76561198000000001\\): a circle of 16 m at 0, 11, garden reap\\+replant\\+sow\\+trees, keep 100, seeds 100, beds 6", 5);
             Assert.Contains("beds 4: ripe 3, reaped 3, replanted 0, sown 1, growing 0, beds 4 (the cap holds), sowing piece_beech_sapling", done);
             Assert.Contains("replanted 2, sown 1, growing 1, beds 4 (the cap holds), sowing piece_sapling_carrot", done);
             Assert.Contains("Грядок в зоне 4 из 4 — больше не сажаем", done);
@@ -310,6 +319,25 @@ screen");
             Assert.Contains("$item_cookedmeat x2", done);
             Assert.Contains("$item_honey x2", done);
             Assert.Contains("$item_meadhealthminor x6", done);
+        }
+
+        [Fact]
+        public void ATurnedSquareZoneReachesToItsCornersForTheChestsInsideAndForOverlaps()
+        {
+            var square = new SortZone { Radius = 10f, Square = true, Angle = 45f };
+            var circle = new SortZone { X = 14.5f, Radius = 4f };
+            var other = new SortZone { X = 21f, Radius = 10f, Square = true };
+            // Turned 45°, a corner lies 14.1 m out along x and a side 7.1 m out along the diagonal.
+            Assert.True(square.Inside(13.9f, 0f));
+            Assert.False(square.Inside(7.5f, 7.5f));
+            Assert.True(SortZone.Overlap(square, circle));
+            Assert.True(SortZone.Overlap(circle, square));
+            Assert.True(SortZone.Overlap(square, other));
+            square.Angle = 0f;
+            Assert.False(SortZone.Overlap(circle, square));
+            Assert.False(SortZone.Overlap(square, other));
+            other.Angle = 45f;
+            Assert.True(SortZone.Overlap(other, square));
         }
     }
 }
