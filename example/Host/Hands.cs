@@ -35,11 +35,16 @@ namespace Host
                         Say("peer «" + peer.m_playerName + "» " + peer.m_socket.GetHostName() + " at " + at.x.ToString("0.0", Invariant) + " " + at.y.ToString("0.0", Invariant) + " " + at.z.ToString("0.0", Invariant) + ", character " + peer.m_characterID);
                     }
                     return;
+                case "skiptime":
+                    // The game's console command, on the clock the server keeps and sends its players.
+                    if (!server) throw new ArgumentException("the server keeps the world's clock");
+                    ZNet.instance.SetNetTime(Math.Max(0.0, ZNet.instance.GetTimeSeconds() + Number(1)));
+                    return;
                 case "ground":
                     Say("ground " + ZoneSystem.instance.GetGroundHeight(new Vector3(Number(1), 0f, Number(2))).ToString("0.00", Invariant));
                     return;
             }
-            if (server) throw new ArgumentException("the server reads wait, peers, ground and quit");
+            if (server) throw new ArgumentException("the server reads wait, peers, skiptime, ground and quit");
             switch (words[0])
             {
                 case "open":
@@ -105,7 +110,7 @@ namespace Host
             Input.Press(key, held);
         }
 
-        /// <summary>Puts a prefab into the world (N of them), or items into the bag (into the chest open on screen), as the game's console does.</summary>
+        /// <summary>Puts a prefab into the world (N of them, H metres over the ground), or items into the bag (into the chest open on screen), as the game's console does.</summary>
         private static void Spawn(string[] words, Player player)
         {
             GameObject prefab = ZNetScene.instance.GetPrefab(words[1]) ?? throw new ArgumentException("no prefab " + words[1]);
@@ -117,7 +122,7 @@ namespace Host
             }
             Vector3 at = player.transform.position + player.transform.forward * 2f;
             if (words.Length >= 5) at = new Vector3(float.Parse(words[3], Invariant), 0f, float.Parse(words[4], Invariant));
-            at.y = ZoneSystem.instance.GetGroundHeight(at);
+            at.y = ZoneSystem.instance.GetGroundHeight(at) + (words.Length > 5 ? float.Parse(words[5], Invariant) : 0f);
             for (int i = 0; i < count; i++)
             {
                 Object.Instantiate(prefab, at + Vector3.right * (1.5f * i), player.transform.rotation);

@@ -89,10 +89,19 @@ public class InventoryGui : MonoBehaviour
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
+    public TMP_Text m_hoverName;
 
     private void Awake()
     {
         instance = this;
+    }
+
+    // The crosshair's words: what the player looks at says of itself.
+    private void Update()
+    {
+        GameObject hover = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
+        Hoverable thing = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
+        if (m_hoverName != null) m_hoverName.text = thing != null ? thing.GetHoverText() : "";
     }
 
     public bool IsVisible()
