@@ -159,47 +159,19 @@ inv");
             Assert.Matches(@"\$item_wood x10\s+\$item_resin x10", client);
         }
 
-        /// <summary>This process joined to the server as the Admin module's client would be, sending what that module sends.</summary>
-        private sealed class Caller : System.IDisposable
+        /// <summary>The next news of that name (a long road's or a road net's) that matches, as "id news text", waited for.</summary>
+        private static string News(Caller caller, string name, string pattern, int seconds) =>
+            Said(name, caller.Package(name, p => Regex.IsMatch(Said(name, p), pattern), seconds));
+
+        private static string Said(string name, ZPackage p)
         {
-            internal readonly List<string> News = new List<string>();
-
-            internal Caller(Run server, string id)
+            if (name == Rpc.LongRoadNews)
             {
-                ZNet.Join("127.0.0.1", server.Port, "Админ", id);
-                Frames.Step(0.02f);
-                ZRoutedRpc.instance.Register<ZPackage>("Briledex_LongRoadNews", (from, p) =>
-                {
-                    LongRoads.Hear(p, out int road, out LongRoads.News news, out string text, out _, out _, out _);
-                    News.Add(road + " " + news + " " + text);
-                });
-                ZRoutedRpc.instance.Register<ZPackage>("Briledex_RoadNetNews", (from, p) =>
-                {
-                    RoadNets.Hear(p, out int net, out RoadNets.News news, out string text, out _, out _);
-                    News.Add(net + " " + news + " " + text);
-                });
+                LongRoads.Hear(p, out int road, out LongRoads.News news, out string text, out _, out _, out _);
+                return road + " " + news + " " + text;
             }
-
-            internal void Send(string method, params object[] args) => ZRoutedRpc.instance.InvokeRoutedRPC(method, args);
-
-            /// <summary>Runs frames until a piece of news matches; that news.</summary>
-            internal string WaitFor(string pattern, int seconds)
-            {
-                for (var until = System.DateTime.UtcNow.AddSeconds(seconds); System.DateTime.UtcNow < until; System.Threading.Thread.Sleep(20))
-                {
-                    string heard = News.Find(n => Regex.IsMatch(n, pattern));
-                    if (heard != null) return heard;
-                    Frames.Step(0.02f);
-                }
-                throw new Xunit.Sdk.XunitException("not heard: " + pattern + "\n" + string.Join("\n", News));
-            }
-
-            public void Dispose()
-            {
-                Object.Destroy(ZNet.instance.gameObject);
-                Object.Destroy(Game.instance.gameObject);
-                Frames.Step(0.02f);
-            }
+            RoadNets.Hear(p, out int net, out RoadNets.News said, out string told, out _, out _);
+            return net + " " + said + " " + told;
         }
 
         /// <summary>A server (its world made from a known seed) that counts <see cref="Admin"/> as admin.</summary>
@@ -221,60 +193,60 @@ inv");
         public void AnAdminsLongRoadIsLaidPieceByPieceStoppedAndTakenBackAndOthersAreRefused()
         {
             using var server = AdminServer();
-            using (var player = new Caller(server, Player))
+            using (var player = new Caller(server, Player, Rpc.LongRoadNews, Rpc.RoadNetNews))
             {
                 player.Send("Briledex_LongRoad", Road(1, 0f, 250f).Pack());
                 player.Send("Briledex_LongRoadUndo", 1);
                 player.Send("Briledex_RoadNet", new RoadNets.Ask { Id = 2, Lay = true }.Pack());
                 player.Send("Briledex_LongRoadStop", 1);
                 player.Send("Briledex_RoadNetStop", 2);
-                Assert.Equal("1 Failed Длинные дорожки сервер кладёт только админу", player.WaitFor("^1 Failed", 10));
-                Assert.Equal("1 Refused Откатывать дорожки сервера может только админ", player.WaitFor("^1 Refused", 10));
-                Assert.Equal("2 Refused Сеть дорог сервер кладёт только админу", player.WaitFor("^2 Refused", 10));
+                Assert.Equal("1 Failed Длинные дорожки сервер кладёт только админу", News(player, Rpc.LongRoadNews, "^1 Failed", 10));
+                Assert.Equal("1 Refused Откатывать дорожки сервера может только админ", News(player, Rpc.LongRoadNews, "^1 Refused", 10));
+                Assert.Equal("2 Refused Сеть дорог сервер кладёт только админу", News(player, Rpc.RoadNetNews, "^2 Refused", 10));
                 server.WaitFor("Long road 1: a stop asked by .*, who is not an admin — refused", 5);
                 server.WaitFor("Road net: a stop asked by .*, who is not an admin — refused", 5);
             }
 
             // Over the water at x 150 the road is raised a metre over it, and the undo gives it back.
             float before = Ground(server, 150, 0);
-            using var admin = new Caller(server, Admin);
+            using var admin = new Caller(server, Admin, Rpc.LongRoadNews);
             admin.Send("Briledex_LongRoad", Road(7, 0f, 250f).Pack());
-            admin.WaitFor("^7 Progress .* 100 из 250 м", 30);
-            Assert.Equal("7 Done Дорожка 250 м готова, ширина 4 м, сглажена, факелов: 26", admin.WaitFor("^7 (Done|Failed|Stopped)", 30));
+            News(admin, Rpc.LongRoadNews, "^7 Progress .* 100 из 250 м", 30);
+            Assert.Equal("7 Done Дорожка 250 м готова, ширина 4 м, сглажена, факелов: 26", News(admin, Rpc.LongRoadNews, "^7 (Done|Failed|Stopped)", 30));
             float after = Ground(server, 150, 0);
             admin.Send("Briledex_LongRoadUndo", 7);
-            Assert.Equal("7 Undone Откат: дорожка сервера — 5 зон, факелов убрано: 26", admin.WaitFor("^7 Undone", 10));
+            Assert.Equal("7 Undone Откат: дорожка сервера — 5 зон, факелов убрано: 26", News(admin, Rpc.LongRoadNews, "^7 Undone", 10));
             Assert.Equal(new[] { 29.98f, 31f, 29.98f }, new[] { before, after, Ground(server, 150, 0) });
 
             // A road stopped after its first piece: an undo waits for the stop.
             admin.Send("Briledex_LongRoad", Road(8, 300f, 2300f).Pack());
-            admin.WaitFor("^8 Progress .* из 2000 м", 30);
+            News(admin, Rpc.LongRoadNews, "^8 Progress .* из 2000 м", 30);
             admin.Send("Briledex_LongRoadUndo", 8);
             admin.Send("Briledex_LongRoadStop", 8);
-            admin.WaitFor("^8 UndoLater", 10);
-            Assert.StartsWith("8 Stopped Укладка остановлена:", admin.WaitFor("^8 (Stopped|Done)", 30));
+            News(admin, Rpc.LongRoadNews, "^8 UndoLater", 10);
+            Assert.StartsWith("8 Stopped Укладка остановлена:", News(admin, Rpc.LongRoadNews, "^8 (Stopped|Done)", 30));
             admin.Send("Briledex_LongRoadUndo", 8);
-            admin.WaitFor("^8 Undone", 10);
+            News(admin, Rpc.LongRoadNews, "^8 Undone", 10);
         }
 
         [Fact]
         public void AnAdminsRoadNetIsCountedThenLaidFromTheSpawnAndStopped()
         {
             using var server = AdminServer();
-            using var admin = new Caller(server, Admin);
+            using var admin = new Caller(server, Admin, Rpc.RoadNetNews);
             var ask = new RoadNets.Ask { Id = 5, Roads = new LongRoads.Order { Width = 3f, Paved = true, Smooth = true, Spacing = 20f } };
             admin.Send("Briledex_RoadNet", ask.Pack());
             Assert.Matches(@"^5 Report Материк: .* км². Камней: 3, алтарей: 1, кузниц: 0, спавн: есть.\nСеть — .* км по прямой, дорог \d",
-                admin.WaitFor("^5 (Report|Refused)", 30));
+                News(admin, Rpc.RoadNetNews, "^5 (Report|Refused)", 30));
 
             // The circle at the spawn goes down first, levelled to the temple's middle.
             float before = Ground(server, 15, 0);
             ask.Lay = true;
             admin.Send("Briledex_RoadNet", ask.Pack());
-            admin.WaitFor(@"^5 Taken Сеть: дорог \d+ .*, кругов 5", 60);
+            News(admin, Rpc.RoadNetNews, @"^5 Taken Сеть: дорог \d+ .*, кругов 5", 60);
             server.WaitFor(@"Road net ring 1/5 \(StartTemple\) done: a circle of 20 m", 30);
             admin.Send("Briledex_RoadNetStop", 5);
-            Assert.StartsWith("5 Stopped Сеть дорог остановлена:", admin.WaitFor("^5 (Stopped|Done)", 30));
+            Assert.StartsWith("5 Stopped Сеть дорог остановлена:", News(admin, Rpc.RoadNetNews, "^5 (Stopped|Done)", 30));
             Assert.Equal(new[] { 34.09f, 32f }, new[] { before, Ground(server, 15, 0) });
         }
 

@@ -95,9 +95,9 @@ screen");
             // This test is the admin's game: Core as the host loads it, joined to the server.
             LoadCore();
             var env = new GameObject("_Env").AddComponent<EnvMan>();
-            ZNet.Join("127.0.0.1", server.Port, "Админ", "76561198000000009");
             try
             {
+                using var admin = new Caller(server, "76561198000000009");
                 // A few frames, so Core's drivers listen on the new connection.
                 int from = Time.frameCount;
                 Until(() => Time.frameCount > from + 5, 1);
@@ -116,8 +116,6 @@ screen");
             }
             finally
             {
-                Object.DestroyImmediate(ZNet.instance.gameObject);
-                Object.DestroyImmediate(Game.instance.gameObject);
                 Object.DestroyImmediate(env.gameObject);
             }
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using Briledex.Core.Net;
 using UnityEngine;
@@ -21,7 +20,7 @@ namespace Briledex.Tests
         {
             string dir = Run.Folder();
             using var server = Run.Server(dir);
-            using var caller = new Caller(server, Rpc.Rules);
+            using var caller = new Caller(server, AdminId, Rpc.Rules);
             caller.Send(Rpc.AskRules);
             var rules = Rules.Unpack(caller.Package(Rpc.Rules));
             Assert.Equal(7 + 23 + 1, rules.Count);
@@ -30,7 +29,7 @@ namespace Briledex.Tests
 
             caller.Send(Rpc.SetRule, "players_pay", "0");
             server.WaitFor("Rule players_pay = 0 asked by «Админ» \\(" + AdminId + "\\), who is not an admin — refused", 5);
-            Caller.MakeAdmin(dir);
+            Caller.MakeAdmin(dir, AdminId);
             caller.Send(Rpc.SetRule, "players_pay", "yes");
             caller.Send(Rpc.SetRule, "price_build", "100001");
             caller.Send(Rpc.SetRule, "server_build", "1");
@@ -52,7 +51,7 @@ namespace Briledex.Tests
         public void ServerOnlyNamesFromAClientAreDroppedAndABurstOverTheBudgetIsDroppedAndSaidOnce()
         {
             using var server = Run.Server();
-            using var caller = new Caller(server, Rpc.Ledger);
+            using var caller = new Caller(server, AdminId, Rpc.Ledger);
             caller.Send(Rpc.Rules, Rules.Pack(new Dictionary<string, string> { ["players_pay"] = "0" }));
             server.WaitFor("Briledex_Rules sent by a client, as if it were the server, was dropped: «Админ» \\(" + AdminId + "\\)", 5);
 
@@ -85,8 +84,8 @@ namespace Briledex.Tests
             Assert.Contains("Мир «Dedicated», сид Brile12345", client);
             Assert.Contains("Ресурсы: 150% от обычного", client);
 
-            Caller.MakeAdmin(dir);
-            using var caller = new Caller(server);
+            Caller.MakeAdmin(dir, AdminId);
+            using var caller = new Caller(server, AdminId);
             caller.Send(Rpc.SetRule, "world_resource_rate", "100");
             server.WaitFor("Resource rate: the game's own again, the world's key taken off", 5);
         }
@@ -104,7 +103,8 @@ namespace Briledex.Tests
             using var server = Run.Server(dir);
             var player = Task.Run(() => Run.Client(server, "wait 9\nscreen", null, PlayerId));
             server.WaitFor("«Тест» \\(" + PlayerId + "\\) joined", 20);
-            using var caller = new Caller(server, Rpc.Ledger, Rpc.GrantAnswer, Rpc.StatsLedger, Rpc.SetStatsAnswer, Rpc.Places, Rpc.EditBuildAnswer, Rpc.Wind);
+            using var caller = new Caller(server, AdminId, Rpc.Ledger, Rpc.GrantAnswer, Rpc.StatsLedger, Rpc.SetStatsAnswer, Rpc.Places, Rpc.EditBuildAnswer, Rpc.Wind,
+                Rpc.SkipTimeAnswer, Rpc.Weather);
             var home = ServerBuilds.PackEdit("Дом", ServerBuilds.Edit.Publish, "");
 
             // Not an admin: each call gets its refusal, and nothing changes.
@@ -130,7 +130,7 @@ namespace Briledex.Tests
             Assert.Equal(0, caller.Count(Rpc.Weather) + caller.Count(Rpc.Wind));
             Assert.DoesNotContain("#players", File.ReadAllText(Path.Combine(shared, "Дом.txt")));
 
-            Caller.MakeAdmin(dir);
+            Caller.MakeAdmin(dir, AdminId);
             // Runes: the ledger, a grant the player is told of, one past the most, one to no wallet, one below none.
             caller.Send(Rpc.AskLedger);
             var wallet = RuneLedger.UnpackLedger(caller.Package(Rpc.Ledger), out ledgerSays).Single(r => r.Id == PlayerId);
@@ -216,75 +216,6 @@ namespace Briledex.Tests
             Assert.Contains("Админ задал твоему персонажу: здоровье 150, вес 400", seen);
             Assert.Contains("Weather from the server: Rain.", seen);
             Assert.Contains("Wind from the server: 90° at 1.00.", seen);
-        }
-
-        /// <summary>
-        /// The Admin module's client, which this project does not have: joined from the test process to the
-        /// child-process server with the stand-in network, it sends routed calls packed with Core's packers
-        /// and keeps what comes back, by name.
-        /// </summary>
-        private sealed class Caller : IDisposable
-        {
-            private readonly List<(string Name, object[] Args)> _heard = new List<(string, object[])>();
-            private readonly Splatform.IUser _user = Splatform.PlatformManager.DistributionPlatform.LocalUser;
-
-            internal Caller(Run server, params string[] packages)
-            {
-                ZNet.Join("127.0.0.1", server.Port, "Админ", AdminId);
-                // A Core plugin another test left alive registers its handlers on the new routed RPC at its
-                // first frame; ours go on after it.
-                Frames.Step(0.02f);
-                foreach (string name in packages)
-                {
-                    ZRoutedRpc.instance.Register<ZPackage>(name, (_, p) => _heard.Add((name, new object[] { p.GetArray() })));
-                }
-                ZRoutedRpc.instance.Register<int, float, int, float>(Rpc.SkipTimeAnswer, (_, a, b, c, d) => _heard.Add((Rpc.SkipTimeAnswer, new object[] { a, b, c, d })));
-                ZRoutedRpc.instance.Register<string>(Rpc.Weather, (_, env) => _heard.Add((Rpc.Weather, new object[] { env })));
-            }
-
-            internal static void MakeAdmin(string dir)
-            {
-                Directory.CreateDirectory(Path.Combine(dir, "save"));
-                File.WriteAllText(Path.Combine(dir, "save", "adminlist.txt"), "Steam_" + AdminId + "\n");
-            }
-
-            internal void Send(string name, params object[] args) => ZRoutedRpc.instance.InvokeRoutedRPC(name, args);
-
-            /// <summary>Frames for that long, so what is on its way arrives.</summary>
-            internal void Run(float seconds)
-            {
-                for (float gone = 0f; gone < seconds; gone += 0.02f)
-                {
-                    Frames.Step(0.02f);
-                    Thread.Sleep(20);
-                }
-            }
-
-            internal int Count(string name) => _heard.Count(h => h.Name == name);
-
-            /// <summary>The first answer of that name not taken yet (that <paramref name="when"/> likes), waited for.</summary>
-            internal object[] Next(string name, Func<object[], bool> when = null)
-            {
-                for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until; Run(0.02f))
-                {
-                    int at = _heard.FindIndex(h => h.Name == name && (when == null || when(h.Args)));
-                    if (at < 0) continue;
-                    object[] args = _heard[at].Args;
-                    _heard.RemoveAt(at);
-                    return args;
-                }
-                throw new Xunit.Sdk.XunitException("no " + name + " came");
-            }
-
-            internal ZPackage Package(string name, Func<ZPackage, bool> when = null)
-                => new ZPackage((byte[])Next(name, a => when == null || when(new ZPackage((byte[])a[0])))[0]);
-
-            public void Dispose()
-            {
-                UnityEngine.Object.DestroyImmediate(ZNet.instance.gameObject);
-                UnityEngine.Object.DestroyImmediate(Game.instance.gameObject);
-                Splatform.PlatformManager.DistributionPlatform.LocalUser = _user;
-            }
         }
     }
 }

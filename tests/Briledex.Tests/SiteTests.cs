@@ -123,8 +123,7 @@ namespace Briledex.Tests
         {
             Seen(Text(Path.Combine(_site.Server.Dir, "save", "adminlist.txt")), "Steam_" + Admin);
             // This process joins as the admin's game would and sends what Core sends for a rule and a zone.
-            ZNet.Join("127.0.0.1", _site.Server.Port, "Админ", Admin);
-            try
+            using (new Caller(_site.Server, Admin))
             {
                 Rules.Set("players_copy_radius", "30");
                 ZoneWire.Put(new SortZone { X = 10f, Z = -20f, Radius = 8f, Name = "Кузня" });
@@ -132,12 +131,6 @@ namespace Briledex.Tests
                 Seen(Text(_site.In("zones.json")), "Кузня", true);
                 Seen(Text(_site.In("wallets.json")), "\"" + Admin + "\"", true);
                 Seen(Text(_site.In("status.json")), "\"online\": 1", true);
-            }
-            finally
-            {
-                UnityEngine.Object.Destroy(ZNet.instance.gameObject);
-                UnityEngine.Object.Destroy(Game.instance.gameObject);
-                Frames.Step(0.02f);
             }
             Assert.Contains("\"owner\": \"" + Admin + "\"", File.ReadAllText(_site.In("zones.json")));
         }

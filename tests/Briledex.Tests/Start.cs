@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Briledex.Core.Net;
+using UnityEngine;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -97,6 +101,78 @@ namespace Briledex.Tests
                 if (!_process.WaitForExit(20000)) _process.Kill(true);
             }
             _process.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The admin's game, whose Admin module this project does not have: joined from the test process to the
+    /// child-process server with the stand-in network, it sends routed calls packed with Core's packers and
+    /// keeps what comes back, by name.
+    /// </summary>
+    internal sealed class Caller : IDisposable
+    {
+        private readonly List<(string Name, object[] Args)> _heard = new List<(string, object[])>();
+        private readonly Splatform.IUser _user = Splatform.PlatformManager.DistributionPlatform.LocalUser;
+
+        /// <summary>Joined as «Админ» with that id, keeping the answers of those names; only those, so that a
+        /// Core plugin in this process keeps hearing the rest.</summary>
+        internal Caller(Run server, string id, params string[] packages)
+        {
+            ZNet.Join("127.0.0.1", server.Port, "Админ", id);
+            // A Core plugin another test left alive registers its handlers on the new routed RPC at its
+            // first frame; ours go on after it.
+            Frames.Step(0.02f);
+            foreach (string name in packages)
+            {
+                // Two answers are plain values, not a package.
+                if (name == Rpc.SkipTimeAnswer) ZRoutedRpc.instance.Register<int, float, int, float>(name, (_, a, b, c, d) => _heard.Add((name, new object[] { a, b, c, d })));
+                else if (name == Rpc.Weather) ZRoutedRpc.instance.Register<string>(name, (_, env) => _heard.Add((name, new object[] { env })));
+                else ZRoutedRpc.instance.Register<ZPackage>(name, (_, p) => _heard.Add((name, new object[] { p.GetArray() })));
+            }
+        }
+
+        internal static void MakeAdmin(string dir, string id)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "save"));
+            File.WriteAllText(Path.Combine(dir, "save", "adminlist.txt"), "Steam_" + id + "\n");
+        }
+
+        internal void Send(string name, params object[] args) => ZRoutedRpc.instance.InvokeRoutedRPC(name, args);
+
+        /// <summary>Frames for that long, so what is on its way arrives.</summary>
+        internal void Run(float seconds)
+        {
+            for (float gone = 0f; gone < seconds; gone += 0.02f)
+            {
+                Frames.Step(0.02f);
+                Thread.Sleep(20);
+            }
+        }
+
+        internal int Count(string name) => _heard.Count(h => h.Name == name);
+
+        /// <summary>The first answer of that name not taken yet (that <paramref name="when"/> likes), waited for.</summary>
+        internal object[] Next(string name, Func<object[], bool> when = null, int seconds = 10)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Run(0.02f))
+            {
+                int at = _heard.FindIndex(h => h.Name == name && (when == null || when(h.Args)));
+                if (at < 0) continue;
+                object[] args = _heard[at].Args;
+                _heard.RemoveAt(at);
+                return args;
+            }
+            throw new Xunit.Sdk.XunitException("no " + name + " came");
+        }
+
+        internal ZPackage Package(string name, Func<ZPackage, bool> when = null, int seconds = 10)
+            => new ZPackage((byte[])Next(name, a => when == null || when(new ZPackage((byte[])a[0])), seconds)[0]);
+
+        public void Dispose()
+        {
+            UnityEngine.Object.DestroyImmediate(ZNet.instance.gameObject);
+            UnityEngine.Object.DestroyImmediate(Game.instance.gameObject);
+            Splatform.PlatformManager.DistributionPlatform.LocalUser = _user;
         }
     }
 }
