@@ -34,6 +34,16 @@ wait 2
 open
 screen
 walk 0 8
+wait 0.5
+click Капкан на сундук
+close
+key Shift+Use
+wait 5
+key Use
+walk 0 -10
+wait 2
+walk 0 8
+open
 click Отпустить зверя
 close
 key Use
@@ -69,6 +79,10 @@ key Use");
             Assert.Contains("Капкан в 21 м держит «enemy_boar»", client);
             Assert.Contains("21 м — держит «enemy_boar»; кормит, еды в сундуке 4", client);
             Assert.Contains("enemy_boar — item_blueberries, item_carrot, item_mushroom, item_raspberry, item_turnip", client);
+            // Taken off right after the catch (half a second on, between a look round and the next pass), the chest lets the boar go and catches nothing until it is a trap again.
+            int off = client.IndexOf("is a chest again, and let ");
+            Assert.DoesNotContain("caught", client.Substring(off, client.IndexOf("is a trap now", off) - off));
+            Assert.Contains("Center: Капкан снят — «enemy_boar» отпущен", client);
             Assert.Contains("Center: «enemy_boar» отпущен. Капкан отдохнёт 30 с", client);
             Assert.Contains("Center: Капкан снят — это снова сундук", client);
             Assert.Contains("Center: Сундук — капкан. Приманку выложит сам", client);

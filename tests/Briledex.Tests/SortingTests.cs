@@ -183,9 +183,11 @@ screen");
             Assert.Contains("$item_wood x5", held[4]);
             Assert.DoesNotContain("$item", held[5]);
 
-            string labels = Do(client, "open\nclick ПАНЕЛЬ ИГРОКА\nclick Зоны сортировки\nclick Подписи\nwait 1\nscreen");
+            string labels = Do(client, "open\nclick ПАНЕЛЬ ИГРОКА\nclick Зоны сортировки\nclick Подписи\nwait 1\nscreen\nclick База\nscreen");
             Assert.Contains("notice: Подписи над сундуками — спрятаны", labels);
             Assert.Contains("[Подписи: выкл]", labels);
+            // The one private chest is all that is left alone: no comma after it.
+            Assert.Contains("Не трогаются: 1 личных\n", labels.Replace("\r", ""));
         }
 
         [Fact]

@@ -470,7 +470,7 @@ namespace Briledex.Players.Hunting
             {
                 // капканом правит только хозяин его ZDO
                 if (trap.Chest == null || trap.View == null || !trap.View.IsValid()
-                    || !trap.View.IsOwner())
+                    || !trap.View.IsOwner() || !IsTrap(trap.View))
                 {
                     continue;
                 }

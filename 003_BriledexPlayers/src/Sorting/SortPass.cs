@@ -187,10 +187,10 @@ namespace Briledex.Players.Sorting
             if (_private + _supply + _traps + _closed > 0)
             {
                 line += "\nНе трогаются: "
-                    + Said(_private, "личных")
+                    + (Said(_private, "личных")
                     + Said(_supply, "подачи")
                     + Said(_traps, "капканов")
-                    + Said(_closed, "чужих").TrimEnd(',', ' ');
+                    + Said(_closed, "чужих")).TrimEnd(',', ' ');
             }
             if (_bins == 0)
             {
