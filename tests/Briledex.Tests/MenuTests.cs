@@ -103,7 +103,7 @@ screen");
                 Until(() => Time.frameCount > from + 5, 1);
                 Weather.Ask("Rain");
                 Wind.Ask(true, 90f, 0.5f);
-                Until(() => env.GetCurrentEnvironment().m_name == "Rain" && env.m_debugWind, 10);
+                Until(() => env.GetEnvironmentOverride() == "Rain" && env.m_debugWind, 10);
                 Assert.Equal((90f, 0.5f), (env.m_debugWindAngle, env.m_debugWindIntensity));
                 server.WaitFor("Weather for everyone: Rain, set by «Админ»", 1);
                 // The game turning its wind is undone: the server's is held.
@@ -112,7 +112,7 @@ screen");
 
                 Weather.Ask("");
                 Wind.Ask(false, 0f, 0f);
-                Until(() => env.GetCurrentEnvironment().m_name == "Clear" && !env.m_debugWind, 10);
+                Until(() => env.GetEnvironmentOverride() == null && !env.m_debugWind, 10);
             }
             finally
             {

@@ -1,5 +1,5 @@
-// Stands in for the rest of UnityEngine's core the plugins touch: Time, Input (driven by the host), Application,
-// SystemInfo, Screen, Debug, LayerMask, Resources, GUIUtility, and the drawing-only types (Canvas, Font, Sprite,
+// Stands in for the rest of UnityEngine's core the plugins touch: Time, Input (driven by the host), SystemInfo,
+// Screen, Debug, LayerMask, Resources, GUIUtility, and the drawing-only types (Canvas, Font, Sprite,
 // Material, Shader, Mesh, Renderer, LineRenderer, TextMesh, Light, AudioSource, ParticleSystem,
 // Rigidbody, Joint, ...), which keep the values set on them and draw nothing.
 using System;
@@ -44,10 +44,10 @@ namespace UnityEngine
     /// <summary>Keys as the host presses them: Press puts keys down for the next frame only.</summary>
     public static partial class Input
     {
-        private static HashSet<KeyCode> _queued = new HashSet<KeyCode>(), _held = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>();
+        private static HashSet<KeyCode> _queued = new HashSet<KeyCode>(), _held = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>();
 
         /// <summary>Host hook: the key (with any modifiers, e.g. Press(KeyCode.E, KeyCode.LeftShift)) is held during
-        /// the next frame: GetKeyDown and GetKey are true in it, GetKeyUp in the frame after.</summary>
+        /// the next frame: GetKeyDown and GetKey are true in it.</summary>
         public static void Press(KeyCode key, params KeyCode[] held)
         {
             _queued.Add(key);
@@ -58,15 +58,12 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => _up.Contains(key);
-
         internal static void NextFrame()
         {
             var before = _held;
             _held = _queued;
             _queued = new HashSet<KeyCode>();
             _down = new HashSet<KeyCode>(_held.Except(before));
-            _up = new HashSet<KeyCode>(before.Except(_held));
         }
     }
 
@@ -82,11 +79,6 @@ namespace UnityEngine
         Minus, Equals, Comma, Period, Slash, Backslash, Semicolon, Quote, BackQuote, LeftBracket, RightBracket,
         LeftShift, RightShift, LeftControl, RightControl, LeftAlt, RightAlt, CapsLock,
         Mouse0, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
-    }
-
-    public static partial class Application
-    {
-        public static void Quit() => Frames.Quit();
     }
 
     public static partial class SystemInfo
@@ -105,10 +97,6 @@ namespace UnityEngine
     public static partial class Debug
     {
         public static void Log(object message) => System.Console.Error.WriteLine(message);
-
-        public static void LogWarning(object message) => System.Console.Error.WriteLine("Warning: " + message);
-
-        public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
 
         public static void LogException(Exception exception) => System.Console.Error.WriteLine(exception);
     }
@@ -170,8 +158,6 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
     public enum TextAlignment { Left, Center, Right }
-
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public enum HorizontalWrapMode { Wrap, Overflow }
 

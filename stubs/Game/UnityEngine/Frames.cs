@@ -17,7 +17,7 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
         private static float _fixedLeft;
 
-        /// <summary>True once Quit has run (Application.Quit calls it too), so the host stops.</summary>
+        /// <summary>True once Quit has run, so the host stops.</summary>
         public static bool HasQuit { get; private set; }
 
         /// <summary>One frame: Time moves on by seconds, then Start (for the new), FixedUpdate (as many

@@ -1,4 +1,4 @@
-// Stands in for the game's prefab table: ZNetScene's m_prefabs, m_namedPrefabs and GetPrefab, and the
+// Stands in for the game's prefab table: ZNetScene's m_prefabs and GetPrefab, and the
 // ObjectDB's items, recipes and status effects. A small world: the items, pieces, stations, plants,
 // rocks, creatures and places the plugins name, one line each, made once on first use. A prefab is an asset,
 // as in Unity: active, so GetComponentInChildren finds its parts, but outside the scene (not listed
@@ -11,8 +11,6 @@ using ItemType = ItemDrop.ItemData.ItemType;
 public partial class ZNetScene
 {
     public List<GameObject> m_prefabs => Prefabs.All;
-
-    public Dictionary<int, GameObject> m_namedPrefabs => Prefabs.ByHash;
 
     public GameObject GetPrefab(string name) => Prefabs.Get(name);
 

@@ -320,16 +320,6 @@ public class EnvMan : MonoBehaviour
         return string.IsNullOrEmpty(m_debugEnv) ? null : m_debugEnv;
     }
 
-    public EnvSetup GetCurrentEnvironment()
-    {
-        string wanted = GetEnvironmentOverride() ?? Weathers[0];
-        foreach (var env in m_environments)
-        {
-            if (env != null && env.m_name == wanted) return env;
-        }
-        return m_environments.Count > 0 ? m_environments[0] : null;
-    }
-
     public void SetDebugWind(float angle, float intensity)
     {
         m_debugWind = true;
