@@ -78,7 +78,7 @@ namespace Briledex.Server
                 Answer(source, RuneLedger.Outcome.NotAdmin, id, null, 0, 0);
                 return;
             }
-            // Accepted amounts are -10000 to -1 and 1 to 10000; zero is answered as TooMuch too.
+            // Accepted amounts are -10000 to -1 and 1 to 10000; zero is answered as BadAmount too.
             if (amount == 0 || amount > 10000 || amount < -10000)
             {
                 Answer(source, RuneLedger.Outcome.BadAmount, id, null, 0, 0);

@@ -287,7 +287,7 @@ namespace Briledex.Server
             {
                 case ServerBuilds.Edit.Publish:
                 case ServerBuilds.Edit.Hide:
-                    // The same call handles both Publish and Withdraw. Withdraw writes "no", so
+                    // The same call handles both Publish and Hide. Hide writes "no", so
                     // the build is hidden again, including its own author's view of its
                     // publication.
                     var opened = SharedFolder.Publish(Folder, name, edit == ServerBuilds.Edit.Publish);
@@ -296,7 +296,7 @@ namespace Briledex.Server
                     return ServerBuilds.EditResult.Done;
                 case ServerBuilds.Edit.Rename:
                     // A null return means there was no build by that name. Otherwise the refusal
-                    // tells whether the new name was taken, blank or too long.
+                    // tells whether the new name was blank, or taken as a name or as a file.
                     if (SharedFolder.Rename(Folder, name, value, out var clash, out string named) == null)
                         return ServerBuilds.EditResult.NoSuchBuild;
                     if (clash == BuildFiles.Refusal.Empty) return ServerBuilds.EditResult.Empty;

@@ -1,4 +1,4 @@
-// The player's hands and eyes: one typed line a command, as DESIGN's host commands list them.
+// The player's hands and eyes: one typed line a command, as the README lists them.
 using System;
 using System.Globalization;
 using System.Linq;

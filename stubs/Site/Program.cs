@@ -1,7 +1,7 @@
 // Stands in for the group's web site: the HTTP API that the server plugin's seven site loops
 // (AccessLists, SiteRules, SiteRunes, SiteBuilds, SiteZones, SiteShelves, SiteStatus) talk to,
-// served on 127.0.0.1 only, from files in DIR (shared/notes/server.md section 2). The site's own
-// pages are not rebuilt: what a person would do there, they do by editing files in DIR.
+// served on 127.0.0.1 only, from files in DIR. The site's own pages are not rebuilt: what a person
+// would do there, they do by editing files in DIR.
 //
 //   dotnet run --project stubs/Site -- DIR [--port 3002] [--token T]
 //

@@ -579,7 +579,7 @@ namespace Briledex.Players.Terrain
             if (Access.IsAdmin && length > 100f && LongRoads.Taker != null)
             {
                 LongRoads.Taking taken = LongRoads.Taker.Invoke(OrderOf(end));
-                // Failed stops here; any other answer than Yes falls through to laying the road
+                // Kept stops here; any other answer than Taken falls through to laying the road
                 // locally.
                 if (taken == LongRoads.Taking.Kept)
                 {
