@@ -294,8 +294,8 @@ namespace Briledex.Server
 
         private void Load()
         {
-            // Marked loaded before reading, so a read that fails is not retried every call and
-            // leaves an empty table.
+            // Marked loaded before reading; a read that fails clears the mark, so it is tried
+            // again and Save leaves the file alone until then.
             _loaded = true;
             _entries.Clear();
             try
@@ -332,6 +332,7 @@ namespace Briledex.Server
             }
             catch (Exception e)
             {
+                _loaded = false;
                 Plugin.Log.LogError("Player stats: could not read " + FileName + ": " + e.Message);
             }
         }
@@ -347,6 +348,7 @@ namespace Briledex.Server
 
         private void Save()
         {
+            if (!_loaded) return;
             try
             {
                 var lines = new List<string> { Header };
