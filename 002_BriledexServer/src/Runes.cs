@@ -120,7 +120,7 @@ namespace Briledex.Server
             if (net == null || routed == null || !net.IsServer()) { return; }
 
             // A new ZRoutedRpc instance means a new session, so the handler is registered again on
-            // it; the books are read only once per process.
+            // it; the books are read once per process, again only after a read that failed.
             if (routed != _listening)
             {
                 _listening = routed;
@@ -446,7 +446,7 @@ namespace Briledex.Server
                     if (oldSchool && wallet.Played < earned) { wallet.Played = earned; Changed(wallet); guessed++; }
                 }
             }
-            catch (Exception e) { Plugin.Log.LogError("Runes: could not read " + FileName + ": " + e.Message); }
+            catch (Exception e) { _loaded = false; Plugin.Log.LogError("Runes: could not read " + FileName + ": " + e.Message); }
 
             LoadCharacters();
 
@@ -497,13 +497,13 @@ namespace Briledex.Server
                 }
                 Plugin.Log.LogInfo("Runes: " + count + " characters from " + CharactersFileName + ".");
             }
-            catch (Exception e) { Plugin.Log.LogError("Runes: could not read " + CharactersFileName + ": " + e.Message); }
+            catch (Exception e) { _loaded = false; Plugin.Log.LogError("Runes: could not read " + CharactersFileName + ": " + e.Message); }
         }
 
         internal void Save()
         {
             // A save before loading would write an empty wallet set over the file, so it does
-            // nothing until Load has run.
+            // nothing until Load has read both files.
             if (!_loaded || !_dirty) { return; }
             // The time is set before writing, so a failing disk is retried once per SaveEvery and
             // not on every tick.
