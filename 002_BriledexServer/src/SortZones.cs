@@ -461,7 +461,10 @@ namespace Briledex.Server
 
         private int _revision;
 
-        private static List<SortZone> Load()
+        /// <summary>The file is there and could not be read: Save leaves it alone rather than write this run's zones over it.</summary>
+        private bool _unreadable;
+
+        private List<SortZone> Load()
         {
             try
             {
@@ -473,6 +476,7 @@ namespace Briledex.Server
             }
             catch (Exception e)
             {
+                _unreadable = true;
                 Plugin.Log.LogError("Sorting zones: could not read " + FileName + ": " + e.Message);
                 return new List<SortZone>();
             }
@@ -480,6 +484,7 @@ namespace Briledex.Server
 
         private void Save()
         {
+            if (_unreadable) return;
             StringBuilder sb = new StringBuilder();
             foreach (SortZone zone in _zones) sb.Append(zone.Pack()).Append('\n');
             try
