@@ -90,6 +90,44 @@ namespace Briledex.Tests
             server.WaitFor("Resource rate: the game's own again, the world's key taken off", 5);
         }
 
+        /// <summary>Books the server could not read at its start are read again, or left whole, when an admin then changes them.</summary>
+        [Fact]
+        public void FilesLockedAtTheStartAreNotWrittenOverByTheNextChange()
+        {
+            string dir = Run.Folder();
+            string config = Path.Combine(dir, "BepInEx", "config");
+            var books = new Dictionary<string, string>
+            {
+                ["briledex-currency.txt"] = "# briledex runes 2: id, balance, seconds towards the next, name, seconds played\n" + PlayerId + "\t5\t0\tТест\t0\n",
+                ["briledex-stats.txt"] = "76561198000000003\t200\t-1\t-1\t-1\tДругой\n",
+                ["briledex-zones.txt"] = "0.0,11.0,16.0,0,0.0,База,1,76561198000000001,,0,0,0\n"
+            };
+            var locks = new List<FileStream>();
+            foreach (var book in books)
+            {
+                File.WriteAllText(Path.Combine(config, book.Key), book.Value);
+                locks.Add(new FileStream(Path.Combine(config, book.Key), FileMode.Open, FileAccess.ReadWrite, FileShare.None));
+            }
+            Caller.MakeAdmin(dir, AdminId);
+            using var server = Run.Server(dir);
+            server.WaitFor("Runes: could not read", 10);
+            server.WaitFor("Player stats: could not read", 10);
+            Assert.Contains("Sorting zones: could not read", server.Out);
+            locks.ForEach(l => l.Dispose());
+
+            using var caller = new Caller(server, AdminId, Rpc.GrantAnswer, Rpc.SetStatsAnswer);
+            caller.Send(Rpc.GrantRunes, RuneLedger.PackGrant(PlayerId, 3));
+            caller.Send(Rpc.SetStats, StatSheets.PackSet(PlayerId, new StatSheets.Sheet { Hp = 150 }));
+            caller.Send("Briledex_PutZone", "0.0,40.0,8.0,0,0.0,Склад,0," + AdminId + ",,0,0,0");
+            RuneLedger.UnpackAnswer(caller.Package(Rpc.GrantAnswer), out var grantSays, out _, out _, out _, out int balance);
+            StatSheets.UnpackAnswer(caller.Package(Rpc.SetStatsAnswer), out var setSays, out _, out _, out _, out _);
+            Assert.Equal((RuneLedger.Outcome.Done, 8, StatSheets.Outcome.Done), (grantSays, balance, setSays));
+            server.WaitFor("Sorting zones: «Склад»", 5);
+            Assert.Contains(PlayerId + "\t8\t", File.ReadAllText(Path.Combine(config, "briledex-currency.txt")));
+            Assert.Contains("76561198000000003\t200\t", File.ReadAllText(Path.Combine(config, "briledex-stats.txt")));
+            Assert.Equal(books["briledex-zones.txt"], File.ReadAllText(Path.Combine(config, "briledex-zones.txt")));
+        }
+
         [Fact]
         public void AnAdminsCallsAreDoneAndTheSameCallsFromAnotherAreRefused()
         {
