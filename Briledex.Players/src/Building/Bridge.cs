@@ -58,7 +58,7 @@ namespace Briledex.Players.Building
             public string Problem;
             public string Key;
 
-            // The pieces to build, written out in world coordinates by Express.
+            // The pieces to build, written out by Express in the hand's coordinates, as Builder places them.
             public readonly List<Part> Parts = new List<Part>();
             public List<GameObject> Ghosts = new List<GameObject>();
 
@@ -450,7 +450,7 @@ namespace Briledex.Players.Building
 
                     if (ghost != null)
                     {
-                        // Local to the frame — Express pushes it out to its world parts.
+                        // Local to the frame — Express pushes it out to its parts.
                         ghost.transform.localPosition = new Vector3(piece.Across, piece.Up, piece.Along);
                         ghost.transform.localRotation = Quaternion.Euler(0f, piece.Yaw, 0f);
                     }
@@ -505,7 +505,7 @@ namespace Briledex.Players.Building
             return true;
         }
 
-        /// <summary>The laid pieces out in world coordinates — the piece's frame with its rotation.</summary>
+        /// <summary>The laid pieces out in the hand's coordinates — the piece's frame with its rotation.</summary>
         static void Express(Held held)
         {
             // Re-expressed only when the lane or the frame moved — see ExpressedVersion above.
