@@ -122,8 +122,8 @@ internal sealed class Bill
     internal void Refund(Player player, Receipt receipt, out bool toChests, out bool toFeet)
     {
         var items = Items();
-        // Only reports whether the chests took anything; the items dictionary is not reduced here,
-        // so the drops below cover the whole cost.
+        // PutBack counts what the chests took out of the items, so the drops below cover only
+        // the rest.
         toChests = receipt != null && receipt.PutBack(items, player.GetPlayerID()) > 0;
         toFeet = false;
         // One metre above the player so drops do not spawn in the ground.

@@ -144,9 +144,9 @@ namespace Briledex.Players.Building
                     if (!Groundwork.On) { marks?.Hide(); return; }
                     marks ??= Briledex.Players.Terrain.PadMarks.On(hand.Root);
                     if (marks == null) return;
-                    Groundwork.Pad(parts, hand, out Vector3 at, out float floor, out bool roomless,
-                                   out float bid);
-                    marks.Draw(at, at.y, floor, Briledex.Core.Terrain.Pad.BlendFor(floor), roomless, bid);
+                    Groundwork.Pad(parts, hand, out Vector3 at, out float radius, out bool square,
+                                   out float yaw);
+                    marks.Draw(at, at.y, radius, Briledex.Core.Terrain.Pad.BlendFor(radius), square, yaw);
                 };
             }
 
@@ -690,8 +690,8 @@ namespace Briledex.Players.Building
             // returned, and nothing has been taken yet.
             if (levelled)
             {
-                Groundwork.Pad(parts, held, shape, out Vector3 at, out float ownFloor, out bool roomless, out float bid);
-                if (!Levelling.Level(at, ownFloor, roomless, bid, "выравнивание под «" + label + "»", true, out work)) return false;
+                Groundwork.Pad(parts, held, shape, out Vector3 at, out float radius, out bool square, out float yaw);
+                if (!Levelling.Level(at, radius, square, yaw, "выравнивание под «" + label + "»", true, out work)) return false;
             }
 
             Receipt charged = null;
@@ -876,11 +876,11 @@ namespace Briledex.Players.Building
             {
                 // A cancelled build is taken down again, its resources back
                 // with it.
-                int away = TakeDown(record, out _, out bool takenToChests, out bool takenToFeet);
+                int taken = TakeDown(record, out _, out bool takenToChests, out bool takenToFeet);
                 // The cancelled build is not kept: the one before it becomes the undo target
                 // again.
                 _last = before;
-                Plugin.Log.LogInfo("«" + record.Label + "» stopped and taken down: " + away + " pieces.");
+                Plugin.Log.LogInfo("«" + record.Label + "» stopped and taken down: " + taken + " pieces.");
                 Notice.Say("Постройка остановлена и убрана" + Handed(unbuiltToChests || takenToChests, unbuiltToFeet || takenToFeet) + GroundBack(record));
                 yield break;
             }

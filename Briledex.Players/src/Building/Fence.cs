@@ -335,14 +335,14 @@ namespace Briledex.Players.Building
                 _held.Laid = null;
                 if (Levels)
                 {
-                    float use = RoadLevel.BlendFor(Band);
+                    float blend = RoadLevel.BlendFor(Band);
                     bool whole;
-                    List<TerrainComp> comps = Ground.CompilersAlong(line, Band + use, true, out whole);
+                    List<TerrainComp> comps = Ground.CompilersAlong(line, Band + blend, true, out whole);
                     if (comps != null && comps.Count > 0 && ReadWorld(_held, root, out height))
                     {
                         // The ground is laid before the stakes appear, so they settle on the new
                         // level.
-                        ground(Level(line, comps, root, height, use, out shortOf));
+                        ground(Level(line, comps, root, height, blend, out shortOf));
                         levelled = true;
                         _held.Laid = height;
                     }
@@ -386,17 +386,17 @@ namespace Briledex.Players.Building
                 shortOf = 0;
                 List<Pad.Before> had = new List<Pad.Before>(comps.Count);
                 List<int> found = new List<int>();
-                Heightmap with = null;
+                Heightmap heightmap = null;
                 for (int index = 0; index < comps.Count; index++)
                 {
                     had.Add(new Pad.Before());
                     TerrainComp comp = comps[index];
                     if (comp == null)
                         continue;
-                    Pad.Zone zone = Ground.Heights(comp, out with);
+                    Pad.Zone zone = Ground.Heights(comp, out heightmap);
                     if (zone == null)
                         continue;
-                    Vector3 centre = with.transform.position;
+                    Vector3 centre = heightmap.transform.position;
                     // Half the zone's width in metres. For example, size 65 at scale 1 gives 32.
                     float half = (zone.Size - 1) * 0.5f * zone.Scale;
                     line.SegmentsNear(centre.x - half, centre.z - half, centre.x + half, centre.z + half, Band + blend, found);
@@ -610,7 +610,7 @@ namespace Briledex.Players.Building
             float? floor = future ? level : held.Laid;
 
             float[] plant = new float[ring.PerSide];
-            bool[] part = new bool[ring.PerSide];
+            bool[] stands = new bool[ring.PerSide];
             for (int s = 0; s < ring.Sides; s++)
             {
                 float outX, outZ;
@@ -624,8 +624,8 @@ namespace Briledex.Players.Building
                 {
                     int i = s * ring.PerSide + post;
                     FenceRing.Stake stake = ring.Stakes[i];
-                    part[post] = StakeFooting(held, i, root.x + stake.X, root.z + stake.Z, alongX, alongZ, yaw, level, out plant[post]);
-                    if (part[post])
+                    stands[post] = StakeFooting(held, i, root.x + stake.X, root.z + stake.Z, alongX, alongZ, yaw, level, out plant[post]);
+                    if (stands[post])
                         lowest = Mathf.Min(lowest, plant[post]);
                     else
                         held.Skipped++;
@@ -633,16 +633,16 @@ namespace Briledex.Players.Building
 
                 bool any = lowest < float.MaxValue;
                 // With a walkway or a roof the whole side sits on its lowest stake.
-                bool same = built && any && OffTheLevel(lowest, floor);
+                bool sideOff = built && any && OffTheLevel(lowest, floor);
                 for (int post = 0; post < ring.PerSide; post++)
                 {
                     // Without a walkway or roof each stake keeps its own footing. With them the
                     // side sits flat at its lowest.
                     float carried = built && any ? lowest : plant[post];
-                    bool uneven = part[post] && OffTheLevel(carried, floor);
+                    bool uneven = stands[post] && OffTheLevel(carried, floor);
                     if (uneven)
                         held.Uneven++;
-                    Set(held, s * ring.PerSide + post, !part[post], carried + held.StakeLift - root.y, uneven);
+                    Set(held, s * ring.PerSide + post, !stands[post], carried + held.StakeLift - root.y, uneven);
                 }
                 if (!built)
                     continue;
@@ -667,7 +667,7 @@ namespace Briledex.Players.Building
                         // 0..PerSide-1, and a missing stake under any post leaves the whole side
                         // roofless.
                         int at = Mathf.Clamp(Mathf.FloorToInt((ring.Posts[post] + housed * 0.5f) / ring.Spacing), 0, ring.PerSide - 1);
-                        if (!part[at] || SideBuilt(centreX, centreZ, alongX, alongZ, outX, outZ, yaw,
+                        if (!stands[at] || SideBuilt(centreX, centreZ, alongX, alongZ, outX, outZ, yaw,
                                 ring.Posts[post], Sink, -0.3f, Sink, plankY + 0.5f, plankY + 5.8f))
                             roofed = false;
                     }
@@ -682,30 +682,30 @@ namespace Briledex.Players.Building
                     float across = ring.Panels[post];
                     if (held.Walkway)
                     {
-                        bool ok = any && part[post] && !SideBuilt(centreX, centreZ, alongX, alongZ, outX, outZ, yaw,
+                        bool ok = any && stands[post] && !SideBuilt(centreX, centreZ, alongX, alongZ, outX, outZ, yaw,
                                 across, 0.9f, -1.9f, -0.1f, plankY + 1.4f, plankY + 2.4f)
                                && !NoBuild(centreX, centreZ, alongX, alongZ, outX, outZ, across, -1f, plankY);
                         // The floors index assumes one floor per panel, with Panels as long as
                         // PerSide.
-                        Set(held, held.FloorsAt + s * ring.PerSide + post, !ok, setY + WalkwayRise, same);
+                        Set(held, held.FloorsAt + s * ring.PerSide + post, !ok, setY + WalkwayRise, sideOff);
                     }
                     if (held.Roof)
                     {
-                        bool ok = roofed && part[post] && !SideBuilt(centreX, centreZ, alongX, alongZ, outX, outZ, yaw,
+                        bool ok = roofed && stands[post] && !SideBuilt(centreX, centreZ, alongX, alongZ, outX, outZ, yaw,
                                 across, 0.9f, -1.9f, 1.9f, plankY + 4.2f, plankY + 6.8f)
                                && !NoBuild(centreX, centreZ, alongX, alongZ, outX, outZ, across, 0f, plankY);
                         // Two roof panels per place, the outer one first, matching the order in
                         // PartsOf.
                         int at = held.RoofsAt + (s * ring.PerSide + post) * 2;
-                        Set(held, at, !ok, setY + RoofLowRise, same);
-                        Set(held, at + 1, !ok, setY + RoofHighRise, same);
+                        Set(held, at, !ok, setY + RoofLowRise, sideOff);
+                        Set(held, at + 1, !ok, setY + RoofHighRise, sideOff);
                     }
                 }
                 if (held.Roof)
                     for (int post = 0; post < ring.Posts.Length; post++)
                         for (int rise = 0; rise < PostRises.Length; rise++)
                             Set(held, held.PostsAt + (s * ring.Posts.Length + post) * PostRises.Length + rise,
-                                !roofed, setY + PostRises[rise], same);
+                                !roofed, setY + PostRises[rise], sideOff);
             }
 
             if (!show || held.Ghosts == null)
@@ -800,7 +800,7 @@ namespace Briledex.Players.Building
             // Picks the height that lets the most stakes reach it within 8 m, with the middle's
             // ground passed in for reference. The number of stakes that fall short is not used
             // here; Judge counts them afresh.
-            level = FenceRing.BestLevel(Lows, there, 8f, out stakeShort);
+            level = FenceRing.BestLevel(Lows, there, Pad.MaxShift, out stakeShort);
             held.Middle = there;
             held.Spread = highest - lowest;
             return true;
@@ -828,7 +828,7 @@ namespace Briledex.Players.Building
                     // The game lets the ground move at most 8 m from the world's own height. A
                     // sole over ground at 3 aiming for a level of 14 therefore comes to 11, and
                     // that stake shows as off the level.
-                    float served = Mathf.Clamp(level.Value, world - 8f, world + 8f);
+                    float served = Mathf.Clamp(level.Value, world - Pad.MaxShift, world + Pad.MaxShift);
                     lowest = Mathf.Min(lowest, served);
                     if (StakeFeet[sole] == 0f) centre = served;
                 }
@@ -868,10 +868,10 @@ namespace Briledex.Players.Building
             float bottom, float top)
         {
             float across = (inner + outer) * 0.5f;
-            Vector3 lin = new Vector3(middleX + alongX * at + outX * across,
+            Vector3 centre = new Vector3(middleX + alongX * at + outX * across,
                                       (bottom + top) * 0.5f,
                                       middleZ + alongZ * at + outZ * across);
-            return Physics.CheckBox(lin, new Vector3(halfAlong, (top - bottom) * 0.5f, (outer - inner) * 0.5f),
+            return Physics.CheckBox(centre, new Vector3(halfAlong, (top - bottom) * 0.5f, (outer - inner) * 0.5f),
                 Quaternion.Euler(0f, yaw, 0f), PieceMask, QueryTriggerInteraction.Ignore);
         }
 

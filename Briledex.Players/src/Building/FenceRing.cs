@@ -52,12 +52,12 @@ internal sealed class FenceRing
             return ring;
         }
 
-        const double mostApex = 6.0;
+        const double mostHalfWall = 6.0;
         // Enough walls that each is at most twelve metres long: a wall's half-length is
         // radius·tan(π/sides), so it stays at most six metres once π/sides ≤ atan(6/radius). The
         // small epsilon keeps an exact fit from rounding up to one wall more. With radius 30,
-        // π/atan(0.2) ≈ 15.85, which gives 16 walls.
-        int sides = System.Math.Max(LeastSides, (int)System.Math.Ceiling(System.Math.PI / System.Math.Atan(mostApex / radius) - 1e-6));
+        // π/atan(0.2) ≈ 15.92, which gives 16 walls.
+        int sides = System.Math.Max(LeastSides, (int)System.Math.Ceiling(System.Math.PI / System.Math.Atan(mostHalfWall / radius) - 1e-6));
         double half = System.Math.PI / sides;
 
         // The wall's length is the chord of the polygon with the walls at `radius`. With radius 30

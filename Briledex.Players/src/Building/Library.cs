@@ -174,13 +174,10 @@ internal static class Library
 
         // Holding happens only once the rune refusal check has passed.
         Builder.Hold(parts, name, 0f, 0f, null, true, served ? name : null, null, false, forRunes: forRunes);
-        int pieces = parts.Count;
-        bool runes = forRunes;
-        string share = served ? name : null;
         // For a served build, its server listing's price, or −1 when it isn't listed; local builds
         // always pass −1.
-        int heavy = served ? ServerBuildList.Find(name)?.Price ?? -1 : -1;
-        string price = Builder.HandSays(pieces, runes, share, heavy);
+        int own = served ? ServerBuildList.Find(name)?.Price ?? -1 : -1;
+        string price = Builder.HandSays(parts.Count, forRunes, served ? name : null, own);
         Notice.Say($"«{name}»: {Words.Pieces(parts.Count)}{(price.Length > 0 ? "\n" + price : "")}\nЛКМ — поставить, Esc — отмена, P — закрепить{Builder.HeightSaid()}");
     }
 

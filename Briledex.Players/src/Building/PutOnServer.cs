@@ -136,7 +136,7 @@ internal static class PutOnServer
         }
 
         // Registered once per ZRoutedRpc instance. A new instance registers afresh.
-        rpc.Register<ZPackage>("Briledex_PutBuildAnswer", (System.Action<long, ZPackage>)OnAnswer);
+        rpc.Register<ZPackage>("Briledex_PutBuildAnswer", OnAnswer);
         _listening = rpc;
     }
 
@@ -186,7 +186,7 @@ internal static class PutOnServer
             case ServerBuilds.Result.TooMany:
                 return "Уже 5 твоих построек ждут админа —\nдождись, пока он их посмотрит";
             case ServerBuilds.Result.TooManyPieces:
-                return $"В «{name}» {Words.Pieces(pieces)}, а игрокам\nможно выкладывать до {Words.Pieces(3000)}";
+                return $"В «{name}» {Words.Pieces(pieces)}, а игрокам\nможно выкладывать до {Words.Pieces(ServerBuilds.MaxPlayerPieces)}";
             case ServerBuilds.Result.TooBig:
                 return $"Сервер не принял «{name}»: слишком большая";
             case ServerBuilds.Result.NoPieces:

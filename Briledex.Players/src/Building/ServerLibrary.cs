@@ -126,7 +126,7 @@ namespace Briledex.Players.Building
                 MenuTabs.Refresh();
                 return;
             }
-            var parts = Blueprint.Read(text, out var author, out int skipped);
+            var parts = Blueprint.Read(text, out _, out int skipped);
             if (parts.Count == 0) { Notice.Say("В «" + name + "» нет ни одной детали"); return; }
             // This is checked again because a build may have started while the text was on its
             // way.
@@ -503,14 +503,14 @@ namespace Briledex.Players.Building
 
         internal string Describe()
         {
-            var parts = new Dictionary<string, int>();
+            var amounts = new Dictionary<string, int>();
             foreach (var e in _entries)
             {
-                parts.TryGetValue(e.Item.name, out int n);
-                parts[e.Item.name] = n + e.Amount;
+                amounts.TryGetValue(e.Item.name, out int n);
+                amounts[e.Item.name] = n + e.Amount;
             }
             var list = new List<string>();
-            foreach (var kv in parts) list.Add(kv.Key + " " + kv.Value);
+            foreach (var kv in amounts) list.Add(kv.Key + " " + kv.Value);
             return Chests + " chest(s): " + string.Join(", ", list);
         }
     }
