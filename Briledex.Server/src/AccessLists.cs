@@ -160,16 +160,16 @@ internal sealed class AccessLists
     {
         // Both texts are built before anything is written, so a bad id cannot leave one file new
         // and the other old.
-        string permitted = AccessText.Permitted(answer.permitted, out int allowed, out int keptOut);
-        string admins = AccessText.Admins(answer.admins, out int made, out int keptOut2);
-        bool put, did;
+        string permitted = AccessText.Permitted(answer.permitted, out int allowed, out int permittedSkipped);
+        string admins = AccessText.Admins(answer.admins, out int made, out int adminsSkipped);
+        bool permittedWritten, adminsWritten;
 
         try
         {
             // If the first write succeeds and the second throws, permittedlist.txt is new and
             // adminlist.txt old; the ETag is not kept, so the next fetch writes again.
-            put = Write(PermittedFile, permitted);
-            did = Write(AdminFile, admins);
+            permittedWritten = Write(PermittedFile, permitted);
+            adminsWritten = Write(AdminFile, admins);
         }
         catch (Exception e)
         {
@@ -180,24 +180,24 @@ internal sealed class AccessLists
         Settled();
 
         // Admin ids are counted too, so one bad id present in both arrays counts twice.
-        int kept = keptOut + keptOut2;
-        if (kept > 0)
+        int skipped = permittedSkipped + adminsSkipped;
+        if (skipped > 0)
         {
             Plugin.Log.LogWarning(
-                "Access lists: " + kept + " ids from the site are not SteamID64s and were left out."
+                "Access lists: " + skipped + " ids from the site are not SteamID64s and were left out."
             );
         }
 
         // Nothing changed on disk: no log line, but still true so the ETag is kept.
-        if (!put && !did)
+        if (!permittedWritten && !adminsWritten)
             return true;
 
         Plugin.Log.LogInfo(
             "Access lists: the site lets in "
             + (allowed == 0 ? "nobody" : allowed.ToString())
             + " and makes " + made + " admin" + (made == 1 ? "" : "s")
-            + " — wrote " + (put ? PermittedFile : "")
-            + (put && did ? " and " : "") + (did ? AdminFile : "") + "."
+            + " — wrote " + (permittedWritten ? PermittedFile : "")
+            + (permittedWritten && adminsWritten ? " and " : "") + (adminsWritten ? AdminFile : "") + "."
             + (allowed == 0
                 ? " The server is closed to everyone: a list with no ids would open it."
                 : "")

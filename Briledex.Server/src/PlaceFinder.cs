@@ -73,7 +73,7 @@ namespace Briledex.Server
                     found.Add(new Vector2(placed.m_position.x, placed.m_position.z));
                     // The answer holds at most 4000 places; the log count then reads 4000 even
                     // when more exist.
-                    if (found.Count >= 4000) break;
+                    if (found.Count >= PlaceList.Most) break;
                 }
 
             ZRoutedRpc.instance.InvokeRoutedRPC(peer, "Briledex_Places",

@@ -122,9 +122,9 @@ namespace Briledex.Server
 
             var rows = Ledger(peer);
             // Rows past 500 are only warned about here; how many fit is up to PackLedger.
-            if (rows.Count > 500)
+            if (rows.Count > StatSheets.MostRows)
                 Plugin.Log.LogWarning("Player stats: the list for " + who + " is one package: " +
-                    (rows.Count - 500) + " players did not fit in it.");
+                    (rows.Count - StatSheets.MostRows) + " players did not fit in it.");
 
             ZRoutedRpc.instance.InvokeRoutedRPC(peer, "Briledex_StatsLedger", StatSheets.PackLedger(Outcome.Done, rows));
         }

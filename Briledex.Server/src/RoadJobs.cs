@@ -207,7 +207,7 @@ namespace Briledex.Server
         internal static string Describe()
         {
             return "Long roads: an admin's road past " + Piece + " m is laid here, " + Piece + " m at a time, up to "
-                + 10000 + " m" + (PokeMethod != null ? ", its ground loaded by the server." : "; ZoneSystem.PokeLocalZone is gone, so they are not laid.");
+                + LongRoads.Most + " m" + (PokeMethod != null ? ", its ground loaded by the server." : "; ZoneSystem.PokeLocalZone is gone, so they are not laid.");
         }
 
         /// <summary>Registers the routed calls once per routed-RPC set.</summary>
@@ -343,9 +343,9 @@ namespace Briledex.Server
 
             var length = Flat(order.From, order.To);
             // The length is flat distance between the two ends; y does not count.
-            if (length < 1f || length > 10000f)
+            if (length < 1f || length > LongRoads.Most)
             {
-                Tell(asker, order.Id, News.Failed, "Дорожка " + Metres(length) + " м — сервер кладёт от 1 до " + Metres(10000f) + " м");
+                Tell(asker, order.Id, News.Failed, "Дорожка " + Metres(length) + " м — сервер кладёт от 1 до " + Metres(LongRoads.Most) + " м");
                 return;
             }
 
@@ -501,11 +501,11 @@ namespace Briledex.Server
             }
 
             var taken = 0;
-            foreach (var id2 in record.Torches)
+            foreach (var torch in record.Torches)
             {
-                var zdo = ZDOMan.instance.GetZDO(id2);
+                var zdo = ZDOMan.instance.GetZDO(torch);
                 if (zdo == null) continue;
-                var instance = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(id2) : null;
+                var instance = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(torch) : null;
                 // A loaded object is destroyed through the scene; one that is not loaded is
                 // destroyed as a ZDO only.
                 if (instance != null)
@@ -1445,11 +1445,11 @@ namespace Briledex.Server
                 var at = instance.m_position;
                 // A place counts when the road passes within its radius plus PlaceRoom plus the
                 // road's half width plus 1 m.
-                var gone = radius + PlaceRoom + job.Half + 1f;
-                if (at.x < west - gone || at.x > east + gone || at.z < south - gone || at.z > north + gone) continue;
+                var reach = radius + PlaceRoom + job.Half + 1f;
+                if (at.x < west - reach || at.x > east + reach || at.z < south - reach || at.z > north + reach) continue;
                 // A place holding the road's start or end is left as it is.
                 if (Flat(at, first) <= radius || Flat(at, last) <= radius) continue;
-                if (whole.DistanceTo(at.x, at.z, 0, whole.Count - 1) > gone) continue;
+                if (whole.DistanceTo(at.x, at.z, 0, whole.Count - 1) > reach) continue;
 
                 holds.Add(new RoadBends.Blocker(at.x, at.z, radius + PlaceRoom));
             }
@@ -1571,8 +1571,8 @@ namespace Briledex.Server
         static int Pending(Job job)
         {
             var store = ZDOMan.instance;
-            var archive = ZNetScene.instance;
-            if (store == null || archive == null) return 0;
+            var scene = ZNetScene.instance;
+            if (store == null || scene == null) return 0;
 
             Records.Clear();
             foreach (var zone in job.Zones)
@@ -1589,7 +1589,7 @@ namespace Briledex.Server
                     var prefab = zdo.GetPrefab();
                     // Only objects with a prefab the scene knows count; others would never be
                     // built and would hold the wait a full minute.
-                    if (prefab != 0 && archive.HasPrefab(prefab)) pending++;
+                    if (prefab != 0 && scene.HasPrefab(prefab)) pending++;
                 }
             }
             return pending;

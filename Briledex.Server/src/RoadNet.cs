@@ -346,7 +346,7 @@ namespace Briledex.Server
                 builder.Append(kind == Kind.Forge ? "кузница " :
                         kind == Kind.Boss ? "алтари " :
                         kind == Kind.Spawn ? "спавн " : "камни ")
-                    .Append(least < most ? Metres1(least) + "–" + Metres1(most) + " м" : Metres1(least) + " м");
+                    .Append(least < most ? Metres(least) + "–" + Metres(most) + " м" : Metres(least) + " м");
             }
 
             return builder.ToString();
@@ -439,7 +439,7 @@ namespace Briledex.Server
                 // Every circle laid, by its mark: a road's ends are the circles it joins.
                 var ringOf = new Dictionary<int, RoadJobs.NetPiece>();
                 var metres = 0f;
-                var prose = Time.realtimeSinceStartup;
+                var sliceStart = Time.realtimeSinceStartup;
                 foreach (var building in order)
                 {
                     if (building.Edge >= 0) { roadsAll++; }
@@ -516,14 +516,14 @@ namespace Briledex.Server
                     net.Queue.Add(road);
                     // The plan yields once its slice of time is used, so searching many roads does
                     // not stall the server tick.
-                    if (Time.realtimeSinceStartup - prose > Slice) { yield return null; prose = Time.realtimeSinceStartup; }
+                    if (Time.realtimeSinceStartup - sliceStart > Slice) { yield return null; sliceStart = Time.realtimeSinceStartup; }
                 }
 
                 var roadsAlone = 0;
                 var crossings = 0;
                 var deeper = 0;
-                var underBy = 0f;
-                var overWidest = 0f;
+                var wetMetres = 0f;
+                var mostFill = 0f;
                 foreach (var piece in net.Queue)
                 {
                     if (piece.Circle) { continue; }
@@ -532,8 +532,8 @@ namespace Briledex.Server
                     if (piece.WetMetres <= 0f) { continue; }
 
                     crossings++;
-                    underBy += piece.WetMetres;
-                    overWidest = Mathf.Max(overWidest, piece.MostFill);
+                    wetMetres += piece.WetMetres;
+                    mostFill = Mathf.Max(mostFill, piece.MostFill);
                     if (piece.MostFill > 8f) { deeper++; }
                 }
 
@@ -545,8 +545,8 @@ namespace Briledex.Server
                     " over the cost of the ground, " + straight + " straight, " + climbed +
                     " climbing over), " + (net.Queue.Count - roadsAlone) + " circles, " + warded +
                     " circles under wards left out; " + crossings + " roads over the water for " +
-                    underBy.ToString("0", CultureInfo.InvariantCulture) + " m, fill up to " +
-                    overWidest.ToString("0.0", CultureInfo.InvariantCulture) + " m, " + deeper +
+                    wetMetres.ToString("0", CultureInfo.InvariantCulture) + " m, fill up to " +
+                    mostFill.ToString("0.0", CultureInfo.InvariantCulture) + " m, " + deeper +
                     " deeper than the 8 m; " + overWater +
                     " left out, no way over the land and deep water straight.");
 
@@ -577,11 +577,11 @@ namespace Briledex.Server
                 if (crossings > 0)
                 {
                     report.Append(".\nЧерез воду — дорог ").Append(crossings).Append(" (")
-                        .Append(Num(underBy, "0")).Append(" м): ")
+                        .Append(Num(wetMetres, "0")).Append(" м): ")
                         .Append(ask.Roads.Bridge
                             ? "перекину мостами, где они устоят, а где нет — насыпью на метр над водой, выше всего — "
                             : "подниму их насыпью на метр над водой, выше всего — ")
-                        .Append(Num(overWidest, "0.#")).Append(" м");
+                        .Append(Num(mostFill, "0.#")).Append(" м");
                 }
 
                 if (deeper > 0)
@@ -805,7 +805,7 @@ namespace Briledex.Server
             var start = Key(seedX, seedZ);
             queue.Enqueue(start);
             seen.Add(start);
-            var prose = Time.realtimeSinceStartup;
+            var sliceStart = Time.realtimeSinceStartup;
             // The walk stops at LandCellsMost cells, about 205 km² at 32 m cells. On a larger
             // land, marks past that edge are not counted.
             while (queue.Count > 0 && land.Count < LandCellsMost)
@@ -838,7 +838,7 @@ namespace Briledex.Server
                     }
                 }
 
-                if (Time.realtimeSinceStartup - prose > Slice) { yield return null; prose = Time.realtimeSinceStartup; }
+                if (Time.realtimeSinceStartup - sliceStart > Slice) { yield return null; sliceStart = Time.realtimeSinceStartup; }
             }
         }
 
@@ -1039,7 +1039,7 @@ namespace Briledex.Server
             var why = new byte[field.Cost.Length];
             var height = new float[field.Cost.Length];
             var water = zone.m_waterLevel;
-            var prose = Time.realtimeSinceStartup;
+            var sliceStart = Time.realtimeSinceStartup;
             for (var slice = 0; slice < high; slice++)
             {
                 for (var column = 0; column < wide; column++)
@@ -1048,14 +1048,14 @@ namespace Briledex.Server
                     height[field.At(column, slice)] = world.GetHeight(point.X, point.Z);
                 }
 
-                if (Time.realtimeSinceStartup - prose > Slice)
+                if (Time.realtimeSinceStartup - sliceStart > Slice)
                 {
                     // The cancel is checked only at a yield. Leaving by yield break leaves
                     // priced.Field null, which Lay takes as the signal to stop.
                     if (_cancel) { yield break; }
 
                     yield return null;
-                    prose = Time.realtimeSinceStartup;
+                    sliceStart = Time.realtimeSinceStartup;
                 }
             }
 
@@ -1110,12 +1110,12 @@ namespace Briledex.Server
                         (cut > 0f ? WetCost + WetCostAMetre * cut : 0f);
                 }
 
-                if (Time.realtimeSinceStartup - prose > Slice)
+                if (Time.realtimeSinceStartup - sliceStart > Slice)
                 {
                     if (_cancel) { yield break; }
 
                     yield return null;
-                    prose = Time.realtimeSinceStartup;
+                    sliceStart = Time.realtimeSinceStartup;
                 }
             }
 
@@ -1215,8 +1215,8 @@ namespace Briledex.Server
         private static void Wards(Priced priced, float half)
         {
             var scene = ZNetScene.instance;
-            var zns = ZDOMan.instance;
-            if (scene == null || zns == null) { return; }
+            var zdos = ZDOMan.instance;
+            if (scene == null || zdos == null) { return; }
 
             var near = Keep(half);
             var kinds = 0;
@@ -1231,7 +1231,7 @@ namespace Briledex.Server
                 // A bounded number of passes over the objects.
                 for (var quota = 0; quota < 10000; quota++)
                 {
-                    if (zns.GetAllZDOsWithPrefabIterative(prefab.name, list, ref cursor)) { break; }
+                    if (zdos.GetAllZDOsWithPrefabIterative(prefab.name, list, ref cursor)) { break; }
                 }
 
                 foreach (var zdo in list)
@@ -1435,11 +1435,11 @@ namespace Briledex.Server
             var board = path.Count > 1 ? path[0].To(path[1]) : 0f;
             foreach (var spot in path)
             {
-                var depth = world.GetHeight(spot.X, spot.Z);
-                if (depth >= shore) { continue; }
+                var ground = world.GetHeight(spot.X, spot.Z);
+                if (ground >= shore) { continue; }
 
                 road.WetMetres += board;
-                road.MostFill = Mathf.Max(road.MostFill, shore - depth);
+                road.MostFill = Mathf.Max(road.MostFill, shore - ground);
             }
         }
 
@@ -1453,10 +1453,10 @@ namespace Briledex.Server
             var prior = world.GetHeight(path[0].X, path[0].Z);
             for (var index = 1; index < path.Count; index++)
             {
-                float now = world.GetHeight(path[index].X, path[index].Z), across = path[index].To(path[index - 1]);
-                if (across > 0.01f) { steepest = Mathf.Max(steepest, Mathf.Abs(now - prior) / across); }
+                float height = world.GetHeight(path[index].X, path[index].Z), across = path[index].To(path[index - 1]);
+                if (across > 0.01f) { steepest = Mathf.Max(steepest, Mathf.Abs(height - prior) / across); }
 
-                prior = now;
+                prior = height;
             }
 
             return steepest;
@@ -1473,7 +1473,7 @@ namespace Briledex.Server
         private static string Percent(float grade) =>
             (grade * 100f).ToString("0", CultureInfo.InvariantCulture) + "%";
 
-        private static string Metres1(float metres) => Num(metres, "0.#");
+        private static string Metres(float metres) => Num(metres, "0.#");
 
         private static string Minutes(float since) =>
             Num((Time.realtimeSinceStartup - since) / 60f, "0.#");

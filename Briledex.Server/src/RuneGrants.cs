@@ -23,7 +23,7 @@ namespace Briledex.Server
 
         internal static string Describe()
         {
-            return "Rune grants: an admin sees every wallet and gives or takes up to " + 10000 + " runes a press, never below none.";
+            return "Rune grants: an admin sees every wallet and gives or takes up to " + RuneLedger.MostGrant + " runes a press, never below none.";
         }
 
         internal void Tick()
@@ -55,9 +55,9 @@ namespace Briledex.Server
 
             List<RuneLedger.Row> rows = _runes.Ledger();
             // Past 2000 rows only a warning is logged; the whole list still goes to PackLedger.
-            if (rows.Count > 2000)
+            if (rows.Count > RuneLedger.MostRows)
             {
-                Plugin.Log.LogWarning("Runes: the ledger for " + who + " is one package: " + (rows.Count - 2000) + " wallets did not fit in it.");
+                Plugin.Log.LogWarning("Runes: the ledger for " + who + " is one package: " + (rows.Count - RuneLedger.MostRows) + " wallets did not fit in it.");
             }
             ZRoutedRpc.instance.InvokeRoutedRPC(source, "Briledex_Ledger", RuneLedger.PackLedger(RuneLedger.Outcome.Done, rows));
         }
@@ -79,7 +79,7 @@ namespace Briledex.Server
                 return;
             }
             // Accepted amounts are -10000 to -1 and 1 to 10000; zero is answered as BadAmount too.
-            if (amount == 0 || amount > 10000 || amount < -10000)
+            if (amount == 0 || amount > RuneLedger.MostGrant || amount < -RuneLedger.MostGrant)
             {
                 Answer(source, RuneLedger.Outcome.BadAmount, id, null, 0, 0);
                 return;

@@ -155,12 +155,12 @@ namespace Briledex.Server
                 // Nothing is sent for a wallet whose last acked version is its current one.
                 // SentVersion starts at -1, so every wallet goes out once.
                 if (w.Version == w.SentVersion) { continue; }
-                List<Character> names = new List<Character>(w.Characters.Count);
+                List<Character> characters = new List<Character>(w.Characters.Count);
                 // The character list is copied, so the report does not change when the counting
                 // loop adds to it later.
-                foreach (Character c in w.Characters) { names.Add(c.Copy()); }
+                foreach (Character c in w.Characters) { characters.Add(c.Copy()); }
                 list.Add(new Report { Id = w.Id, Balance = w.Balance, Seconds = Mathf.FloorToInt(w.Seconds),
-                                      Played = (long)Math.Floor(w.Played), Version = w.Version, Characters = names });
+                                      Played = (long)Math.Floor(w.Played), Version = w.Version, Characters = characters });
                 if (list.Count >= most) { break; }
             }
             return list;

@@ -14,7 +14,7 @@ namespace Briledex.Server
     internal sealed class SharedBuilds
     {
         private const string FolderName = "briledex-templates-shared";
-        private const int MaxBytes = 409600;
+        internal const int MaxBytes = 409600;
         private const int MaxPiecesFromPlayer = 3000;
         private const int MaxPendingPerPlayer = 5;
 
@@ -297,18 +297,18 @@ namespace Briledex.Server
                 case ServerBuilds.Edit.Rename:
                     // A null return means there was no build by that name. Otherwise the refusal
                     // tells whether the new name was blank, or taken as a name or as a file.
-                    if (SharedFolder.Rename(Folder, name, value, out var clash, out string named) == null)
+                    if (SharedFolder.Rename(Folder, name, value, out var refusal, out string clash) == null)
                         return ServerBuilds.EditResult.NoSuchBuild;
-                    if (clash == BuildFiles.Refusal.Empty) return ServerBuilds.EditResult.Empty;
-                    if (clash == BuildFiles.Refusal.NameTaken) { detail = named; return ServerBuilds.EditResult.NameTaken; }
-                    if (clash == BuildFiles.Refusal.FileTaken) { detail = named; return ServerBuilds.EditResult.FileTaken; }
+                    if (refusal == BuildFiles.Refusal.Empty) return ServerBuilds.EditResult.Empty;
+                    if (refusal == BuildFiles.Refusal.NameTaken) { detail = clash; return ServerBuilds.EditResult.NameTaken; }
+                    if (refusal == BuildFiles.Refusal.FileTaken) { detail = clash; return ServerBuilds.EditResult.FileTaken; }
                     detail = BuildText.OneLine(value, "");
                     return ServerBuilds.EditResult.Done;
                 case ServerBuilds.Edit.Move:
                     if (BuildText.OneLine(value, "").Length == 0) return ServerBuilds.EditResult.Empty;
-                    var on = SharedFolder.Recategorise(Folder, name, value);
-                    if (on == null) return ServerBuilds.EditResult.NoSuchBuild;
-                    detail = on;
+                    var category = SharedFolder.Recategorise(Folder, name, value);
+                    if (category == null) return ServerBuilds.EditResult.NoSuchBuild;
+                    detail = category;
                     return ServerBuilds.EditResult.Done;
                 case ServerBuilds.Edit.Delete:
                     var moved = SharedFolder.Delete(Folder, name);
@@ -324,8 +324,8 @@ namespace Briledex.Server
                         return ServerBuilds.EditResult.TooBig;
                     // Only the piece count is used here. Replacement text with no pieces is
                     // refused, the same as a new build.
-                    BuildText.Headers(text, out int lines);
-                    if (lines == 0) return ServerBuilds.EditResult.NoPieces;
+                    BuildText.Headers(text, out int pieces);
+                    if (pieces == 0) return ServerBuilds.EditResult.NoPieces;
                     // The file keeps the name, the category, the author and the "from" line it was
                     // filed under.
                     text = BuildText.WithHeader(text, "name", on_disk.Name);
@@ -336,8 +336,8 @@ namespace Briledex.Server
                     // Store moves the current file into deleted/ and keeps its players, allow and
                     // price headers unless the new text sets them.
                     SharedFolder.Store(Folder, on_disk.Name, text, out string where, out string old);
-                    detail = lines.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                    Plugin.Log.LogInfo("«" + on_disk.Name + "» replaced with " + lines + " pieces; " +
+                    detail = pieces.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    Plugin.Log.LogInfo("«" + on_disk.Name + "» replaced with " + pieces + " pieces; " +
                                        "the old file is in deleted/" + System.IO.Path.GetFileName(old) + ".");
                     return ServerBuilds.EditResult.Done;
                 default:

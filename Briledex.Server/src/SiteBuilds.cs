@@ -231,7 +231,7 @@ namespace Briledex.Server
             // the limit counts the stored text.
             text = BuildText.WithHeader(text, "name", name);
             // The limit is 409600 UTF-8 bytes, i.e. 400 KiB.
-            if (Encoding.UTF8.GetByteCount(text) > 409600) return "too_big";
+            if (Encoding.UTF8.GetByteCount(text) > SharedBuilds.MaxBytes) return "too_big";
             int pieces;
             BuildText.Headers(text, out pieces);
             if (pieces == 0) return "no_pieces";

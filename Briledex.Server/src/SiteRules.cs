@@ -261,7 +261,7 @@ internal sealed class SiteRules
             Rev = WholeOf(body, "rev"),
             Seeded = seededIn
         };
-        if (body.TryGetValue("values", out var votes) && votes is List<object> list)
+        if (body.TryGetValue("values", out var values) && values is List<object> list)
         {
             foreach (var each in list)
             {

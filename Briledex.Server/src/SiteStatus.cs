@@ -187,7 +187,7 @@ namespace Briledex.Server
                 var body = Json.Read(request.downloadHandler.text) as Dictionary<string, object>;
                 object answered;
                 if (body != null && body.TryGetValue("format", out answered)
-                    && answered is long form && form == 1L) return true;
+                    && answered is long form && form == Format) return true;
             }
             catch (FormatException) { }
 

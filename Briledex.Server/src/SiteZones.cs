@@ -110,8 +110,8 @@ namespace Briledex.Server
             // Even with nothing changed the list goes once AllAgainEvery has passed; with _sentAt
             // at zero this falls due an hour after startup, but the -1 marks already send the
             // first list.
-            var aLittle = Time.realtimeSinceStartup - _sentAt >= AllAgainEvery;
-            if (revision == _sentRevision && names == _sentNames && !aLittle) yield break;
+            var allAgainDue = Time.realtimeSinceStartup - _sentAt >= AllAgainEvery;
+            if (revision == _sentRevision && names == _sentNames && !allAgainDue) yield break;
 
             // The list is read once and measured once: the count that says the
             // site kept what was sent is the count that was sent.

@@ -117,7 +117,7 @@ namespace Briledex.Server
                 foreach (ZNetPeer peer in peers)
                 {
                     string id = IdOf(peer);
-                    if (id == null || !zone.Sees(id) || !zone.Near(peer.m_refPos.x, peer.m_refPos.z, 96f))
+                    if (id == null || !zone.Sees(id) || !zone.Near(peer.m_refPos.x, peer.m_refPos.z, SortZone.NearReach))
                         continue;
                     if (best == null || string.CompareOrdinal(id, best) < 0) best = id;
                 }
@@ -216,8 +216,8 @@ namespace Briledex.Server
             string owner = SortZone.CleanId(Senders.SenderHost());
             if (peer == 0L || owner.Length == 0) return;
             bool admin;
-            string adminName;
-            admin = Senders.FromAdmin(out adminName);
+            string who;
+            admin = Senders.FromAdmin(out who);
 
             SortZone zone = Find(zoneId);
             if (zone == null)
@@ -262,7 +262,7 @@ namespace Briledex.Server
             }
             zone.Members.Add(writtenInId);
             Changed("«" + writtenInName + "» (" + writtenInId + ") written into «" + Title(zone)
-                + "» (" + zone.Id + ") by " + adminName);
+                + "» (" + zone.Id + ") by " + who);
             Answer(peer, ZoneWire.Outcome.Invited, zoneId, writtenInName);
         }
 
@@ -272,8 +272,8 @@ namespace Briledex.Server
             string owner = SortZone.CleanId(Senders.SenderHost());
             if (peer == 0L || owner.Length == 0) return;
             bool admin;
-            string adminName;
-            admin = Senders.FromAdmin(out adminName);
+            string who;
+            admin = Senders.FromAdmin(out who);
 
             SortZone zone = Find(zoneId);
             if (zone == null)
@@ -290,7 +290,7 @@ namespace Briledex.Server
             }
             if (zone.Members.Remove(member))
                 Changed("«" + NameOf(member) + "» (" + member + ") struck out of «" + Title(zone)
-                    + "» (" + zone.Id + ") by " + adminName);
+                    + "» (" + zone.Id + ") by " + who);
             Answer(peer, ZoneWire.Outcome.Struck, zoneId, NameOf(member));
         }
 
@@ -305,8 +305,8 @@ namespace Briledex.Server
             string owner = SortZone.CleanId(Senders.SenderHost());
             if (peer == 0L || owner.Length == 0) return;
             bool admin;
-            string adminName;
-            admin = Senders.FromAdmin(out adminName);
+            string who;
+            admin = Senders.FromAdmin(out who);
 
             List<SortZone> parsed = SortZone.Parse(record, 1);
             if (parsed.Count != 1)
@@ -364,14 +364,14 @@ namespace Briledex.Server
                 // A new zone starts with nobody written in.
                 wanted.Members.Clear();
                 wanted.Drive = false;
-                wanted.Fill &= 511;
-                wanted.Garden &= 15;
+                wanted.Fill &= FillKinds.All;
+                wanted.Garden &= GardenKinds.All;
                 wanted.CropKeep = GardenKinds.Clamp(wanted.CropKeep);
                 wanted.BedCap = GardenKinds.Clamp(wanted.BedCap);
                 wanted.SeedKeep = GardenKinds.Clamp(wanted.SeedKeep);
                 wanted.CoalKeep = FillKinds.ClampCoal(wanted.CoalKeep);
                 _zones.Add(wanted);
-                Changed("«" + Title(wanted) + "» (" + wanted.Id + ") put down by " + adminName
+                Changed("«" + Title(wanted) + "» (" + wanted.Id + ") put down by " + who
                     + ": " + Shape(wanted));
                 Answer(peer, ZoneWire.Outcome.Stored, wanted.Id, Title(wanted));
             }
@@ -383,15 +383,15 @@ namespace Briledex.Server
                 existing.Square = wanted.Square;
                 existing.Angle = wanted.Angle;
                 existing.Name = wanted.Name;
-                existing.Fill = wanted.Fill & 511;
-                existing.Garden = wanted.Garden & 15;
+                existing.Fill = wanted.Fill & FillKinds.All;
+                existing.Garden = wanted.Garden & GardenKinds.All;
                 existing.CropKeep = GardenKinds.Clamp(wanted.CropKeep);
                 existing.BedCap = GardenKinds.Clamp(wanted.BedCap);
                 existing.SeedKeep = GardenKinds.Clamp(wanted.SeedKeep);
                 existing.CoalKeep = FillKinds.ClampCoal(wanted.CoalKeep);
                 existing.Meads.Clear();
                 foreach (KeyValuePair<string, int> order in wanted.Meads) existing.Meads[order.Key] = order.Value;
-                Changed("«" + Title(existing) + "» (" + existing.Id + ") changed by " + adminName
+                Changed("«" + Title(existing) + "» (" + existing.Id + ") changed by " + who
                     + ": " + Shape(existing));
                 Answer(peer, ZoneWire.Outcome.Changed, existing.Id, Title(existing));
             }
@@ -403,8 +403,8 @@ namespace Briledex.Server
             string owner = SortZone.CleanId(Senders.SenderHost());
             if (peer == 0L || owner.Length == 0) return;
             bool admin;
-            string adminName;
-            admin = Senders.FromAdmin(out adminName);
+            string who;
+            admin = Senders.FromAdmin(out who);
 
             SortZone zone = Find(zoneId);
             if (zone == null)
@@ -418,7 +418,7 @@ namespace Briledex.Server
                 return;
             }
             _zones.Remove(zone);
-            Changed("«" + Title(zone) + "» (" + zone.Id + ") taken away by " + adminName);
+            Changed("«" + Title(zone) + "» (" + zone.Id + ") taken away by " + who);
             Answer(peer, ZoneWire.Outcome.Removed, zoneId, Title(zone));
         }
 
@@ -446,8 +446,8 @@ namespace Briledex.Server
         {
             return (zone.Square ? "a square of " : "a circle of ") + zone.Radius.ToString("F0")
                 + " m at " + zone.X.ToString("F0") + ", " + zone.Z.ToString("F0")
-                + ((zone.Fill & 511) != 0 ? ", filling " + FillKinds.Say(zone.Fill, zone.CoalKeep) : "")
-                + ((zone.Garden & 15) != 0
+                + ((zone.Fill & FillKinds.All) != 0 ? ", filling " + FillKinds.Say(zone.Fill, zone.CoalKeep) : "")
+                + ((zone.Garden & GardenKinds.All) != 0
                     ? ", " + GardenKinds.Say(zone.Garden, zone.CropKeep, zone.SeedKeep, zone.BedCap) : "")
                 + (zone.Meads.Count > 0 ? ", meads kept: " + MeadOrders.Say(zone.Meads) : "");
         }
