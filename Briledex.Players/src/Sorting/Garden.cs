@@ -129,7 +129,7 @@ namespace Briledex.Players.Sorting
             }
 
             // Only the low four bits are garden switches; a zero means every task is off.
-            if ((_garden & 15) == 0)
+            if ((_garden & GardenKinds.All) == 0)
             {
                 return "Огород выключен: включи, что делать";
             }
@@ -201,7 +201,7 @@ namespace Briledex.Players.Sorting
 
         internal static void Pass(SortZone zone, List<Piece> pieces, List<Container> bins, List<Container> busy)
         {
-            if ((zone.Garden & 15) == 0)
+            if ((zone.Garden & GardenKinds.All) == 0)
             {
                 if (_zoneId == zone.Id)
                 {
@@ -264,7 +264,7 @@ namespace Briledex.Players.Sorting
             }
 
             _zoneId = zone.Id;
-            _garden = zone.Garden & 15;
+            _garden = zone.Garden & GardenKinds.All;
             _cap = Briledex.Core.Sorting.GardenKinds.Clamp(zone.BedCap);
             _cropKeep = Briledex.Core.Sorting.GardenKinds.Clamp(zone.CropKeep);
             _seedKeep = Briledex.Core.Sorting.GardenKinds.Clamp(zone.SeedKeep);

@@ -807,7 +807,7 @@ namespace Briledex.Players.Sorting
             {
                 // Only zones that are sorting; the first within 96 m of the point wins, in list
                 // order.
-                if (given.Drive && given.Near(at.x, at.z, 96f))
+                if (given.Drive && given.Near(at.x, at.z, SortZone.NearReach))
                 {
                     return given;
                 }
@@ -821,7 +821,7 @@ namespace Briledex.Players.Sorting
             foreach (SortZone given in All)
             {
                 // The first zone within 96 m wins, whoever owns it.
-                if (given.Near(at.x, at.z, 96f))
+                if (given.Near(at.x, at.z, SortZone.NearReach))
                 {
                     return given;
                 }

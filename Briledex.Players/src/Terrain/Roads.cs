@@ -350,7 +350,7 @@ namespace Briledex.Players.Terrain
         /// never above 1 km.
         /// </summary>
         private static float MostLength => Access.IsAdmin
-            ? (LongRoads.Taker == null ? AdminLength : 10000f)
+            ? (LongRoads.Taker == null ? AdminLength : LongRoads.Most)
             : Mathf.Min(AdminLength, Limits.RoadLength.Value);
 
         private static float MostPaving => Access.IsAdmin ? MaxPaving : Mathf.Min(MaxPaving, Limits.PavingRadius.Value);
