@@ -1,276 +1,396 @@
-using System;
-using BepInEx.Configuration;
+using System.Collections.Generic;
+using System.Globalization;
+using UnityEngine;
 
 namespace Briledex.Core.Net
 {
-// What must be true before a setting applies — a key and the values it may
-// have.
-internal sealed class Condition
-{
-	internal readonly string Key;
-	internal readonly string[] Values;
+    /// <summary>
+    /// What the server says about how this one plays.
+    /// </summary>
+    internal static class Rules
+    {
+        internal const string PlayersPayKey = "players_pay";
+        internal const string PlayersShareKey = "players_share";
+        internal const string PlayersRepairPayKey = "players_repair_pay";
+        internal const string PlayersChestsKey = "players_chests";
+        internal const string PlayersLevelKey = "players_level";
+        internal const string PlayersRoadKey = "players_road";
+        internal const string PlayersClearKey = "players_clear";
+        internal const string ServerBuildKey = "server_build";
 
-	internal Condition(string key, params string[] values)
-	{
-		Key = key;
-		Values = values;
-	}
-}
+        /// <summary>
+        /// The shape of the packet, for the day it has to change and check what it reads.
+        /// </summary>
+        private const int Format = 1;
 
-// A number the server sets for players or prices, with its range, wording
-// and default.
-internal sealed class Limit
-{
-	internal readonly string Key;
-	internal readonly string Group;
-	internal readonly string Section;
-	internal readonly string ConfigKey;
-	internal readonly string Name;
-	internal readonly string Title;
-	internal readonly string About;
-	internal readonly string Unit;
-	internal readonly int Min;
-	internal readonly int Max;
-	internal readonly int Default;
-	// What 0 means, when 0 means something that is not "none".
-	internal readonly string Zero;
-	// The three forms a counted noun takes, for 1, for 2–4 and for 5–20.
-	internal readonly string[] Forms;
-	// The setting that must hold for this one to apply.
-	internal readonly Condition When;
-	// What the runes are paid for, when the value is a price.
-	internal readonly string Per;
+        /// <summary>
+        /// How often a player with no rules asks again.
+        /// </summary>
+        private const float AskEvery = 10f;
 
-	internal Limit(string group, string section, string key, string configKey, string name,
-		string title, string about, string unit, int min, int max, int value, string zero = null,
-		Condition when = null, string per = null, string[] forms = null)
-	{
-		Forms = forms;
-		Group = group;
-		Section = section;
-		Key = key;
-		ConfigKey = configKey;
-		Name = name;
-		Title = title;
-		About = about;
-		Unit = unit;
-		Min = min;
-		Max = max;
-		Default = value;
-		Zero = zero;
-		When = when;
-		Per = per;
-	}
+        /// <summary>
+        /// The session the rules came from; comparing it with ZNet.instance keeps a past world's
+        /// rules from applying in a new one.
+        /// </summary>
+        private static ZNet _heardOn;
 
-	/// <summary>
-	/// Read through Rules on each access, never cached here.
-	/// </summary>
-	internal int Value { get { return Rules.LimitOf(this); } }
+        private static bool _playersPay = true;
 
-	// How the value reads in a sentence, so "до 64 м" reads as metres.
-	internal string Say(int value)
-	{
-		// Zero wording applies to negatives too, so a value below 0 never prints as a number.
-		if (value <= 0 && Zero != null) return Zero;
-		// A price reads as runes, and Per takes precedence over Forms and Unit.
-		if (Per != null) return Ui.Words.Runes(value) + " " + Per;
-		// Forms[0] for 1, Forms[1] for 2–4, Forms[2] for 5–20, so 3 reads "3 зоны".
-		if (Forms != null) return value + " " + Ui.Words.Plural(value, Forms[0], Forms[1], Forms[2]);
-		// Percent sticks to the number ("100%"), minutes read plain ("20 мин"), and everything
-		// else reads as an upper bound ("до 64 м").
-		return Unit == "%" ? value + Unit : Unit == "мин" ? value + " " + Unit : "до " + value + " " + Unit;
-	}
-}
+        private static bool _playersShare;
 
-// Every player limit and price the server sets, in the groups they are
-// shown under.
-internal static class Limits
-{
-	// What the units after a number are spelled as everywhere below.
-	internal const string Metres = "м";
-	internal const string Minutes = "мин";
+        private static bool _playersRepairPay = true;
 
-	// The groups the limits are shown under.
-	internal const string PlayersGroup = "Пределы игроков";
-	internal const string RunesGroup = "Руны";
-	internal const string PricesGroup = "Цены";
-	internal const string WorldGroup = "Мир";
+        private static bool _playersChests;
 
-	internal const string Percent = "%";
-	internal const string RunesUnit = "рун";
+        private static bool _playersLevel = true;
 
-	internal const int MaxPrice = 100000;
-	private const string Free = "без рун";
+        private static bool _playersRoad = true;
 
-	// The world's own resource rate from its modifiers, or the default when
-	// it has none.
-	internal static int WorldResourceRate()
-	{
-		var zones = ZoneSystem.instance;
-		// The !(rate > 0) check also rejects NaN, so only a positive rate is used.
-		if (zones == null || !zones.GetGlobalKey(GlobalKeys.ResourceRate, out float rate) || !(rate > 0F))
-			return ResourceRate.Default;
-		// A world rate of 250.4 becomes 250.
-		return (int)Math.Round(rate);
-	}
+        private static bool _playersClear;
 
-	/// <summary>
-	/// Returns null for a key that is not a price.
-	/// </summary>
-	internal static Limit PriceOf(string key)
-	{
-		foreach (var price in Prices)
-			if (price.Key == key) return price;
-		return null;
-	}
+        private static string _serverBuild;
 
-	internal static readonly Limit Copy = new Limit(
-		PlayersGroup, "Постройки", "players_copy_radius", "Копирование",
-		"Копирование игрокам", "Копирование",
-		"Столько охватывают «Копировать» и «Скопировать» у игрока, и берут они только его детали.",
-		"м", 1, 64, 20);
+        /// <summary>
+        /// What the server sets the limits to, by the key each is stored under.
+        /// </summary>
+        private static readonly Dictionary<string, int> LimitValues = new Dictionary<string, int>();
 
-	internal static readonly Limit Level = new Limit(
-		PlayersGroup, "Рельеф", "players_level_radius", "Выравнивание",
-		"Выравнивание игрокам", "Выравнивание",
-		"Самая большая площадка «Рельефа» у игрока, и под его постройкой тоже.",
-		"м", 1, 64, 64, null, new Condition("players_level", "1"));
+        private static ZRoutedRpc _listening;
 
-	internal static readonly Limit RoadLength = new Limit(
-		PlayersGroup, "Рельеф", "players_road_length", "Дорожка",
-		"Дорожка игрокам", "Дорожка",
-		"Самая длинная дорожка у игрока за раз. Длиннее — кусками: " +
-		"Shift+ЛКМ кладёт и ведёт дальше от конца, и «Продолжить от конца».",
-		Metres, 10, 500, 200, null, new Condition("players_road", "1"));
+        /// <summary>
+        /// MinValue makes the first check pass at once, so the first ask goes out as soon as a
+        /// player is in.
+        /// </summary>
+        private static float _askedAt = float.MinValue;
 
-	internal static readonly Limit PavingRadius = new Limit(
-		PlayersGroup, "Рельеф", "players_paving_radius", "Мощение",
-		"Мощение игрокам", "Мощение",
-		"Самый большой круг «Замостить круг» у игрока.", Metres, 2, 32, 32, null,
-		new Condition("players_road", "1"));
+        /// <summary>
+        /// Keeps the warning to once, however many bad packets arrive.
+        /// </summary>
+        private static bool _toldBadPacket;
 
-	internal static readonly Limit Repair = new Limit(
-		PlayersGroup, "Функции", "players_repair_radius", "Починка",
-		"Починка игрокам", "Починка",
-		"Так далеко чинит и заправляет «Починить» у игрока.", Metres, 1, 200, 32);
+        /// <summary>
+        /// That the word actually reached us. Until it does we carry on as though the server never speaks.
+        /// </summary>
+        internal static bool Heard
+        {
+            get { return _heardOn != null && _heardOn == ZNet.instance; }
+        }
 
-	internal static readonly Limit MarksRadius = new Limit(
-		PlayersGroup, "Функции", "players_marks_radius", "Отметки на карте",
-		"Отметки на карте", "Отметки на карте",
-		"Так далеко вокруг себя «Отмечать» в «Функциях» ищет жилы, спавнеры, пещеры и склепы, чтобы поставить метку на карте. Держит всех, и админа тоже.", Metres, 1, 100, 15);
+        /// <summary>
+        /// Whether players pay for what they build.
+        /// </summary>
+        internal static bool PlayersPay
+        {
+            // Before the server speaks, rules of this kind default to allowing or paying, and the
+            // Heard-and rules below to off.
+            get { return !Heard || _playersPay; }
+        }
 
-	internal static readonly Limit Chests = new Limit(
-		PlayersGroup, "Постройки", "players_chest_radius", "Сундуки рядом",
-		"Сундуки для построек игроков", "Сундуки рядом",
-		"Так далеко от игрока платная постройка добирает ресурсы из сундуков, пока это разрешено в «Настройках».", Metres, 1, 64, 20,
-		null, new Condition("players_chests", "1"));
+        internal static bool PaysForBuilds
+        {
+            // An admin follows the admin setting, not the players' rule.
+            get { return Access.IsAdmin ? Access.AdminPays : PlayersPay; }
+        }
 
-	internal static readonly Limit BuildPause = new Limit(
-		PlayersGroup, "Постройки", "players_build_pause", "Пауза построек",
-		"Пауза между постройками игроков", "Пауза между постройками",
-		"Бесплатную постройку игрок ставит не чаще; 0 — без паузы. Платные паузы не ждут: за них платит сумка.", Minutes, 0, 1440, 0,
-		"без паузы", new Condition("players_pay", "0"));
+        /// <summary>
+        /// Whether a player may put a build up on the server and share it with the rest.
+        /// </summary>
+        internal static bool PlayersShare
+        {
+            get { return Heard && _playersShare; }
+        }
 
-	internal static readonly Limit BridgeLength = new Limit(
-		PlayersGroup, "Постройки", "players_bridge_length", "Мост",
-		"Мост игрокам", "Мост",
-		"Самый длинный мост у игрока; 0 — игрокам нельзя. Ресурсы, руны и пауза — как у любой постройки.", Metres, 0, 120, 120,
-		"нельзя");
+        internal static bool PlayersRepairPay
+        {
+            get { return !Heard || _playersRepairPay; }
+        }
 
-	internal static readonly Limit SortZones = new Limit(
-		PlayersGroup, "Зоны сортировки", "players_sort_zones", "Зоны сортировки",
-		"Зоны сортировки игрокам", "Зоны сортировки",
-		"Столько зон сортировки может поставить игрок; 0 — игрокам нельзя. Вписанного в чужую зону это не касается, админа тоже.", "зон", 0, 32, 4, "нельзя",
-		null, null, new[] { "зона", "зоны", "зон" });
+        internal static bool PlayersChests
+        {
+            get { return Heard && _playersChests; }
+        }
 
-	internal static readonly Limit SortRadius = new Limit(
-		PlayersGroup, "Зоны сортировки", "players_sort_radius", "Размер зоны сортировки",
-		"Размер зоны сортировки игрокам", "Размер зоны сортировки",
-		"Самая большая зона сортировки у игрока: радиус круга или половина стороны квадрата. Сундуки внутри разбираются раз в секунду.", Metres, 4, 64, 32);
+        internal static bool PlayersLevel
+        {
+            get { return !Heard || _playersLevel; }
+        }
 
-	internal static readonly Limit RuneMinutes = new Limit(
-		RunesGroup, "Руны", "runes_minutes", "Минут на руну",
-		"Руна за игру", "Руна за игру",
-		"Столько минут в мире приносят игроку одну руну. Остаток переносится: полчаса сегодня и полчаса завтра — тоже руна.", Minutes, 1, 1440, 60);
+        internal static bool PlayersRoad
+        {
+            get { return !Heard || _playersRoad; }
+        }
 
-	internal static readonly Limit RuneIdle = new Limit(
-		RunesGroup, "Руны", "runes_idle_minutes", "Минут без дела",
-		"Простой без рун", "Простой без рун",
-		"Кто столько минут ничего не делает — не ходит, не строит, не ест, не дерётся, — рун не получает, пока не займётся делом. Баланс и начатая руна остаются, никого не выгоняет. 0 — простой не считается.",
-		Minutes, 0, 1440, 20, "не считается");
+        internal static bool PlayersClear
+        {
+            get { return Heard && _playersClear; }
+        }
 
-	internal static readonly Limit PriceBuild = new Limit(
-		PricesGroup, "Постройки", "price_build", "Постройка",
-		"Цена постройки за руны", "Постройка за руны",
-		"Столько рун стоит постройка, поставленная панелью за руны, — из «Моих построек», из «Построек сервера», копией, забором и мостом: игрок нажал «За руны», и постройка встаёт сразу, без ресурсов. За ресурсы своих рун постройка не стоит. Вместе с ценой за размер; обе 0 — за руны не поставить.", "рун", 0, MaxPrice, 0,
-		"только за размер", new Condition("players_pay", "1"), "за постройку");
+        internal static string ServerBuild
+        {
+            get { return Heard ? _serverBuild : null; }
+        }
 
-	internal static readonly Limit PriceBuild100 = new Limit(
-		PricesGroup, "Постройки", "price_build_100", "Постройка за сотню деталей",
-		"Цена постройки за руны, за размер", "Постройка за руны, за размер",
-		"Добавка к цене постройки за руны за каждые начатые 100 деталей: 1–100 деталей — одна сотня, 101–200 — две. Большая постройка стоит дороже малой.", "рун", 0, MaxPrice, 0,
-		"без надбавки за размер", new Condition("players_pay", "1"), "за каждые начатые 100 деталей");
+        /// <summary>
+        /// What a limit is now set to: the server's word, or the default until it speaks.
+        /// </summary>
+        internal static int LimitOf(Limit limit)
+        {
+            // A key the server sent no value for, or one before it speaks, falls back to the
+            // limit's default.
+            return Heard && LimitValues.TryGetValue(limit.Key, out int value) ? value : limit.Default;
+        }
 
-	internal static readonly Limit PriceSave = new Limit(
-		PricesGroup, "Постройки", "price_save", "Скопировать",
-		"Цена сохранения постройки", "Скопировать",
-		"Столько рун стоит «Скопировать»: постройка ложится в «Мои постройки» игрока.", "рун", 0, MaxPrice, 0, Free, null, "за сохранённую постройку");
-	internal static readonly Limit PriceShare = new Limit(
-		PricesGroup, "Постройки", "price_share", "Выложить на сервер",
-		"Цена выкладки на сервер", "Выложить на сервер",
-		"Столько рун игрок платит, выкладывая свою постройку на сервер, пока это разрешено в «Настройках». Не принял сервер — руны вернутся.", "рун", 0, MaxPrice, 0,
-		Free, new Condition("players_share", "1"), "за выложенную постройку");
+        /// <summary>
+        /// Every limit as it now stands, by key.
+        /// </summary>
+        internal static string DescribeLimits()
+        {
+            List<string> parts = new List<string>();
+            foreach (Limit limit in Limits.All)
+            {
+                parts.Add(limit.Key + " " + LimitOf(limit));
+            }
 
-	internal static readonly Limit PriceChest = new Limit(
-		PricesGroup, "Сундуки", "price_chest", "Сундук",
-		"Цена сундука за руны", "Сундук за руны",
-		"Столько рун стоит сундук из «Сундуков», поставленный за руны; пара — два. 0 — за руны не поставить; за ресурсы своих рун сундук не стоит.", "рун", 0, MaxPrice, 0, "за руны не поставить", new Condition("players_pay", "1"), "за сундук");
-	internal static readonly Limit PriceLevel = new Limit(
-		PricesGroup, "Рельеф", "price_level", "Выравнивание",
-		"Цена выравнивания", "Выравнивание",
-		"Столько рун стоит площадка «Рельефа», и выравнивание под постройкой тоже — и за ресурсы, и сверх цены постройки за руны.", "рун", 0, MaxPrice, 0, Free, new Condition("players_level", "1"), "за площадку");
-	internal static readonly Limit PriceRoad = new Limit(
-		PricesGroup, "Рельеф", "price_road", "Дорожка",
-		"Цена дорожки", "Дорожка",
-		"Столько рун стоит дорожка за каждые начатые 10 м: до 10 м — одна десятка, 11–20 м — две. Факелы вдоль неё — ресурсами, по правилу «Оплата построек».", "рун", 0, MaxPrice, 0, Free, new Condition("players_road", "1"), "за каждые начатые 10 м дорожки");
+            return string.Join(", ", parts);
+        }
 
-	internal static readonly Limit PricePaving = new Limit(
-		PricesGroup, "Рельеф", "price_paving", "Мощение",
-		"Цена мощения", "Мощение",
-		"Столько рун стоит «Замостить круг».", "рун", 0, MaxPrice, 0, Free, new Condition("players_road", "1"), "за мощение");
-	internal static readonly Limit PriceRepair = new Limit(
-		PricesGroup, "Функции", "price_repair", "Починить",
-		"Цена починки", "Починить",
-		"Столько рун стоит нажатие «Починить», если есть что чинить или заправлять. Топливо — отдельно, по правилу «Починка и заправка».", "рун", 0, MaxPrice, 0, Free, null, "за нажатие");
+        /// <summary>
+        /// A limit as text, read against that limit's bounds, or null if it is not one.
+        /// </summary>
+        internal static int? ReadLimit(Limit limit, string text)
+        {
+            // Invariant culture so the same text parses alike on every machine; out of range
+            // counts as unreadable.
+            if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value)
+                || value < limit.Min
+                || value > limit.Max)
+            {
+                return null;
+            }
 
-	internal static readonly Limit ResourceRate = new Limit(
-		WorldGroup, "Мир", "world_resource_rate", "Ставка ресурсов",
-		"Ставка ресурсов мира", "Ставка ресурсов",
-		"Сколько даёт мир, в процентах от обычного: 100 — как в игре, 500 — впятеро. Дерево, камень, руда, собранное, мёд и добыча с тварей — до полной стопки за раз; плавильни и бочки быстрее не становятся. Число не из меню мира игра считает читом для достижений.", Percent, 25, 1000, 100);
+            return value;
+        }
 
-	/// <summary>
-	/// Each entry here must also be listed in All.
-	/// </summary>
-	internal static readonly Limit[] Prices = {
-		PriceBuild,
-		PriceBuild100,
-		PriceSave,
-		PriceShare,
-		PriceChest,
-		PriceLevel,
-		PriceRoad,
-		PricePaving,
-		PriceRepair,
-	};
+        /// <summary>
+        /// Sends one setting to the server to keep, for it to judge and put back out to everyone.
+        /// </summary>
+        internal static void Set(string key, string value)
+        {
+            // Does nothing when there is no routed RPC, as before joining.
+            ZRoutedRpc.instance?.InvokeRoutedRPC("Briledex_SetRule", key, value);
+        }
 
-	/// <summary>
-	/// Every limit the server sets; this order is the order they are listed in.
-	/// </summary>
-	internal static readonly Limit[] All =
-	{
-		Copy, Level, RoadLength, PavingRadius, Repair, MarksRadius, Chests, BuildPause,
-		BridgeLength, SortZones, SortRadius, RuneMinutes, RuneIdle,
-		PriceBuild, PriceBuild100, PriceSave, PriceShare, PriceChest, PriceLevel, PriceRoad, PricePaving, PriceRepair, ResourceRate,
-	};
-}
+        /// <summary>
+        /// The settings as the packet carries them, in the order they were handed over.
+        /// </summary>
+        internal static ZPackage Pack(IDictionary<string, string> values)
+        {
+            ZPackage package = new ZPackage();
+            package.Write(Format);
+            package.Write(values.Count);
+            foreach (KeyValuePair<string, string> entry in values)
+            {
+                package.Write(entry.Key);
+                package.Write(entry.Value);
+            }
+
+            return package;
+        }
+
+        /// <summary>
+        /// The settings the packet carries, or null if it is one this mod does not know.
+        /// </summary>
+        internal static Dictionary<string, string> Unpack(ZPackage pkg)
+        {
+            try
+            {
+                if (pkg.ReadInt() != Format)
+                {
+                    return null;
+                }
+
+                int count = pkg.ReadInt();
+                // More than 256 pairs is taken as a bad packet, so a huge count cannot allocate a
+                // huge table.
+                if (count < 0 || count > 256)
+                {
+                    return null;
+                }
+
+                Dictionary<string, string> values = new Dictionary<string, string>(count);
+                for (int n = 0; n < count; n++)
+                {
+                    string key = pkg.ReadString();
+                    // A key sent twice keeps the later value.
+                    values[key] = pkg.ReadString();
+                }
+
+                return values;
+            }
+            catch (System.Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Starts listening for the server's word, then goes and asks for it once a player is in the world.
+        /// </summary>
+        internal sealed class Driver : MonoBehaviour
+        {
+            private void Update()
+            {
+                Tick();
+            }
+        }
+
+        private static void Tick()
+        {
+            ZRoutedRpc routed = ZRoutedRpc.instance;
+            ZNet net = ZNet.instance;
+            // Only a client asks; the server holds the rules itself.
+            if (routed == null || net == null || net.IsServer())
+            {
+                return;
+            }
+
+            // A new RPC instance means a new session: handlers must be registered on it and the
+            // ask timer reset.
+            if (_listening != routed)
+            {
+                routed.Register<ZPackage>("Briledex_Rules", OnRules);
+                _listening = routed;
+                _askedAt = float.MinValue;
+            }
+
+            // Asks again every 10 seconds until an answer lands, and only once a local player
+            // exists.
+            if (Heard || Player.m_localPlayer == null || Time.time - _askedAt < AskEvery)
+            {
+                return;
+            }
+
+            _askedAt = Time.time;
+            routed.InvokeRoutedRPC("Briledex_AskRules");
+        }
+
+        private static void OnRules(long sender, ZPackage pkg)
+        {
+            Dictionary<string, string> values = Unpack(pkg);
+            if (values == null)
+            {
+                if (!_toldBadPacket)
+                {
+                    Plugin.Log.LogWarning("The server sent rules in a format this mod does not read; players pay.");
+                }
+
+                // The old rules stay as they were; a bad packet never changes what is held.
+                _toldBadPacket = true;
+                return;
+            }
+
+            // The old values are taken only if rules were heard already; null means there is
+            // nothing to compare against, so the first packet announces nothing.
+            bool? heardPay = Heard ? _playersPay : (bool?)null;
+            bool? heardShare = Heard ? _playersShare : (bool?)null;
+            bool? heardRepair = Heard ? _playersRepairPay : (bool?)null;
+            bool? heardChests = Heard ? _playersChests : (bool?)null;
+            bool? heardLevel = Heard ? _playersLevel : (bool?)null;
+            bool? heardRoad = Heard ? _playersRoad : (bool?)null;
+            bool? heardClear = Heard ? _playersClear : (bool?)null;
+            Dictionary<string, int> heardLimits = new Dictionary<string, int>();
+            foreach (Limit limit in Limits.All)
+            {
+                // Taken before LimitValues is cleared below, to spot which limits changed.
+                heardLimits[limit.Key] = LimitOf(limit);
+            }
+
+            // Read before _heardOn is set below, after which Heard is true whatever came before.
+            bool wasHeard = Heard;
+
+            // Default-on rules are off only on an exact "0"; default-off rules below are on only
+            // on an exact "1". A missing key keeps the default.
+            _playersPay = !values.TryGetValue(PlayersPayKey, out string pay) || pay != "0";
+            _playersShare = values.TryGetValue(PlayersShareKey, out string share) && share == "1";
+            _playersRepairPay = !values.TryGetValue(PlayersRepairPayKey, out string repair) || repair != "0";
+            _playersChests = values.TryGetValue(PlayersChestsKey, out string chests) && chests == "1";
+            _playersLevel = !values.TryGetValue(PlayersLevelKey, out string level) || level != "0";
+            _playersRoad = !values.TryGetValue(PlayersRoadKey, out string road) || road != "0";
+            _playersClear = values.TryGetValue(PlayersClearKey, out string clear) && clear == "1";
+            // An empty name counts as no server build.
+            _serverBuild = values.TryGetValue(ServerBuildKey, out string build) && build.Length > 0 ? build : null;
+            Build.TellIfOther(_serverBuild);
+            LimitValues.Clear();
+            foreach (Limit limit in Limits.All)
+            {
+                // A value that does not parse or is out of bounds falls back to the default, not
+                // to the previous value.
+                LimitValues[limit.Key] = values.TryGetValue(limit.Key, out string text) ? ReadLimit(limit, text) ?? limit.Default : limit.Default;
+            }
+
+            // Set only after every field is filled, so Heard never shows half-read rules.
+            _heardOn = ZNet.instance;
+
+            Plugin.Log.LogInfo("Rules from the server: players "
+                + (_playersPay ? "pay for" : "do not pay for") + " their builds, "
+                + (_playersChests ? "from the bag and the chests nearby, " : "from the bag only, ")
+                + (_playersShare ? "may put builds on the server, " : "may not put builds on the server, ")
+                + (_playersLevel ? "may level the ground, " : "may not level the ground, ")
+                + (_playersRoad ? "may lay roads, " : "may not lay roads, ")
+                + (_playersClear ? "may take out trees and rocks, " : "take out only undergrowth, ")
+                + (_playersRepairPay ? "and pay for fuel when mending" : "and get fuel free when mending")
+                + "; limits: " + DescribeLimits() + ".");
+
+            // Players are told only of a change, never of the first rules heard.
+            if (heardPay.HasValue && heardPay.Value != _playersPay)
+            {
+                Ui.Notice.Say(_playersPay ? "Постройки игрокам теперь за ресурсы из сумки" : "Постройки игрокам теперь даром");
+            }
+
+            if (heardShare.HasValue && heardShare.Value != _playersShare)
+            {
+                Ui.Notice.Say(_playersShare ? "Игрокам теперь можно выкладывать постройки на сервер" : "Выкладывать постройки на сервер теперь может только админ");
+            }
+
+            if (heardRepair.HasValue && heardRepair.Value != _playersRepairPay)
+            {
+                Ui.Notice.Say(_playersRepairPay ? "Топливо при починке теперь из сумки" : "Топливо при починке теперь даром");
+            }
+
+            if (heardLevel.HasValue && heardLevel.Value != _playersLevel)
+            {
+                Ui.Notice.Say(_playersLevel ? "Игрокам теперь можно ровнять землю" : "Ровнять землю теперь может только админ");
+            }
+
+            if (heardRoad.HasValue && heardRoad.Value != _playersRoad)
+            {
+                Ui.Notice.Say(_playersRoad ? "Игрокам теперь можно класть дорожки" : "Класть дорожки теперь может только админ");
+            }
+
+            if (heardClear.HasValue && heardClear.Value != _playersClear)
+            {
+                Ui.Notice.Say(_playersClear ? "Дорожки, заборы и постройки игроков\nтеперь сносят деревья и камни на пути" : "Дорожки, заборы и постройки игроков\nтеперь убирают только подлесок");
+            }
+
+            if (heardChests.HasValue && heardChests.Value != _playersChests)
+            {
+                Ui.Notice.Say(_playersChests ? "Чего нет в сумке, постройка теперь берёт\nиз сундуков рядом" : "Постройки игрокам теперь только из сумки,\nсундуки рядом не трогаются");
+            }
+
+            // Limits are compared only when earlier rules existed, for the same reason as the
+            // rules above.
+            if (wasHeard)
+            {
+                foreach (Limit limit in Limits.All)
+                {
+                    if (heardLimits[limit.Key] != LimitOf(limit))
+                    {
+                        Ui.Notice.Say(limit.Name + " теперь " + limit.Say(LimitOf(limit)));
+                    }
+                }
+            }
+
+            Ui.MenuTabs.Refresh();
+        }
+    }
 }
