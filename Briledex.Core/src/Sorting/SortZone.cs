@@ -76,11 +76,11 @@ namespace Briledex.Core.Sorting
 
         internal int Garden;
 
-        internal int CropKeep = 100;
-        internal int BedCap   = 100;
-        internal int SeedKeep = 100;
+        internal int CropKeep = GardenKinds.DefaultKeep;
+        internal int BedCap   = GardenKinds.DefaultBeds;
+        internal int SeedKeep = GardenKinds.DefaultSeeds;
 
-        internal int CoalKeep = 100;
+        internal int CoalKeep = FillKinds.DefaultCoal;
 
         internal readonly SortedDictionary<string, int> Meads
             = new SortedDictionary<string, int>(StringComparer.Ordinal);
@@ -377,8 +377,8 @@ namespace Briledex.Core.Sorting
               .Append(Drive ? '1' : '0');
 
             // Trailing fields still at their defaults are left off.
-            string[] tail = { (Fill & 511).ToString(Invariant),
-                              (Garden & 15).ToString(Invariant),
+            string[] tail = { (Fill & FillKinds.All).ToString(Invariant),
+                              (Garden & GardenKinds.All).ToString(Invariant),
                               GardenKinds.Clamp(CropKeep).ToString(Invariant),
                               GardenKinds.Clamp(BedCap).ToString(Invariant),
                               GardenKinds.Clamp(SeedKeep).ToString(Invariant),
@@ -465,11 +465,11 @@ namespace Briledex.Core.Sorting
 
             if (f.Length > 10 && int.TryParse(f[10].Trim(), NumberStyles.Integer,
                     Invariant, out int fill))
-                zone.Fill = fill & 511;
+                zone.Fill = fill & FillKinds.All;
 
             if (f.Length > 11 && int.TryParse(f[11].Trim(), NumberStyles.Integer,
                     Invariant, out int garden))
-                zone.Garden = garden & 15;
+                zone.Garden = garden & GardenKinds.All;
 
             if (f.Length > 12 && int.TryParse(f[12].Trim(), NumberStyles.Integer,
                     Invariant, out int keepCrop))
@@ -520,8 +520,8 @@ namespace Briledex.Core.Sorting
 
         // The tail fields' defaults, as Pack writes them.
         static readonly string[] TailStarts =
-            { "0", "0", 100.ToString(Invariant), 100.ToString(Invariant),
-              100.ToString(Invariant), 100.ToString(Invariant), "" };
+            { "0", "0", GardenKinds.DefaultKeep.ToString(Invariant), GardenKinds.DefaultBeds.ToString(Invariant),
+              GardenKinds.DefaultSeeds.ToString(Invariant), FillKinds.DefaultCoal.ToString(Invariant), "" };
 
         static readonly char[] RecordBreaks = { ';', '\n', '\r' };
     }
