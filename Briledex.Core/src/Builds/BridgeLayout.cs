@@ -159,20 +159,20 @@ internal static class BridgeLayout
 			return;
 		}
 
-		int legSize = 0;
-		while (legSize < last)
+		int leg = 0;
+		while (leg < last)
 		{
 			int firm = -1;
 			int reach = -1;
-			for (int at = legSize + 1; at <= last; at++)
+			for (int at = leg + 1; at <= last; at++)
 			{
 				// The far end is always allowed, whatever its height or seat flag.
 				bool edge = at == last;
 				if (!edge && !seats[at]) continue;
 				if (!edge && Height(ground, deck, at) > MaxLegHeight) continue;
-				float span = Math.Min(SpanFor(Height(ground, deck, legSize)),
+				float span = Math.Min(SpanFor(Height(ground, deck, leg)),
 					SpanFor(Height(ground, deck, at)));
-				int jump = at - legSize;
+				int jump = at - leg;
 				// Jump is in probe steps and span is in metres. These agree only while Probe is 1.
 				if (jump > span) continue;
 
@@ -185,9 +185,9 @@ internal static class BridgeLayout
 			// there is none. The far end is still added so Legs ends at the last probe.
 			if (chosen < 0)
 			{
-				result.GapFrom = legSize;
+				result.GapFrom = leg;
 				result.GapTo = last;
-				for (int at = legSize + 1; at < last; at++)
+				for (int at = leg + 1; at < last; at++)
 					if (seats[at] && Height(ground, deck, at) <= MaxLegHeight)
 					{
 						result.GapTo = at;
@@ -198,8 +198,8 @@ internal static class BridgeLayout
 				return;
 			}
 
-			legSize = chosen;
-			result.Legs.Add(legSize);
+			leg = chosen;
+			result.Legs.Add(leg);
 		}
 		result.Stands = true;
 	}

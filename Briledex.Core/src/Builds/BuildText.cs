@@ -75,12 +75,12 @@ internal static class BuildText
 		var lines = new List<string>(text.Replace("\r\n", "\n").Split('\n'));
 		var line = "#" + key + " " + OneLine(value, "");
 
-		int pieces = 0;
-		while (pieces < lines.Count && (lines[pieces].Length == 0 || lines[pieces][0] == '#'))
-			pieces++;
+		int headerEnd = 0;
+		while (headerEnd < lines.Count && (lines[headerEnd].Length == 0 || lines[headerEnd][0] == '#'))
+			headerEnd++;
 
 		var set = false;
-		for (int i = 0; i < pieces; i++)
+		for (int i = 0; i < headerEnd; i++)
 		{
 			if (lines[i].Length == 0) continue;
 			if (lines[i][0] != '#') break;
@@ -93,7 +93,7 @@ internal static class BuildText
 
 		if (!set)
 		{
-			int to = pieces;
+			int to = headerEnd;
 			while (to > 0 && lines[to - 1].Length == 0) to--;
 			lines.Insert(to, line);
 		}
@@ -107,13 +107,13 @@ internal static class BuildText
 		var style = text.Contains("\r\n") ? "\r\n" : "\n";
 
 		var lines = new List<string>(text.Replace("\r\n", "\n").Split('\n'));
-		int pieces = 0;
-		while (pieces < lines.Count && (lines[pieces].Length == 0 || lines[pieces][0] == '#'))
-			pieces++;
+		int headerEnd = 0;
+		while (headerEnd < lines.Count && (lines[headerEnd].Length == 0 || lines[headerEnd][0] == '#'))
+			headerEnd++;
 
 		// Walks backward so RemoveAt does not shift lines that have not been visited yet, and
 		// removes every match.
-		for (int i = pieces - 1; i >= 0; i--)
+		for (int i = headerEnd - 1; i >= 0; i--)
 		{
 			if (lines[i].Length == 0 || lines[i][0] != '#') continue;
 			if (KeyOf(lines[i]) != key) continue;

@@ -85,21 +85,21 @@ namespace Briledex.Core.Net
         /// The prices come last, in their own package.
         internal static ZPackage PackList(int revision, bool forAdmin, IList<Entry> builds, out int cut)
         {
-            ZPackage names = new ZPackage();
+            ZPackage rows = new ZPackage();
             ZPackage prices = new ZPackage();
             int kept = 0;
             foreach (Entry b in builds)
             {
                 // Checked before each row is written. Rows stop once the two packages together
                 // pass MaxBytes less 4096 bytes, which leaves headroom for the header.
-                if (names.Size() + prices.Size() > MaxBytes - 4096) break;
-                names.Write(b.Name ?? "");
-                names.Write(b.Category ?? "");
-                names.Write(b.Author ?? "");
-                names.Write(b.Pieces);
-                names.Write(b.Published);
-                names.Write(b.Submitted);
-                names.Write(b.Mine);
+                if (rows.Size() + prices.Size() > MaxBytes - 4096) break;
+                rows.Write(b.Name ?? "");
+                rows.Write(b.Category ?? "");
+                rows.Write(b.Author ?? "");
+                rows.Write(b.Pieces);
+                rows.Write(b.Published);
+                rows.Write(b.Submitted);
+                rows.Write(b.Mine);
                 // Prices go into a package of their own so that a reader can take the rows alone;
                 // UnpackList reads prices only when bytes remain.
                 prices.Write(b.Price);
@@ -115,7 +115,7 @@ namespace Briledex.Core.Net
             // This is the count of rows actually written, not builds.Count, and the reader reads
             // exactly this many rows.
             pkg.Write(kept);
-            pkg.Write(names);
+            pkg.Write(rows);
             pkg.Write(prices);
             return pkg;
         }
@@ -150,10 +150,10 @@ namespace Briledex.Core.Net
                 // still reads, and every row keeps -1.
                 if (pkg.GetPos() < pkg.Size())
                 {
-                    ZPackage shown = pkg.ReadPackage();
+                    ZPackage prices = pkg.ReadPackage();
                     // One price per row, in the same order as the rows. A prices package with
                     // fewer entries throws, and the whole list comes back null.
-                    for (int i = 0; i < count; i++) entries[i].Price = shown.ReadInt();
+                    for (int i = 0; i < count; i++) entries[i].Price = prices.ReadInt();
                 }
                 return entries;
             }

@@ -265,10 +265,10 @@ internal sealed class Projection
 			_heading = _pinnedHeading;
 			_exact = _pinnedExact;
 		}
-		else if (Aim != null && Aim(player, out var hit, out float ground))
+		else if (Aim != null && Aim(player, out var hit, out float heading))
 		{
 			_base = hit;
-			_heading = ground;
+			_heading = heading;
 			_exact = true;
 		}
 		else

@@ -101,8 +101,7 @@ namespace Briledex.Core.Sorting
             // Outside a running network session there is no routed RPC, and the call quietly does
             // nothing.
             if (routed == null) return;
-            var packed = zone.Pack();
-            routed.InvokeRoutedRPC("Briledex_PutZone", packed);
+            routed.InvokeRoutedRPC("Briledex_PutZone", zone.Pack());
         }
 
         internal static void Drop(int id)

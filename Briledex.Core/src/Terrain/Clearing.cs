@@ -145,20 +145,20 @@ namespace Briledex.Core.Terrain
                 run.Consider(log, null);
             // Mine rocks are refused here unless they drop only stone. A refusal given up front
             // skips every later check in Consider.
-            foreach (var pock in Object.FindObjectsByType<MineRock>(FindObjectsSortMode.None))
-                if (pock != null)
-                    run.Consider(pock, DropsOnly(pock.m_dropItems, StoneOnly) ? null : "drops more than stone");
-            foreach (var pock in Object.FindObjectsByType<MineRock5>(FindObjectsSortMode.None))
-                if (pock != null)
-                    run.Consider(pock, DropsOnly(pock.m_dropItems, StoneOnly) ? null : "drops more than stone");
+            foreach (var rock in Object.FindObjectsByType<MineRock>(FindObjectsSortMode.None))
+                if (rock != null)
+                    run.Consider(rock, DropsOnly(rock.m_dropItems, StoneOnly) ? null : "drops more than stone");
+            foreach (var rock in Object.FindObjectsByType<MineRock5>(FindObjectsSortMode.None))
+                if (rock != null)
+                    run.Consider(rock, DropsOnly(rock.m_dropItems, StoneOnly) ? null : "drops more than stone");
             foreach (var piece in Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None))
             {
                 if (piece == null) continue;
                 // Tree-type destructibles pass outright. Other destructibles pass only if their
                 // whole break-down chain yields nothing but wood or stone.
-                var type = piece.m_destructibleType == DestructibleType.Tree
+                var bare = piece.m_destructibleType == DestructibleType.Tree
                     || BreaksDown(piece.gameObject, WoodAndStone, 0); // everything it gives is wood or stone
-                run.Consider(piece, type ? null : "not bare rock or brush");
+                run.Consider(piece, bare ? null : "not bare rock or brush");
             }
             foreach (var pickable in Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None))
                 run.Consider(pickable, null);
@@ -207,12 +207,12 @@ namespace Briledex.Core.Terrain
 
             // Stone-only mine rocks are never blockers here. Ore is any mine rock with a drop
             // other than stone, or with no drops at all.
-            foreach (var pock in Object.FindObjectsByType<MineRock>(FindObjectsSortMode.None))
-                if (pock != null && !DropsOnly(pock.m_dropItems, StoneOnly))
-                    Note(blockers, found, pock.gameObject, 0f, "ore", minX, minZ, maxX, maxZ);
-            foreach (var pock in Object.FindObjectsByType<MineRock5>(FindObjectsSortMode.None))
-                if (pock != null && !DropsOnly(pock.m_dropItems, StoneOnly))
-                    Note(blockers, found, pock.gameObject, 0f, "ore", minX, minZ, maxX, maxZ);
+            foreach (var rock in Object.FindObjectsByType<MineRock>(FindObjectsSortMode.None))
+                if (rock != null && !DropsOnly(rock.m_dropItems, StoneOnly))
+                    Note(blockers, found, rock.gameObject, 0f, "ore", minX, minZ, maxX, maxZ);
+            foreach (var rock in Object.FindObjectsByType<MineRock5>(FindObjectsSortMode.None))
+                if (rock != null && !DropsOnly(rock.m_dropItems, StoneOnly))
+                    Note(blockers, found, rock.gameObject, 0f, "ore", minX, minZ, maxX, maxZ);
             foreach (var piece in Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None))
             {
                 if (piece == null) continue;
@@ -323,10 +323,10 @@ namespace Briledex.Core.Terrain
                 return false;
             // If breaking it spawns a rock or another destructible, it is not brush, because
             // something would still stand in the road.
-            var pocks = broken.m_spawnWhenDestroyed;
-            if (pocks != null && (pocks.GetComponent<MineRock>() != null
-                || pocks.GetComponent<MineRock5>() != null
-                || pocks.GetComponent<Destructible>() != null))
+            var spawned = broken.m_spawnWhenDestroyed;
+            if (spawned != null && (spawned.GetComponent<MineRock>() != null
+                || spawned.GetComponent<MineRock5>() != null
+                || spawned.GetComponent<Destructible>() != null))
                 return false;
             var dropper = go.GetComponent<DropOnDestroyed>();
             return DropsOnly(dropper != null ? dropper.m_dropWhenDestroyed : null, WoodOnly);

@@ -186,17 +186,17 @@ namespace Briledex.Core.Terrain
             var found = new List<ZDO>();
             ZDOMan.instance.FindSectorObjects(zone, new SimulationDistance(0, 0, false), found, null);
 
-            bool wall = false;
+            bool zoneArrived = false;
             foreach (var z in found)
             {
                 int prefab = z.GetPrefab();
                 // A compiler object already in the sector means one will arrive; making another
                 // would leave two for one zone.
                 if (prefab == CompilerPrefab) return false;
-                if (prefab == ZoneControlPrefab) wall = true;
+                if (prefab == ZoneControlPrefab) zoneArrived = true;
             }
             // True only when the zone control object was found and no compiler was.
-            return wall;
+            return zoneArrived;
         }
 
         internal static void Claim(TerrainComp comp)

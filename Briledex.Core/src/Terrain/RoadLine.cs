@@ -193,7 +193,7 @@ namespace Briledex.Core.Terrain
         }
 
         /// <summary>
-        /// Four checks cover every case between a segment and a box that do not overlap: both ends
+        /// Six checks cover every case between a segment and a box that do not overlap: both ends
         /// against the box and all four corners against the segment.
         /// </summary>
         internal float DistanceToBox(float minX, float minZ, float maxX, float maxZ, List<int> segments)

@@ -41,18 +41,18 @@ namespace Briledex.Core.Terrain
         // returns how many points changed.
         internal int Stretch(RoadLine line, int first, int last, float radius, Color paint)
         {
-            float bx = float.MaxValue, bz = float.MaxValue, Bx = float.MinValue, Bz = float.MinValue;
+            float minX = float.MaxValue, minZ = float.MaxValue, maxX = float.MinValue, maxZ = float.MinValue;
             for (int k = first; k <= last; k++)
             {
-                bx = Mathf.Min(bx, line.XAt(k)); Bx = Mathf.Max(Bx, line.XAt(k));
-                bz = Mathf.Min(bz, line.ZAt(k)); Bz = Mathf.Max(Bz, line.ZAt(k));
+                minX = Mathf.Min(minX, line.XAt(k)); maxX = Mathf.Max(maxX, line.XAt(k));
+                minZ = Mathf.Min(minZ, line.ZAt(k)); maxZ = Mathf.Max(maxZ, line.ZAt(k));
             }
             // The box around the segments, grown by the radius, turns into grid indices rounded
             // outwards and clamped to the grid.
-            int x0 = Mathf.Max(0, PlaceAt(bx - radius, _origin.x, true));
-            int x1 = Mathf.Min(_size - 1, PlaceAt(Bx + radius, _origin.x, false));
-            int z0 = Mathf.Max(0, PlaceAt(bz - radius, _origin.z, true));
-            int z1 = Mathf.Min(_size - 1, PlaceAt(Bz + radius, _origin.z, false));
+            int x0 = Mathf.Max(0, PlaceAt(minX - radius, _origin.x, true));
+            int x1 = Mathf.Min(_size - 1, PlaceAt(maxX + radius, _origin.x, false));
+            int z0 = Mathf.Max(0, PlaceAt(minZ - radius, _origin.z, true));
+            int z1 = Mathf.Min(_size - 1, PlaceAt(maxZ + radius, _origin.z, false));
 
             int changed = 0;
             for (int j = z0; j <= z1; j++)

@@ -149,9 +149,9 @@ namespace Briledex.Core.Ui
 
         private static void Place()
         {
-            var wood = (RectTransform)_gui.m_tabCraft.transform;
-            var stone = (RectTransform)_gui.m_tabUpgrade.transform;
-            Transform after = stone;
+            var craftTab = (RectTransform)_gui.m_tabCraft.transform;
+            var upgradeTab = (RectTransform)_gui.m_tabUpgrade.transform;
+            Transform after = upgradeTab;
             foreach (Built tab in Tabs)
             {
                 tab.Button.transform.SetSiblingIndex(after.GetSiblingIndex() + 1);
@@ -159,21 +159,21 @@ namespace Briledex.Core.Ui
             }
             // When a layout group arranges the tabs, the sibling order is enough and positions are
             // left to it.
-            if (stone.parent.GetComponent<HorizontalOrVerticalLayoutGroup>() != null) return;
-            if (!stone.gameObject.activeSelf && !wood.gameObject.activeSelf) return;
+            if (upgradeTab.parent.GetComponent<HorizontalOrVerticalLayoutGroup>() != null) return;
+            if (!upgradeTab.gameObject.activeSelf && !craftTab.gameObject.activeSelf) return;
 
             // The gap between the game's two tabs is reused between ours; with overlapping or
             // touching tabs, 4 units.
-            float pitch = Left(stone) - Right(wood);
+            float pitch = Left(upgradeTab) - Right(craftTab);
             if (pitch <= 0) pitch = 4;
             // Our row starts after the upgrade tab, or after the craft tab when the upgrade tab is
             // hidden.
-            RectTransform before = stone.gameObject.activeSelf ? stone : wood;
+            RectTransform before = upgradeTab.gameObject.activeSelf ? upgradeTab : craftTab;
             foreach (Built tab in Tabs)
             {
                 var button = (RectTransform)tab.Button.transform;
                 var label = tab.Button.GetComponentInChildren<TMP_Text>(true);
-                float width = stone.rect.width;
+                float width = upgradeTab.rect.width;
                 // At least as wide as the upgrade tab, or the caption's width plus 24 units of
                 // padding when that is larger.
                 if (label != null) width = Mathf.Max(width, label.preferredWidth + 24f);

@@ -123,8 +123,7 @@ sealed class MenuPage
         page._name = page._details.transform.Find("Name")?.GetComponent<TMP_Text>();
 
         var actions = ActionsArea((RectTransform)page._details.transform);
-        var look = Fields.LookOf(gui, detailsSource);
-        page._look = look;
+        page._look = Fields.LookOf(gui, detailsSource);
         page._gameScroll = page._sectionsPane.GetComponentInChildren<ScrollRect>(true);
 
         // The column width is the craft button's width, held down to the actions area when that
@@ -341,7 +340,7 @@ sealed class MenuPage
     {
         // The list only resets to its top when it was last filled for a different section. A
         // refill of the same section keeps the scroll position.
-        var render = _listFor != index;
+        var otherSection = _listFor != index;
 
         _listFor = index;
 
@@ -412,7 +411,7 @@ sealed class MenuPage
         for (var i = tiles; i < _listTiles.Count; i++) _listTiles[i].gameObject.SetActive(false);
 
         //  a list opened for another section starts at its top
-        if (!render) return;
+        if (!otherSection) return;
         _listScroll.StopMovement();
         _listContent.anchoredPosition = Vector2.zero;
     }
@@ -614,12 +613,12 @@ sealed class MenuPage
         //  a stretched column is padded to the button width, centred in the room it is actually given
         if (stretch)
         {
-            var rare = parent.rect.width;
-            if (rare >= 1f)
+            var room = parent.rect.width;
+            if (room >= 1f)
             {
                 // For example, 400 of room and a 300 button leave a 50 margin on each side. Less
                 // room than the button gives a margin of zero, never a negative one.
-                var margin = Mathf.Max(0, Mathf.FloorToInt((rare - _wideWidth) / 2));
+                var margin = Mathf.Max(0, Mathf.FloorToInt((room - _wideWidth) / 2));
                 layout.padding = new RectOffset(margin, margin, 0, 0);
             }
         }
@@ -799,9 +798,9 @@ sealed class MenuPage
         var step = _gui.m_recipeListSpace;
         var high = ((RectTransform)_rows[0].transform).rect.height;
         var end = (_rows.Count - 1) * step + high;
-        var rare = window != null ? window.rect.height : 0;
-        Plugin.Log.LogInfo($"Rows of «{_tab.Caption}»: {_rows.Count} a step of {step.ToString("0.#", CultureInfo.InvariantCulture)} px, a row {high.ToString("0.#", CultureInfo.InvariantCulture)} px tall, reaching {end.ToString("0.#", CultureInfo.InvariantCulture)} px down a window {rare.ToString("0.#", CultureInfo.InvariantCulture)} px tall" +
-                           (window == null ? " (no window found)" : end <= rare ? " — all in view." : " — the last one runs past the edge."));
+        var windowHeight = window != null ? window.rect.height : 0;
+        Plugin.Log.LogInfo($"Rows of «{_tab.Caption}»: {_rows.Count} a step of {step.ToString("0.#", CultureInfo.InvariantCulture)} px, a row {high.ToString("0.#", CultureInfo.InvariantCulture)} px tall, reaching {end.ToString("0.#", CultureInfo.InvariantCulture)} px down a window {windowHeight.ToString("0.#", CultureInfo.InvariantCulture)} px tall" +
+                           (window == null ? " (no window found)" : end <= windowHeight ? " — all in view." : " — the last one runs past the edge."));
     }
 
     //  the element's own set, each child's own place in it and whether it is drawn — the game's side of a row of its own
@@ -1098,9 +1097,9 @@ sealed class MenuPage
         var title = NewText(block, "Briledex setting name", _look, _look.Size * TitleScale,
             HeadingInk, TextAlignmentOptions.Left, TextWrappingModes.NoWrap);
         title.text = entry.Heading;
-        var words2 = NewText(block, "Briledex setting words", _look, _look.Size * SettingScale,
+        var said = NewText(block, "Briledex setting words", _look, _look.Size * SettingScale,
             _look.Ink, TextAlignmentOptions.TopLeft, TextWrappingModes.Normal);
-        words.Add(new KeyValuePair<TMP_Text, Func<string>>(words2, entry.Says));
+        words.Add(new KeyValuePair<TMP_Text, Func<string>>(said, entry.Says));
         var button = GameLook.Copy(_gui.m_craftButton, block, entry.Heading, entry.OnClick);
         Widgets.Height(button.gameObject, FieldHeight);
         Fit(button);
@@ -1139,9 +1138,9 @@ sealed class MenuPage
         var title = NewText(block, "Briledex value name", _look, _look.Size * TitleScale,
             HeadingInk, TextAlignmentOptions.Left, TextWrappingModes.NoWrap);
         title.text = entry.Heading;
-        var words2 = NewText(block, "Briledex value words", _look, _look.Size * SettingScale,
+        var said = NewText(block, "Briledex value words", _look, _look.Size * SettingScale,
             _look.Ink, TextAlignmentOptions.TopLeft, TextWrappingModes.Normal);
-        words.Add(new KeyValuePair<TMP_Text, Func<string>>(words2, entry.Says));
+        words.Add(new KeyValuePair<TMP_Text, Func<string>>(said, entry.Says));
         Widgets.Height(Fields.Make(block, entry, _look).gameObject, FieldHeight);
         var button = GameLook.Copy(_gui.m_craftButton, block, entry.Heading, () => entry.Apply(entry.Text));
         GameLook.Caption(button, entry.Caption);

@@ -13,17 +13,17 @@ namespace Briledex.Core.Ui
         static void Complain(Font[] fonts)
         {
             StringBuilder seen = new StringBuilder();
-            int fonts_ = 0;
+            int named = 0;
             foreach (Font f in fonts)
             {
                 if (f == null) continue;
                 // Counts the named fonts, so commas go only between names and "none" is given when
                 // there are none.
-                if (fonts_++ > 0) seen.Append(", ");
+                if (named++ > 0) seen.Append(", ");
                 seen.Append(f.name);
             }
             Plugin.Log.LogWarning("AveriaSerifLibre-Bold is not loaded. Fonts this game has: " +
-                (fonts_ == 0 ? "none" : seen.ToString()));
+                (named == 0 ? "none" : seen.ToString()));
         }
 
         public static Font Font
