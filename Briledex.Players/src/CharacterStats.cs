@@ -157,9 +157,9 @@ namespace Briledex.Players
 
             // every field is written, so a field the server stops setting goes back to the game's
             // value rather than keeping the old one
-            player.m_baseHP = _sheet.Hp != -1 ? _sheet.Hp : prefab.m_baseHP;
-            player.m_baseStamina = _sheet.Stamina != -1 ? _sheet.Stamina : prefab.m_baseStamina;
-            player.m_maxCarryWeight = _sheet.Carry != -1 ? _sheet.Carry : prefab.m_maxCarryWeight;
+            player.m_baseHP = _sheet.Hp != StatSheets.Unset ? _sheet.Hp : prefab.m_baseHP;
+            player.m_baseStamina = _sheet.Stamina != StatSheets.Unset ? _sheet.Stamina : prefab.m_baseStamina;
+            player.m_maxCarryWeight = _sheet.Carry != StatSheets.Unset ? _sheet.Carry : prefab.m_maxCarryWeight;
 
             _laidOn = player;
         }
@@ -174,10 +174,10 @@ namespace Briledex.Players
             /// </summary>
             private static void Postfix(Player __instance, ref float eitr)
             {
-                var cut = Now;
-                if (cut != null && cut.Eitr > 0 && __instance == Player.m_localPlayer)
+                var sheet = Now;
+                if (sheet != null && sheet.Eitr > 0 && __instance == Player.m_localPlayer)
                 {
-                    eitr += cut.Eitr;
+                    eitr += sheet.Eitr;
                 }
             }
         }
@@ -193,21 +193,21 @@ namespace Briledex.Players
             var prefab = Prefab;
             var text = new StringBuilder("Админ задал твоему персонажу на этом сервере:");
 
-            if (sheet.Hp != -1)
+            if (sheet.Hp != StatSheets.Unset)
             {
                 text.Append("\nздоровье без еды ").Append(sheet.Hp)
                     .Append(prefab != null ? " (у игры " + Round(prefab.m_baseHP) + ")" : "");
             }
-            if (sheet.Stamina != -1)
+            if (sheet.Stamina != StatSheets.Unset)
             {
                 text.Append("\nвыносливость без еды ").Append(sheet.Stamina)
                     .Append(prefab != null ? " (у игры " + Round(prefab.m_baseStamina) + ")" : "");
             }
-            if (sheet.Eitr != -1)
+            if (sheet.Eitr != StatSheets.Unset)
             {
                 text.Append("\nэйтр сверх еды +").Append(sheet.Eitr);
             }
-            if (sheet.Carry != -1)
+            if (sheet.Carry != StatSheets.Unset)
             {
                 text.Append("\nпереносимый вес без пояса ").Append(sheet.Carry)
                     .Append(prefab != null ? " (у игры " + Round(prefab.m_maxCarryWeight) + ")" : "");

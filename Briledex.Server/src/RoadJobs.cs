@@ -657,11 +657,11 @@ namespace Briledex.Server
                                 var zs = new[] { job.Z[0] };
                                 // Two passes over the net's lamps: first those too close to the
                                 // ring's torch circle, then those standing on its paving.
-                                job.Net.Doused += Douse(lights.Take(job.Net.Index, xs, zs, job.Half + 0.6f + Apart(job), true));
+                                job.Net.Doused += Douse(lights.Take(job.Net.Index, xs, zs, job.Half + Torches.Margin + Apart(job), true));
                                 job.Net.Doused += Douse(lights.Take(job.Net.Index, xs, zs, job.Half + PavingSlack, false));
                             }
 
-                            var circle = RoadLine.RingPosts(job.X[0], job.Z[0], job.Half + 0.6f, job.Order.Spacing);
+                            var circle = RoadLine.RingPosts(job.X[0], job.Z[0], job.Half + Torches.Margin, job.Order.Spacing);
                             if (complete) Light(job, circle);
                             else job.Skipped += circle.Count;
                         }
@@ -675,7 +675,7 @@ namespace Briledex.Server
                             // NextPost is carried by ref from piece to piece, so the spacing runs
                             // on unbroken across the joins instead of starting again at every
                             // piece.
-                            var posts = stretch.EdgePostsFrom(job.NextPost, job.Order.Spacing, job.Half + 0.6f, out job.NextPost);
+                            var posts = stretch.EdgePostsFrom(job.NextPost, job.Order.Spacing, job.Half + Torches.Margin, out job.NextPost);
                             if (job.Spanned != null && job.Spanned.Count > 0)
                             {
                                 // Posts over a bridge are dropped; a torch is not put on the water

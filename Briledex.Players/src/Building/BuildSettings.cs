@@ -29,7 +29,7 @@ namespace Briledex.Players.Building
             float metres;
             // Empty or unreadable text falls back to 11 m. Anything else is clamped to 2–40 m, so
             // "100" gives 40 and "0,5" gives 2.
-            if (value.Length <= 0 || !float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out metres)) return 11f;
+            if (value.Length <= 0 || !float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out metres)) return Briledex.Core.Placement.Projection.DefaultDistance;
             return Mathf.Clamp(metres, MinDistance, MaxDistance);
         }
 

@@ -22,10 +22,10 @@ namespace Briledex.Players.Hunting
         const string TrapMark = "trap";
 
         /// <summary>The chest mark that arms a standing chest as a trap</summary>
-        const int TrapArm = -6;
+        const int TrapArm = ChestMarks.Trap;
 
         /// <summary>The chest mark that arms letting a held animal go</summary>
-        const int ReleaseArm = -7;
+        const int ReleaseArm = ChestMarks.Release;
 
         /// <summary>The hunt page's build: mark a wooden chest as a trap, take it into hand</summary>
         internal static void Place()
@@ -137,13 +137,13 @@ namespace Briledex.Players.Hunting
                  + "и на следующих. E на капкане снимает его.\n"
                  + "Положи в сундук еду зверей — кто что ест, сказано выше, списками самой игры. Капкан "
                  + "выкладывает рядом одну штуку; съели или подобрали — выложит следующую.\n"
-                 + "Зверь замечает приманку в " + 12f.ToString("0", CultureInfo.InvariantCulture) + " м, но тот, кто охотится на тебя, "
+                 + "Зверь замечает приманку в " + Traps.LureReach.ToString("0", CultureInfo.InvariantCulture) + " м, но тот, кто охотится на тебя, "
                  + "к еде не пойдёт — отойди подальше. Подошёл — капкан арканит его, как гарпун, и держит, "
                  + "пока ты не решишь: убить оружием или отпустить плиткой «Отпустить зверя» и E на капкане.\n"
                  + "Держит одного зверя за раз и новой приманки, пока держит, не выкладывает. «Кормить "
                  + "пойманного: да» — кормит его из того же сундука, когда он голоден; сытый и спокойный "
                  + "дикий зверь приручается, и в подсказке капкана видно, сколько уже.\n"
-                 + "После отпущенного отдыхает " + 30f.ToString("0", CultureInfo.InvariantCulture) + " с. Ручных и боссов не ловит, "
+                 + "После отпущенного отдыхает " + Traps.RestSeconds.ToString("0", CultureInfo.InvariantCulture) + " с. Ручных и боссов не ловит, "
                  + "отпущенного — снова тоже. Олень и другие пугливые на еду не идут вовсе.\n"
                  + "Капкан — не полка: сортировщик и станции его не трогают, а полку или роль на него не поставить.";
         }

@@ -178,7 +178,7 @@ namespace Briledex.Players.Hunting
         {
             float dist = UnityEngine.Vector3.Distance(from, to);
             // The dip is full when dist ≤ rope/2 and zero when dist ≥ rope. For example, dist = 10
-            // with a short rope gives a dip of up to 10/2 × 0.3 = 1.5 m.
+            // with a rope of 20 m or more gives a dip of up to 10/2 × 0.3 = 1.5 m.
             float slack = dist / 2f * (1f - Utils.LerpStep(rope / 2f, rope, dist)) * MostSlack;
             for (int i = 0; i < Points; i++)
             {

@@ -545,9 +545,9 @@ namespace Briledex.Players.Hunting
             }
 
             memory.Missing = 0;
-            float start = Flat(beastZdo.GetPosition() - trap.Chest.transform.position);
+            float far = Flat(beastZdo.GetPosition() - trap.Chest.transform.position);
             float rope = RopeOf(trap.View);
-            if (start <= rope + BreakAway)
+            if (far <= rope + BreakAway)
             {
                 if (FeedsHeld)
                 {
@@ -561,7 +561,7 @@ namespace Briledex.Players.Hunting
             Free(zdo, held);
             Plugin.Log.LogInfo("Traps: " + held + " (" + him + ") broke away from the trap at "
                 + Where(trap.Chest.transform.position) + ", "
-                + start.ToString("0", CultureInfo.InvariantCulture)
+                + far.ToString("0", CultureInfo.InvariantCulture)
                 + " m off — nobody who runs it held it.");
             Say(player, trap, "«" + him + "» сорвался с капкана");
         }
@@ -612,7 +612,7 @@ namespace Briledex.Players.Hunting
                 return;
             }
 
-            GameObject self = piece.m_dropPrefab;
+            GameObject prefab = piece.m_dropPrefab;
             bool cheated = piece.m_cheated;
             memory.FedAt = Time.time;
             if (!inv.RemoveItem(piece, 1))
@@ -620,9 +620,9 @@ namespace Briledex.Players.Hunting
                 return;
             }
 
-            ZoneTames.Drop(self, here, cheated);
+            ZoneTames.Drop(prefab, here, cheated);
             Plugin.Log.LogInfo("Traps: the trap at " + Where(trap.Chest.transform.position)
-                + " fed " + held + " (" + NameOf(beast) + ") " + ZoneSupply.NameOf(self) + ".");
+                + " fed " + held + " (" + NameOf(beast) + ") " + ZoneSupply.NameOf(prefab) + ".");
         }
 
         /// <summary>Самый близкий дикий зверь, на ком ещё нет петли, близко к приманке.</summary>
@@ -696,7 +696,7 @@ namespace Briledex.Players.Hunting
 
             Vector3 spot = BaitSpot(trap.Chest);
             // приманку подберёт игра и сунет игроку в сумку
-            memory.PlayerNear = Player.IsPlayerInRange(spot, 4f);
+            memory.PlayerNear = Player.IsPlayerInRange(spot, PickupGuard);
             if (memory.PlayerNear)
             {
                 return;
@@ -1049,14 +1049,14 @@ namespace Briledex.Players.Hunting
             ZDO zdo = ZDOMan.instance?.GetZDO(id);
             GameObject prefab = zdo != null && ZNetScene.instance != null
                 ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
-            Character no = prefab != null ? prefab.GetComponent<Character>() : null;
-            if (no == null)
+            Character character = prefab != null ? prefab.GetComponent<Character>() : null;
+            if (character == null)
             {
                 return "зверь";
             }
 
             string named = Localization.instance != null
-                ? Localization.instance.Localize(no.m_name) : no.m_name;
+                ? Localization.instance.Localize(character.m_name) : character.m_name;
             return string.IsNullOrWhiteSpace(named) ? "зверь" : named;
         }
 

@@ -125,7 +125,7 @@ namespace Briledex.Players.Sorting
                 ZNetView view = Building.Stock.ViewOf(chest);
                 int mark = ChestMarks.Of(view);
                 // Unmarked chests get no label. Private (-2) chests still get one, in PrivateInk.
-                if (mark == -1) continue;
+                if (mark == ChestMarks.Unmarked) continue;
                 Found.Add(new Seen{ Chest = chest, Far = far, Mark = mark,
                     Held = mark >= 0 && ChestMarks.IsHeld(view) });
             }
@@ -174,7 +174,7 @@ namespace Briledex.Players.Sorting
                 label.Mesh.text = text;
                 label.Said = text;
             }
-            Color ink = seen.Mark == -2 ? PrivateInk : (seen.Held ? HeldInk : ShelfInk);
+            Color ink = seen.Mark == ChestMarks.Private ? PrivateInk : (seen.Held ? HeldInk : ShelfInk);
             if (label.Ink != ink)
             {
                 label.Mesh.color = ink;
@@ -199,19 +199,19 @@ namespace Briledex.Players.Sorting
             // The first line is the shelf name, or "личный" for a private chest. The second is the
             // total item count, then used slots over slot count. Example: 3 stacks of 50 in an 8×4
             // chest give "150 · 3/32".
-            string name = seen.Mark == -2 ? "личный" : Core.Sorting.Shelves.Name(seen.Mark);
+            string name = seen.Mark == ChestMarks.Private ? "личный" : Core.Sorting.Shelves.Name(seen.Mark);
             Inventory inventory = seen.Chest.GetInventory();
             if (inventory == null) return name;
-            int stacks = 0;
+            int units = 0;
             List<ItemDrop.ItemData> items = inventory.GetAllItems();
             foreach (ItemDrop.ItemData item in items)
             {
                 if (item == null) continue;
-                stacks += item.m_stack;
+                units += item.m_stack;
             }
             // For a zero-sized inventory, only the item total is shown.
             int holds = inventory.GetWidth() * inventory.GetHeight();
-            return name + "\n" + (holds > 0 ? stacks + " · " + items.Count + "/" + holds : stacks.ToString());
+            return name + "\n" + (holds > 0 ? units + " · " + items.Count + "/" + holds : units.ToString());
         }
         private static TextMesh NewMesh()
         {

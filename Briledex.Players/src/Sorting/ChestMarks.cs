@@ -97,14 +97,14 @@ namespace Briledex.Players.Sorting
             ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
             if (zdo == null || String.IsNullOrEmpty(marks)) return false;
             int shelf = Unmarked;
-            bool keep = false;
+            bool personal = false;
             bool hold = false;
             bool supply = false;
             bool collect = false;
             bool trap = false;
             foreach (string word in marks.Split(','))
             {
-                if (word == PrivateWord) keep = true;
+                if (word == PrivateWord) personal = true;
                 else if (word == HoldWord) hold = true;
                 else if (word == SupplyWord) supply = true;
                 else if (word == CollectWord) collect = true;
@@ -116,17 +116,17 @@ namespace Briledex.Players.Sorting
                     // NumberStyles.None rejects signs, spaces and separators, so "shelf=-1" or
                     // "shelf= 3" is skipped.
                     if (!int.TryParse(word.Substring(ShelfWord.Length), NumberStyles.None, CultureInfo.InvariantCulture, out asked)) continue;
-                    if (asked < 0 || asked >= 1024) continue;
+                    if (asked < 0 || asked >= Core.Sorting.Shelves.Most) continue;
                     shelf = asked;
                 }
             }
             // Private and trap chests never get a shelf, and a trap drops supply and collect too.
             // Because of this, hold is written only together with a shelf.
-            if (keep || trap) shelf = Unmarked;
+            if (personal || trap) shelf = Unmarked;
             if (trap) supply = collect = false;
-            if (!keep && shelf < 0 && !supply && !collect && !trap) return false;
+            if (!personal && shelf < 0 && !supply && !collect && !trap) return false;
             if (trap) Briledex.Players.Hunting.Traps.Put(zdo);
-            if (keep) zdo.Set("briledex_private", true);
+            if (personal) zdo.Set("briledex_private", true);
             if (shelf >= 0) zdo.Set("briledex_sort", Shelves.ToStored(shelf));
             if (shelf >= 0 && hold) zdo.Set("briledex_hold", true);
             if (supply) zdo.Set("briledex_supply", true);

@@ -316,18 +316,17 @@ namespace Briledex.Players.Sorting
             _beds = _growing + _stalled + fruit.Crops;
 
             // Nothing is sown or counted while the zone is not wholly loaded here.
-            string held = ZoneView.Whole(zone) ? null : (ZoneView.Waiting(zone.Id) ?? "Зона ещё прогружается");
-            _held = held;
+            _held = ZoneView.Whole(zone) ? null : (ZoneView.Waiting(zone.Id) ?? "Зона ещё прогружается");
 
             // Bit 1 reaps, bit 2 replants, bit 4 sows new beds and bit 8 allows trees. Sowing runs
             // for bit 2 or bit 4.
-            if (_held == null && (_garden & 6) != 0)
+            if (_held == null && (_garden & (GardenKinds.Replant | GardenKinds.Sow)) != 0)
             {
                 Sow(zone, player);
             }
 
             // Reaping runs after sowing, so spots freed this pass are replanted on the next pass.
-            if ((_garden & 1) != 0)
+            if ((_garden & GardenKinds.Reap) != 0)
             {
                 Reap(zone, fruit.List, bins);
             }
@@ -453,7 +452,7 @@ namespace Briledex.Players.Sorting
 
         private static void Reap(SortZone zone, List<Pickable> ripe, List<Container> bins)
         {
-            bool replant = (_garden & 2) != 0;
+            bool replant = (_garden & GardenKinds.Replant) != 0;
             bool freed = false;
 
             // A pickable is taken only when it is ours and the zone's bins have room for
@@ -680,7 +679,7 @@ namespace Briledex.Players.Sorting
 
             int done = 0;
 
-            if (round != null && (_garden & 2) != 0)
+            if (round != null && (_garden & GardenKinds.Replant) != 0)
             {
                 done = PutBack(zone, player, round, wanted);
             }
@@ -697,7 +696,7 @@ namespace Briledex.Players.Sorting
                     result = Sowing.Stopped;
                 }
             }
-            else if (done < wanted && (_garden & 4) != 0)
+            else if (done < wanted && (_garden & GardenKinds.Sow) != 0)
             {
                 int allowed = SowPerPass - _sown;
 
@@ -790,7 +789,7 @@ namespace Briledex.Players.Sorting
 
             if (kind.Tree)
             {
-                return (_garden & 8) != 0 ? Woods : -1;
+                return (_garden & GardenKinds.Trees) != 0 ? Woods : -1;
             }
 
             return LimitOf(kind) > 0 ? Limited : Unlimited;
@@ -928,9 +927,9 @@ namespace Briledex.Players.Sorting
 
             // A square zone's corners lie further out than its radius.
             float reach = zone.Square ? zone.Radius * 1.415f : zone.Radius;
-            int roundB = Mathf.FloorToInt((zone.Z - reach) / lay), roundT = Mathf.CeilToInt((zone.Z + reach) / lay);
+            int firstRow = Mathf.FloorToInt((zone.Z - reach) / lay), lastRow = Mathf.CeilToInt((zone.Z + reach) / lay);
 
-            int span = roundT - roundB + 1;
+            int span = lastRow - firstRow + 1;
 
             if (span <= 0)
             {
@@ -938,10 +937,10 @@ namespace Briledex.Players.Sorting
             }
 
             // A different zone, or a cursor outside this zone's rows, begins at the first row.
-            if (kind.ScanZone != zone.Id || kind.Row < roundB || kind.Row > roundT)
+            if (kind.ScanZone != zone.Id || kind.Row < firstRow || kind.Row > lastRow)
             {
                 kind.ScanZone = zone.Id;
-                kind.Row = roundB;
+                kind.Row = firstRow;
                 kind.Col = int.MinValue;
                 // FoundThisRound runs over a whole walk across several passes, not just one pass.
                 // It is cleared only when a walk starts or ends.
@@ -957,14 +956,14 @@ namespace Briledex.Players.Sorting
                 // Rows wrap: starting from the saved row, the walk goes to the last row and then
                 // back to the first, so every row is visited once per walk. With rows 10 to 14 and
                 // a saved row of 12, the order is 12, 13, 14, 10, 11.
-                int row = roundB + (begin - roundB + passed) % span;
+                int row = firstRow + (begin - firstRow + passed) % span;
                 float z = row * lay;
                 // Odd rows are shifted half a pitch, which turns the square grid into a hexagonal
                 // one. With rows lay = pitch × 0.866 apart, every point is one pitch from its six
                 // neighbours.
-                float even = (row & 1) == 0 ? 0.0f : pitch * 0.5f;
+                float rowShift = (row & 1) == 0 ? 0.0f : pitch * 0.5f;
 
-                int colL = Mathf.FloorToInt((zone.X - reach - even) / pitch), colR = Mathf.CeilToInt((zone.X + reach - even) / pitch);
+                int colL = Mathf.FloorToInt((zone.X - reach - rowShift) / pitch), colR = Mathf.CeilToInt((zone.X + reach - rowShift) / pitch);
 
                 // On the first row of a walk the column resumes from the saved cursor only when it
                 // lies inside that row's span; every other row starts at its left edge.
@@ -991,7 +990,7 @@ namespace Briledex.Players.Sorting
                         return sown;
                     }
 
-                    float x = col * pitch + even;
+                    float x = col * pitch + rowShift;
 
                     if (!zone.Inside(x, z))
                     {
@@ -1084,7 +1083,7 @@ namespace Briledex.Players.Sorting
             // A walk that wraps fully without finding one free point reports nowhere. The cursor
             // is then reset, so the next walk starts again at the first row.
             nowhere = !kind.FoundThisRound;
-            kind.Row = roundB;
+            kind.Row = firstRow;
             kind.Col = int.MinValue;
             kind.FoundThisRound = false;
             return sown;
@@ -1535,13 +1534,13 @@ namespace Briledex.Players.Sorting
             Listed.Clear();
             _nowhere = null;
 
-            bool bothSow = (_garden & 6) != 0;
+            bool anySow = (_garden & (GardenKinds.Replant | GardenKinds.Sow)) != 0;
 
             foreach (Kind kind in Kinds)
             {
                 // The nowhere note takes the first kind in name order that is due, affordable and
                 // on its nowhere timeout.
-                if (_nowhere == null && bothSow && kind.NowhereUntil > Time.time && TierOf(kind) >= 0 && Due(kind) && Missing(kind) == null)
+                if (_nowhere == null && anySow && kind.NowhereUntil > Time.time && TierOf(kind) >= 0 && Due(kind) && Missing(kind) == null)
                 {
                     _nowhere = kind;
                 }
@@ -1597,7 +1596,7 @@ namespace Briledex.Players.Sorting
                     {
                         // Sowing counts as off when neither sowing bit is set, or when only
                         // replanting is on and there are no remembered spots to replant.
-                        if (!bothSow || ((_garden & 4) == 0 && round.Spots.Count == 0))
+                        if (!anySow || ((_garden & GardenKinds.Sow) == 0 && round.Spots.Count == 0))
                         {
                             line.Stop = Stop.Off;
                         }
@@ -1677,7 +1676,7 @@ namespace Briledex.Players.Sorting
         /// </summary>
         private static string Summary()
         {
-            if ((_garden & 6) == 0)
+            if ((_garden & (GardenKinds.Replant | GardenKinds.Sow)) == 0)
             {
                 return null;
             }

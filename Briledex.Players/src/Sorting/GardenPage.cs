@@ -223,12 +223,12 @@ namespace Briledex.Players.Sorting
             // NumberStyles.None allows no sign, spaces or separators, so only digits from 0 to
             // 100000 pass; "-5" and "1 000" are refused.
             if (int.TryParse(typed, NumberStyles.None, CultureInfo.InvariantCulture, out limit)
-                && limit <= 100000) return true;
+                && limit <= GardenKinds.MostLimit) return true;
 
             // TryParse leaves 0 in limit when it fails, so the current value is put back before
             // returning false.
             limit = now;
-            Notice.Say("«" + what + "»: число от 0 до " + 100000.ToString(CultureInfo.InvariantCulture) +
+            Notice.Say("«" + what + "»: число от 0 до " + GardenKinds.MostLimit.ToString(CultureInfo.InvariantCulture) +
                 "; 0 — без предела");
             return false;
         }

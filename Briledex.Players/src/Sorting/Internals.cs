@@ -74,10 +74,10 @@ namespace Briledex.Players.Sorting
                     return;
                 }
                 ZDO model = ___m_nview.GetZDO();
-                double exaggerated;
-                if (Rewound(model, out exaggerated))
+                double back;
+                if (Rewound(model, out back))
                 {
-                    Say(___m_nview, "found the world's clock " + exaggerated.ToString("0", CultureInfo.InvariantCulture)
+                    Say(___m_nview, "found the world's clock " + back.ToString("0", CultureInfo.InvariantCulture)
                         + " s back — not counted");
                 }
                 // A negative accumulated time can only come from a clock that went back; left as
@@ -161,10 +161,10 @@ namespace Briledex.Players.Sorting
                 {
                     return;
                 }
-                double exaggerated;
-                if (Rewound(model, out exaggerated))
+                double back;
+                if (Rewound(model, out back))
                 {
-                    Say(___m_nview, "found the world's clock " + exaggerated.ToString("0", CultureInfo.InvariantCulture)
+                    Say(___m_nview, "found the world's clock " + back.ToString("0", CultureInfo.InvariantCulture)
                         + " s back — its brew starts over from now");
                 }
             }
@@ -535,12 +535,12 @@ namespace Briledex.Players.Sorting
 
         internal static string SupplyTile()
         {
-            return "Сундук подачи" + (Chosen(-4) ? " (выбрано)" : "");
+            return "Сундук подачи" + (Chosen(ChestMarks.Supply) ? " (выбрано)" : "");
         }
 
         internal static string CollectTile()
         {
-            return "Сундук сбора" + (Chosen(-5) ? " (выбрано)" : "");
+            return "Сундук сбора" + (Chosen(ChestMarks.Collect) ? " (выбрано)" : "");
         }
 
         /// <summary>
@@ -553,12 +553,12 @@ namespace Briledex.Players.Sorting
 
         internal static void ArmSupply()
         {
-            ChestMarks.Arm(-4);
+            ChestMarks.Arm(ChestMarks.Supply);
         }
 
         internal static void ArmCollect()
         {
-            ChestMarks.Arm(-5);
+            ChestMarks.Arm(ChestMarks.Collect);
         }
 
         // The chests' lighting — lands on the tile's caption
@@ -638,9 +638,9 @@ namespace Briledex.Players.Sorting
             // NumberStyles.None takes digits only: no sign, spaces or separators. Values outside 8
             // to 64 are refused and the setting stays.
             if (!int.TryParse(typed, NumberStyles.None, CultureInfo.InvariantCulture, out value)
-                || value < 8 || value > 64)
+                || value < StationChests.MinReach || value > StationChests.MaxReach)
             {
-                Notice.Say("Зона станций — от " + 8 + " до " + 64 + " м");
+                Notice.Say("Зона станций — от " + StationChests.MinReach + " до " + StationChests.MaxReach + " м");
                 return;
             }
             StationChests.SetReach(value);
@@ -686,9 +686,9 @@ namespace Briledex.Players.Sorting
             int value;
             // An empty entry is refused, not read as zero; 0 itself is allowed and means no limit.
             if (typed.Length == 0 || !int.TryParse(typed, NumberStyles.None, CultureInfo.InvariantCulture, out value)
-                || value > 100000)
+                || value > GardenKinds.MostLimit)
             {
-                Notice.Say("«Угля на складе»: число от 0 до " + 100000 + "; 0 — без предела");
+                Notice.Say("«Угля на складе»: число от 0 до " + GardenKinds.MostLimit + "; 0 — без предела");
                 return;
             }
             StationChests.SetCoalKeep(value);

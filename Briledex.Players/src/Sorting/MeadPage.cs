@@ -29,13 +29,13 @@ namespace Briledex.Players.Sorting
         /// <summary>
         /// Bit of SortZone.Fill that turns meads on for a zone.
         /// </summary>
-        private const int MeadFill = 64;
-        private const int MaxKeep = 9999;
+        private const int MeadFill = FillKinds.Meads;
+        private const int MaxKeep = MeadOrders.MostKeep;
         /// <summary>
         /// Limits how many different bases one zone can order; changing an existing order is still
         /// allowed at the cap.
         /// </summary>
-        private const int MaxMeads = 64;
+        private const int MaxMeads = MeadOrders.MostKinds;
 
         // The zone whose list is shown; 0 is the list of zones.
         private static int _zone;

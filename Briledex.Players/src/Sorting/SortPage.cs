@@ -195,7 +195,7 @@ namespace Briledex.Players.Sorting
             // NumberStyles.None rejects signs, spaces and separators, so only plain digits pass;
             // the accepted range is 4 to 64 metres inclusive.
             if (!int.TryParse(typed, NumberStyles.None, CultureInfo.InvariantCulture, out radius)
-                || radius < 4 || radius > 64)
+                || radius < SortZone.MinRadius || radius > SortZone.MaxRadius)
             { Notice.Say("Радиус — от 4 до 64 м"); return; }
             SortZone copy = zone.Copy();
             copy.Radius = radius;
@@ -382,11 +382,11 @@ namespace Briledex.Players.Sorting
             rows.Add(new Row("Особые", null, (string)null));
             // Negative marks are the special shelves: -2 private, -3 not for filling, -1 removes
             // the mark.
-            rows.Add(new Row(ShelfCaption("Личный", -2), "private",
-                () => ChestMarks.Arm(-2)));
-            rows.Add(new Row(ShelfCaption("Не для наполнения", -3), "hold",
-                () => ChestMarks.Arm(-3)));
-            rows.Add(new Row(ShelfCaption("Снять полку", -1), "unmark", () => ChestMarks.Arm(-1)));
+            rows.Add(new Row(ShelfCaption("Личный", ChestMarks.Private), "private",
+                () => ChestMarks.Arm(ChestMarks.Private)));
+            rows.Add(new Row(ShelfCaption("Не для наполнения", ChestMarks.Hold), "hold",
+                () => ChestMarks.Arm(ChestMarks.Hold)));
+            rows.Add(new Row(ShelfCaption("Снять полку", ChestMarks.Unmarked), "unmark", () => ChestMarks.Arm(ChestMarks.Unmarked)));
 
             if (ShelfNews.Heard) rows.Add(Row.Note("С сайта",
                 ShelfBook.OwnCount + ShelfBook.ChoiceCount > 0
@@ -402,7 +402,7 @@ namespace Briledex.Players.Sorting
         {
             // Counts come from the last sort pass: per shelf for real marks, the held count for
             // -3, and none for the other specials.
-            int have = mark >= 0 ? SortPass.MarkedOn(mark) : mark == -3 ? SortPass.Held : 0;
+            int have = mark >= 0 ? SortPass.MarkedOn(mark) : mark == ChestMarks.Hold ? SortPass.Held : 0;
             string label = have > 0 ? name + " · " + have : name;
             return ChestMarks.Armed && ChestMarks.ArmedMark == mark ? label + " (выбрана)" : label;
         }

@@ -284,12 +284,12 @@ namespace Briledex.Players.Sorting
             _binsZone = zone.Id;
             ZoneView.Whole(zone);
             Tell(zone);
-            long wharfBegan = FrameTurn.Started();
+            long fillBegan = FrameTurn.Started();
             ZoneFill.Pass(zone, Pieces, BinChests, BusyBins);
-            FrameTurn.Done("the zone's filling", wharfBegan);
-            long plants = FrameTurn.Started();
+            FrameTurn.Done("the zone's filling", fillBegan);
+            long gardenBegan = FrameTurn.Started();
             Garden.Pass(zone, Pieces, BinChests, BusyBins);
-            FrameTurn.Done("the garden", plants);
+            FrameTurn.Done("the garden", gardenBegan);
             // With no shelf chests, there is nothing to plan and nothing to move into, so any
             // recheck is ended.
             if (Bins.Count == 0)
@@ -414,7 +414,7 @@ namespace Briledex.Players.Sorting
                     continue;
                 }
                 int mark = ChestMarks.Of(view);
-                if (mark == -2)
+                if (mark == ChestMarks.Private)
                 {
                     _private++;
                     continue;
@@ -1024,7 +1024,7 @@ namespace Briledex.Players.Sorting
             {
                 into.AddRange(ranked);
             }
-            if (shelf != 0 && _mixed.TryGetValue(0, out List<int> spare))
+            if (shelf != Shelves.Misc && _mixed.TryGetValue(Shelves.Misc, out List<int> spare))
             {
                 foreach (int index in spare)
                 {

@@ -50,7 +50,7 @@ internal static class StationChests
             "На сколько метров вокруг сундука подачи или сбора его видят станции, от " + MinReach + " до " + MaxReach + ".");
         _square = config.Bind("Зона станций", "Квадрат", false,
             "Зона сундука — квадрат, повёрнутый, как стоит сундук; false — круг.");
-        _coalKeep = config.Bind("Зона станций", "Угля на складе", 100,
+        _coalKeep = config.Bind("Зона станций", "Угля на складе", FillKinds.DefaultCoal,
             "Угольные печи получают дрова, пока в сундуках сбора угля меньше; 0 — без предела.");
     }
     internal static bool Fills { get => _fill == null || _fill.Value; }
@@ -58,7 +58,7 @@ internal static class StationChests
     internal static int Reach => Mathf.Clamp(_reach?.Value ?? DefaultReach, MinReach, MaxReach);
     internal static bool Square => _square != null && _square.Value;
 
-    internal static int CoalKeep => FillKinds.ClampCoal(_coalKeep?.Value ?? 100);
+    internal static int CoalKeep => FillKinds.ClampCoal(_coalKeep?.Value ?? FillKinds.DefaultCoal);
 
     internal static void SetFill(bool on) { if (_fill != null) _fill.Value = on; }
     internal static void SetCollect(bool on) { if (_collect != null) _collect.Value = on; }
@@ -115,7 +115,7 @@ internal static class StationChests
         // mark is passed back to FrameTurn.Done so the time spent is booked under this work.
         if (Time.time - _passedAt < Every || !FrameTurn.Take()) return;
         _passedAt = Time.time;
-        long themAt = FrameTurn.Started();
+        long began = FrameTurn.Started();
         try { Pass(); }
         catch (Exception ex)
         {
@@ -124,7 +124,7 @@ internal static class StationChests
             string key = ex.GetType().Name + ": " + ex.Message;
             if (Troubles.Add(key)) Plugin.Log.LogError("Station chests stumbled and went on: " + ex);
         }
-        FrameTurn.Done("«Зона станций»", themAt);
+        FrameTurn.Done("«Зона станций»", began);
     }
 
     static void Pass()

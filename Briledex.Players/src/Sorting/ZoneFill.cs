@@ -16,10 +16,10 @@ namespace Briledex.Players.Sorting
         /// </summary>
         private const float SayEvery = 60f;
 
-        private const int CoalKind = 16;
-        private const int MeadKind = 64;
-        private const int HiveKind = 128;
-        private const int TameKind = 256;
+        private const int CoalKind = FillKinds.Kilns;
+        private const int MeadKind = FillKinds.Meads;
+        private const int HiveKind = FillKinds.Hives;
+        private const int TameKind = FillKinds.Tames;
 
         /// <summary>
         /// Chests of the zone being filled right now. Run's PutAway lambda reads this, so it must

@@ -9,7 +9,7 @@ namespace Briledex.Players.Sorting
     using UnityEngine;
 
     /// <summary>
-    ///     The meads of a zone (plan B.25).
+    ///     The meads of a zone.
     ///     <para>
     ///         A finished barrel is tapped into the zone's chests, and an empty barrel under a roof is filled with a
     ///         base the zone's orders want, taken from the chests or brewed from the costs they hold. The catalog

@@ -175,7 +175,7 @@ namespace Briledex.Players.Sorting
       return false; }
 
     // Puts units back into the zone's chests, the item's own shelf first,
-    // then unmarked chests. Nothing moves unless the whole amount fits;
+    // then «Разное» chests. Nothing moves unless the whole amount fits;
     // true when all of it landed.
     internal static bool PutAway(List<Container> bins, GameObject prefab, int amount,
                                  bool cheated = false)
@@ -191,7 +191,7 @@ namespace Briledex.Players.Sorting
       Count(NameOf(prefab), amount - left);
       return left <= 0; }
 
-    // Made items: the own shelf and unmarked chests first, then any marked
+    // Made items: the own shelf and «Разное» chests first, then any marked
     // shelf holding the name, then any other marked shelf. Whatever fits is
     // put away; the count put away is returned.
     internal static int PutAwayMade(List<Container> bins, GameObject prefab, int amount)
@@ -201,10 +201,9 @@ namespace Briledex.Players.Sorting
       string name = drop.m_itemData.m_shared.m_name;
       Gather(bins, AnyShelf, name, true);
       Gather(bins, AnyShelf, name, false);
-      // Here left holds the units put away, not the units left over.
-      int left = amount - Fill(prefab, drop, amount, false);
-      Count(NameOf(prefab), left);
-      return left; }
+      int put = amount - Fill(prefab, drop, amount, false);
+      Count(NameOf(prefab), put);
+      return put; }
 
     // Puts units into the given chests, those already holding the item
     // first; with whole, nothing lands unless the whole amount fits.
@@ -224,7 +223,7 @@ namespace Briledex.Players.Sorting
       return amount - Fill(prefab, drop, amount, cheated); }
 
     // Orders the chests of the item's own shelf, holding the name first,
-    // then the empty ones, then the unmarked chests the same way; chests of
+    // then the empty ones, then the «Разное» chests the same way; chests of
     // another shelf are skipped.
     private static void GatherShelves(List<Container> bins, ItemDrop drop)
     { int shelf = Core.Sorting.ShelfOf.Item(drop.m_itemData);
@@ -238,8 +237,8 @@ namespace Briledex.Players.Sorting
         if (view == null || !view.IsValid()) continue;
         int holds = ChestMarks.Of(view);
         bool own = holds == shelf;
-        // Zero is unmarked; any other mark that is not this item's shelf belongs to another shelf.
-        if (!own && holds != 0) continue;  // a chest of another shelf
+        // «Разное» (Misc) takes anything; any other mark that is not this item's shelf belongs to another shelf.
+        if (!own && holds != Core.Sorting.Shelves.Misc) continue;  // a chest of another shelf
         bool holding = chest.GetInventory().ContainsItemByName(name);
         InCandidates.Add(chest);
         if (own) (holding ? Candidates : OwnEmpty).Add(chest);

@@ -123,7 +123,7 @@ namespace Briledex.Players.Sorting
             // A zone picked up may be bigger than the limit now allows, so it is cut down to that
             // size before it is shown.
             _zone.Radius = Mathf.Min(_zone.Radius, Biggest());
-            _hand = Projection.Start(label, 11f);
+            _hand = Projection.Start(label, Briledex.Core.Placement.Projection.DefaultDistance);
             _outline = ZoneOutline.On(_hand.Root);
             _hand.Place = Place;
             _hand.Redraw = Redraw;
@@ -141,8 +141,8 @@ namespace Briledex.Players.Sorting
         private static float Biggest()
         {
             return Access.IsAdmin
-                ? 64f
-                : Mathf.Clamp(Briledex.Core.Net.Limits.SortRadius.Value, 4f, 64f);
+                ? SortZone.MaxRadius
+                : Mathf.Clamp(Briledex.Core.Net.Limits.SortRadius.Value, SortZone.MinRadius, SortZone.MaxRadius);
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace Briledex.Players.Sorting
             var biggest = Biggest();
             // Sizes step one metre within 4 m and the current limit; where the clamp leaves the
             // radius unchanged the player is told why instead.
-            var sized = Mathf.Clamp(_zone.Radius + way, 4f, biggest);
+            var sized = Mathf.Clamp(_zone.Radius + way, SortZone.MinRadius, biggest);
             if (Mathf.Approximately(sized, _zone.Radius))
             {
                 Notice.Say(way > 0

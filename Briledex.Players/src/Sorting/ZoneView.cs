@@ -100,7 +100,7 @@ namespace Briledex.Players.Sorting
             float now = UnityEngine.Time.time;
             // If more than 3 s pass between asks, the settle and stuck timers restart. Time spent
             // while nobody was watching does not count toward Settle or StuckFor.
-            if (_zoneId != zone.Id || now - _askedAt > 3f)
+            if (_zoneId != zone.Id || now - _askedAt > Gap)
             {
                 _since = -1;
                 _stuck = -1;
@@ -157,7 +157,7 @@ namespace Briledex.Players.Sorting
         {
             // The text only describes a zone that is current, not whole, and asked within the last
             // 3 s. Anything else returns null.
-            if (zoneId != _zoneId || _whole || UnityEngine.Time.time - _askedAt > 3f)
+            if (zoneId != _zoneId || _whole || UnityEngine.Time.time - _askedAt > Gap)
                 return null;
 
             switch (_why)

@@ -65,13 +65,13 @@ namespace Briledex.Players.Terrain
                 return "Ровнять землю игрокам нельзя — так решил админ. «Откатить» возвращает своё и так.";
             }
 
-            Int32 admission = Limits.PriceLevel.Value;
+            Int32 price = Limits.PriceLevel.Value;
 
             return "Площадка встаёт в руки: земля под ней ляжет ровно на высоту поля — или на высоту, где стоишь, если оно пусто, — а вокруг сойдёт склоном.\n"
                  + "ЛКМ — выровнять, Shift+ЛКМ — и оставить в руках, Esc — убрать, P — закрепить, стрелки — сдвинуть, Q и E — повернуть квадрат, Shift+Q и Shift+E — выше и ниже.\n"
                  + "Игра даёт сдвинуть землю не дальше 8 м от той, что дал мир: где не дотянется, край площадки в руках красный."
                  + (Access.IsAdmin ? "" : "\nРадиус игрокам — до " + Limits.Level.Value + " м")
-                 + (admission > 0 && !Access.IsAdmin ? ", цена — " + Limits.PriceLevel.Say(admission) : "");
+                 + (price > 0 && !Access.IsAdmin ? ", цена — " + Limits.PriceLevel.Say(price) : "");
         }
 
         internal static void Circle()
@@ -121,7 +121,7 @@ namespace Briledex.Players.Terrain
             {
                 Projection hand = Projection.Start(
                     square ? "выравнивание квадратом" : "выравнивание кругом",
-                    11f);
+                    Projection.DefaultDistance);
                 PadMarks marks = PadMarks.On(hand.Root);
 
                 // Without marks the projection is dropped again, so nothing is left in the hands
@@ -144,12 +144,12 @@ namespace Briledex.Players.Terrain
             _hand.NoTurning = square ? null : "Круг вращать незачем";
             _marks.Invalidate();
 
-            Int32 admission = Limits.PriceLevel.Value;
+            Int32 price = Limits.PriceLevel.Value;
 
             Notice.Say((square ? "Выравнивание квадратом" : "Выравнивание кругом")
                 + "\nЛКМ — выровнять, Esc — отмена, P — закрепить" + (square ? ", Q/E — поворот" : "")
                 + "\nShift+Q/E — выше и ниже"
-                + (admission > 0 && !Access.IsAdmin ? "\nЦена: " + Limits.PriceLevel.Say(admission) : ""));
+                + (price > 0 && !Access.IsAdmin ? "\nЦена: " + Limits.PriceLevel.Say(price) : ""));
         }
 
         /// <summary>
@@ -425,8 +425,8 @@ namespace Briledex.Players.Terrain
                 return WardAllows(target, reach);
             }
 
-            Pad.Turned(yaw, out Single sine, out Single cosine);
-            Int32 cells = Pad.Cover(reach, WardCell, out Single cell, out Single halfReach);
+            Pad.Turned(yaw, out Single cosine, out Single sine);
+            Int32 cells = Pad.Cover(reach, WardCell, out Single cell, out Single cellRadius);
             Single atX = 0, atZ = 0;
 
             for (Int32 row = 0; row < cells; row++)
@@ -436,11 +436,11 @@ namespace Briledex.Players.Terrain
                     // Cell centres in the square's own frame, turned back into world offsets from
                     // the target.
                     Pad.Back(-reach + cell * (column + 0.5f), -reach + cell * (row + 0.5f),
-                        sine, cosine, out atX, out atZ);
+                        cosine, sine, out atX, out atZ);
 
-                    // Each sample checks a circle of halfReach, so the grid's circles overlap to
+                    // Each sample checks a circle of cellRadius, so the grid's circles overlap to
                     // cover the square's corners.
-                    if (!WardAllows(new Vector3(target.x + atX, target.y, target.z + atZ), halfReach))
+                    if (!WardAllows(new Vector3(target.x + atX, target.y, target.z + atZ), cellRadius))
                     {
                         return false;
                     }

@@ -191,7 +191,7 @@ namespace Briledex.Players.Terrain
         /// <summary>Whether this ground, where it is known, lies more than 8 m from the target.</summary>
         private static bool Off(float ground, float target)
         {
-            return !float.IsNaN(ground) && Mathf.Abs(ground - target) > 8f;
+            return !float.IsNaN(ground) && Mathf.Abs(ground - target) > Pad.MaxShift;
         }
 
         /// <summary>A point on the outline around the middle. For a disc that is just its angle. For a square it goes round the four sides, so the points are spread evenly along the outline.</summary>

@@ -388,7 +388,7 @@ namespace Briledex.Players.Terrain
             }
             if (Access.IsAdmin && LongRoads.Taker != null)
             {
-                text.Append("\nДлиннее ").Append(Metres(100f)).Append(" м — до ").Append(Metres(10f))
+                text.Append("\nДлиннее ").Append(Metres(LongRoads.Past)).Append(" м — до ").Append(Metres(10f))
                     .Append(" км — кладёт сервер: ход, остановка и откат — в «АДМИНКЕ» → «Длинная дорожка»")
                     .Append("\n«Как класть» и «Факелы» — общие с «Сетью дорог» в «АДМИНКЕ»: поменяешь здесь — поменяется и там");
             }
@@ -543,7 +543,7 @@ namespace Briledex.Players.Terrain
             }
             // Torch posts are previewed only up to 400 m and within the length limit.
             List<RoadLine.Post> flags = RoadSettings.TorchChosen && !tooLong && length <= 400f
-                ? line.EdgePosts(spacing, half + 0.6f) : null;
+                ? line.EdgePosts(spacing, half + Torches.Margin) : null;
             _marks.Road(line, half, blend, tooLong, flags);
         }
 
@@ -576,7 +576,7 @@ namespace Briledex.Players.Terrain
             }
 
             // An admin's road longer than 100 m is handed to the server when something takes it.
-            if (Access.IsAdmin && length > 100f && LongRoads.Taker != null)
+            if (Access.IsAdmin && length > LongRoads.Past && LongRoads.Taker != null)
             {
                 LongRoads.Taking taken = LongRoads.Taker.Invoke(OrderOf(end));
                 // Kept stops here; any other answer than Taken falls through to laying the road
@@ -618,7 +618,7 @@ namespace Briledex.Players.Terrain
                 Label = "дорожка",
                 Plan = plan,
                 Length = line.Length,
-                Posts = RoadSettings.TorchChosen ? line.EdgePosts(RoadSettings.SpacingOf(), half + 0.6f) : null
+                Posts = RoadSettings.TorchChosen ? line.EdgePosts(RoadSettings.SpacingOf(), half + Torches.Margin) : null
             };
             if (!Workable(job, "Дорожка задевает чужой оберег — веди её в обход",
                     "Дорожка выходит за прогруженную землю — встань ближе к её середине\n(P закрепит конец)"))
@@ -627,9 +627,9 @@ namespace Briledex.Players.Terrain
             }
             // One price unit per started 10 m: 25 m costs 3, exactly 20 m costs 2; the 0.001 keeps
             // float error from adding a unit.
-            int crews = Mathf.Max(1, Mathf.CeilToInt(job.Length / 10f - 0.001f));
+            int stretches = Mathf.Max(1, Mathf.CeilToInt(job.Length / 10f - 0.001f));
             Pay(hand, job,
-                new Charge("дорожка").Add(Limits.PriceRoad, crews),
+                new Charge("дорожка").Add(Limits.PriceRoad, stretches),
                 () =>
                 {
                     if (keep)
@@ -657,7 +657,7 @@ namespace Briledex.Players.Terrain
             // Reuses the projection already held for paving; anything else starts a new one.
             if (_hand == null || Projection.Current != _hand || !_paving)
             {
-                Projection hand = Projection.Start("мощение", 11f);
+                Projection hand = Projection.Start("мощение", Projection.DefaultDistance);
                 RoadMarks marks = RoadMarks.On(hand.Root);
                 if (marks == null)
                 {
@@ -699,7 +699,7 @@ namespace Briledex.Players.Terrain
                 return;
             }
             List<RoadLine.Post> torches = RoadSettings.TorchChosen
-                ? RoadLine.RingPosts(centre.x, centre.z, radius + 0.6f, spacing) : null;
+                ? RoadLine.RingPosts(centre.x, centre.z, radius + Torches.Margin, spacing) : null;
             _marks.Circle(centre, radius, blend, torches);
         }
 
@@ -733,7 +733,7 @@ namespace Briledex.Players.Terrain
                 Length = 0f,
                 Paving = true,
                 Posts = RoadSettings.TorchChosen
-                    ? RoadLine.RingPosts(centre.x, centre.z, radius + 0.6f, RoadSettings.SpacingOf()) : null
+                    ? RoadLine.RingPosts(centre.x, centre.z, radius + Torches.Margin, RoadSettings.SpacingOf()) : null
             };
             if (!Workable(job, "Мощение задевает чужой оберег — уменьши радиус или отойди",
                     "Мощение выходит за прогруженную землю — подойди ближе"))
@@ -788,7 +788,7 @@ namespace Briledex.Players.Terrain
                 Height = height,
                 Bare = !pave,
                 Posts = torches
-                    ? RoadLine.RingPosts(centre.x, centre.z, radius + 0.6f, RoadSettings.SpacingOf()) : null,
+                    ? RoadLine.RingPosts(centre.x, centre.z, radius + Torches.Margin, RoadSettings.SpacingOf()) : null,
                 TorchKind = RoadSettings.TorchChosen ? RoadSettings.Torch : 1
             };
             if (!Workable(job, "Круг задевает чужой оберег", "Круг выходит за прогруженную землю — подойди ближе"))
@@ -980,7 +980,7 @@ namespace Briledex.Players.Terrain
                 Forever = RoadSettings.ForeverOn,
                 Solid = RoadSettings.SolidOn,
                 Creator = player != null ? player.GetPlayerID() : 0L,
-                Platform = ((Splatform.IUser)Splatform.PlatformManager.DistributionPlatform.LocalUser).PlatformUserID.ToString()
+                Platform = Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID.ToString()
             };
         }
 
