@@ -144,8 +144,7 @@ namespace Briledex.Server
         }
 
         // What needs to travel out: for every wallet changed since the last ack, its current
-        // state. Capped at `most` per round to fit in routed RPC size limits; the rest go out
-        // on the next pass.
+        // state. Capped at `most` per post to the site; the rest go out on the next pass.
         internal List<Report> Unsent(int most)
         {
             List<Report> list = new List<Report>();
@@ -166,7 +165,7 @@ namespace Briledex.Server
             return list;
         }
 
-        // The client acked these versions: anything still newer goes out again next round.
+        // The site took these versions: anything still newer goes out again next round.
         internal void Sent(List<Report> reports)
         {
             foreach (Report r in reports)
@@ -178,7 +177,7 @@ namespace Briledex.Server
             }
         }
 
-        // A client reconnected and re-asked for all state: forget the acks so
+        // Once in a while the site is sent everything again: forget the acks so
         // every wallet travels again (one more round of version values is cheap).
         internal void SendAllAgain()
         {
@@ -213,9 +212,8 @@ namespace Briledex.Server
                 if (character != null) { character.Played += step; }
                 Changed(wallet);
                 int earned = 0;
-                // This is a loop rather than a single if, because one step can cover more than one
-                // rune when the rune length is short. Example: 60 seconds counted at 0.5 minutes a
-                // rune earns 2 runes.
+                // This is a loop rather than a single if, because after the rate was lowered the
+                // seconds kept can cover more than one rune.
                 while (wallet.Seconds >= perRune) { wallet.Seconds -= perRune; wallet.Balance++; earned++; }
                 if (earned != 0)
                 {
