@@ -15,7 +15,7 @@ namespace Host
 {
     internal static class Program
     {
-        private const float Frame = 0.02f;
+        internal const float Frame = 0.02f;
 
         private static int Main(string[] args)
         {

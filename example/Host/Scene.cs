@@ -19,8 +19,8 @@ namespace Host
                 var start = new GameObject("_FejdStartup").AddComponent<FejdStartup>();
                 start.m_mainMenu = new GameObject("MainMenu");
                 new GameObject("_StartPopups").AddComponent<UnifiedPopup>();
-                Frames.Step(0.02f);
-                Frames.Step(0.02f);
+                Frames.Step(Program.Frame);
+                Frames.Step(Program.Frame);
                 string popup = UnifiedPopup.TakeNews();
                 if (popup != null) System.Console.WriteLine("Popup: " + popup);
                 ZNet.Join(host, port, name, id);
