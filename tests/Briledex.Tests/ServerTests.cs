@@ -100,7 +100,7 @@ namespace Briledex.Tests
             {
                 ["briledex-currency.txt"] = "# briledex runes 2: id, balance, seconds towards the next, name, seconds played\n" + PlayerId + "\t5\t0\tТест\t0\n",
                 ["briledex-stats.txt"] = "76561198000000003\t200\t-1\t-1\t-1\tДругой\n",
-                ["briledex-zones.txt"] = "0.0,11.0,16.0,0,0.0,База,1,76561198000000001,,0,0,0\n"
+                ["briledex-zones.txt"] = SortingTests.Zone() + "\n"
             };
             var locks = new List<FileStream>();
             foreach (var book in books)
@@ -118,7 +118,7 @@ namespace Briledex.Tests
             using var caller = new Caller(server, AdminId, Rpc.GrantAnswer, Rpc.SetStatsAnswer);
             caller.Send(Rpc.GrantRunes, RuneLedger.PackGrant(PlayerId, 3));
             caller.Send(Rpc.SetStats, StatSheets.PackSet(PlayerId, new StatSheets.Sheet { Hp = 150 }));
-            caller.Send("Briledex_PutZone", "0.0,40.0,8.0,0,0.0,Склад,0," + AdminId + ",,0,0,0");
+            caller.Send(Rpc.PutZone, "0.0,40.0,8.0,0,0.0,Склад,0," + AdminId + ",,0,0,0");
             RuneLedger.UnpackAnswer(caller.Package(Rpc.GrantAnswer), out var grantSays, out _, out _, out _, out int balance);
             StatSheets.UnpackAnswer(caller.Package(Rpc.SetStatsAnswer), out var setSays, out _, out _, out _, out _);
             Assert.Equal((RuneLedger.Outcome.Done, 8, StatSheets.Outcome.Done), (grantSays, balance, setSays));

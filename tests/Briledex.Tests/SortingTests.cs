@@ -12,7 +12,7 @@ namespace Briledex.Tests
     public class SortingTests
     {
         // A circle of 16 m round (0, 11), the player's, with these fill and garden bits, as Pack writes a zone.
-        private static string Zone(int fill = 0, int garden = 0) => "0.0,11.0,16.0,0,0.0,База,1,76561198000000001,,0," + fill + "," + garden;
+        internal static string Zone(int fill = 0, int garden = 0) => "0.0,11.0,16.0,0,0.0,База,1,76561198000000001,,0," + fill + "," + garden;
 
         private int _step;
 
