@@ -26,6 +26,10 @@ internal static class PutOnServer
     private static float _sentAt;
     private static int _receipt;
 
+    // Puts given up on whose answers may still come, oldest first. The server answers puts in the
+    // order they came, so a late answer is the oldest one's and not a newer put's.
+    private static readonly Queue<(string Name, int Receipt)> _late = new Queue<(string Name, int Receipt)>();
+
     internal static void Put()
     {
         string path = Library.Section?.ChosenKey;
@@ -138,15 +142,25 @@ internal static class PutOnServer
         // Registered once per ZRoutedRpc instance. A new instance registers afresh.
         rpc.Register<ZPackage>("Briledex_PutBuildAnswer", OnAnswer);
         _listening = rpc;
+        // A put given up on in the earlier session is never answered in this one.
+        _late.Clear();
     }
 
     private static void OnAnswer(long sender, ZPackage pkg)
     {
-        // State is taken and cleared first, so the timeout coroutine sees the put as answered.
+        // State is taken and cleared first, so the timeout coroutine sees the put as answered. A late
+        // answer takes the given-up put's name and receipt, and the newer put still waits for its own.
         string name = _waitingFor;
         int receipt = _receipt;
-        _waitingFor = null;
-        _receipt = 0;
+        if (_late.Count > 0)
+        {
+            (name, receipt) = _late.Dequeue();
+        }
+        else
+        {
+            _waitingFor = null;
+            _receipt = 0;
+        }
         if (!ServerBuilds.UnpackAnswer(pkg, out ServerBuilds.Result result, out string answered, out int pieces, out bool submitted))
         {
             Plugin.Log.LogWarning("The server answered a put build in a format this mod does not read.");
@@ -209,9 +223,11 @@ internal static class PutOnServer
             yield break;   // answered, or a newer put with its own wait behind it
         }
 
-        // No refund is made here. A late answer still reaches OnAnswer, but with name and receipt
-        // already cleared.
+        // No refund is made here. The name and receipt wait for a late answer, which refunds a build
+        // the server did not keep.
+        _late.Enqueue((name, _receipt));
         _waitingFor = null;
+        _receipt = 0;
         Plugin.Log.LogWarning($"No answer from the server on «{name}» in {Patience} s.");
         Notice.Say($"Сервер не ответил про «{name}»:\nвозможно, на нём старая серверная часть");
     }
